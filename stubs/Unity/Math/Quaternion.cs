@@ -25,7 +25,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        internal static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public Quaternion normalized
         {
@@ -148,7 +148,7 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         /// <summary>Quaternion of the rotation matrix whose columns are the given orthonormal axes.</summary>
-        private static Quaternion FromBasis(Vector3 c0, Vector3 c1, Vector3 c2)
+        internal static Quaternion FromBasis(Vector3 c0, Vector3 c1, Vector3 c2)
         {
             double m00 = c0.x, m10 = c0.y, m20 = c0.z;
             double m01 = c1.x, m11 = c1.y, m21 = c1.z;
