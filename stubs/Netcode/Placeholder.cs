@@ -1,1 +1,1 @@
-namespace Unity.Netcode { }
+namespace Unity.Netcode { internal static class Placeholder { } }
