@@ -8,7 +8,7 @@ namespace AlsaTo.Core
     /// The game's single scene, built in code: the objects the editor scene and its prefabs would hold,
     /// each with the game's components and their fields wired. Prefabs are inactive template objects.
     /// </summary>
-    public static class GameScene
+    public static partial class GameScene
     {
         /// <summary>The config asset (Resources/AlsaToConfig).</summary>
         public static GameConfig CreateConfig()
@@ -27,7 +27,20 @@ namespace AlsaTo.Core
             for (int i = 0; i < 4; i++)
                 Spawn(arena.transform, "Spawn " + i, i, false, new Vector3(Mathf.Sin(i * Mathf.PI * 0.5f) * 3f, 0f, Mathf.Cos(i * Mathf.PI * 0.5f) * 3f));
             Spawn(arena.transform, "Dummy Spawn", 0, true, new Vector3(0f, 0f, 5f));
+
+            // Each area adds its part of the scene in its own file (GameScene.<Area>.cs).
+            BuildNetwork(arena.transform);
+            BuildLobby();
+            BuildCapture();
+            BuildProps(arena.transform);
+            BuildDebug();
         }
+
+        static partial void BuildNetwork(Transform arena);
+        static partial void BuildLobby();
+        static partial void BuildCapture();
+        static partial void BuildProps(Transform arena);
+        static partial void BuildDebug();
 
         static void Spawn(Transform parent, string name, int index, bool dummy, Vector3 position)
         {
