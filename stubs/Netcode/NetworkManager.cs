@@ -150,7 +150,8 @@ namespace Unity.Netcode
             }
             Singleton = this;
             RpcRouter.PatchAll();
-            m_Transport = NetworkConfig.NetworkTransport != null ? NetworkConfig.NetworkTransport : GetComponent<NetworkTransport>();
+            if (NetworkConfig.NetworkTransport == null) NetworkConfig.NetworkTransport = GetComponent<NetworkTransport>();
+            m_Transport = NetworkConfig.NetworkTransport;
             if (m_Transport == null)
             {
                 Debug.LogError("[Netcode] No NetworkTransport on the NetworkManager");

@@ -45,7 +45,7 @@ namespace Unity.Netcode
             Assembly netcode = typeof(RpcRouter).Assembly;
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
             {
-                if (s_Patched.Contains(a) || (a != netcode && Array.TrueForAll(a.GetReferencedAssemblies(), r => r.Name != netcode.GetName().Name)))
+                if (a.IsDynamic || s_Patched.Contains(a) || (a != netcode && Array.TrueForAll(a.GetReferencedAssemblies(), r => r.Name != netcode.GetName().Name)))
                     continue;
                 s_Patched.Add(a);
                 Type[] types;
@@ -146,7 +146,10 @@ namespace Unity.Netcode
                 case SendTo.NotMe: return peer != sender;
                 case SendTo.Everyone: return true;
                 case SendTo.ClientsAndHost: return peer != NetworkManager.ServerClientId || nm.IsHost;
-                default: return Array.IndexOf(target.Ids, peer) >= 0 != target.Exclude;
+                default:
+                    // "all but these" means the clients: a dedicated server is not among them
+                    if (target.Exclude && peer == NetworkManager.ServerClientId && !nm.IsHost) return false;
+                    return Array.IndexOf(target.Ids, peer) >= 0 != target.Exclude;
             }
         }
 
