@@ -3,6 +3,11 @@
 // keeps the spawned objects of every peer in step (late joiners get all that exists), carries
 // NetworkVariable changes and RPCs, and keeps the server clock. Everything it receives is handled
 // on the main thread, in its Update.
+// Set-up, as a scene would hold it: a GameObject with NetworkManager and UnityTransport; every peer
+// calls AddNetworkPrefab for each prefab the server spawns (matched by name); then
+// transport.SetConnectionData(ip, port) and StartServer/StartHost/StartClient. A client puts its
+// payload in NetworkConfig.ConnectionData; the server sets NetworkConfig.ConnectionApproval and
+// ConnectionApprovalCallback. Player objects are spawned by the game (SpawnAsPlayerObject), not here.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -78,6 +83,7 @@ namespace Unity.Netcode
         double m_ServerStart;
         double m_ClockOffset;
         bool m_HaveOffset;
+        bool m_Approved;
         double m_FrameServerTime;
         int m_TimeFrame = -1;
         int m_FlushedTick = -1;
@@ -102,7 +108,8 @@ namespace Unity.Netcode
         /// <summary>The server clock plus the round trip on a client: where this client's inputs land on the server.</summary>
         public NetworkTime LocalTime => new NetworkTime(NetworkConfig.TickRate, ServerTime.Time + (IsServer ? 0 : RttMilliseconds(ServerClientId) / 1000.0));
 
-        double RawServerTime() => IsServer ? Now - m_ServerStart : Now + m_ClockOffset;
+        /// <summary>The server clock now; 0 on a client until the server has approved it and sent its time.</summary>
+        double RawServerTime() => IsServer ? Now - m_ServerStart : m_Approved ? Now + m_ClockOffset : 0;
 
         internal ulong RttMilliseconds(ulong clientId) => m_Rtt.TryGetValue(clientId, out double rtt) ? (ulong)(rtt * 1000.0) : 0;
 
@@ -165,7 +172,7 @@ namespace Unity.Netcode
             DisconnectReason = "";
             LocalClientId = ServerClientId;
             m_ServerStart = Now;
-            m_HaveOffset = false;
+            m_HaveOffset = m_Approved = false;
             m_FrameServerTime = 0;
             m_TimeFrame = -1;
             m_NextObjectId = 0;
@@ -372,6 +379,7 @@ namespace Unity.Netcode
             LocalClientId = msg.Read<ulong>();
             m_ClockOffset = msg.Read<double>() - Now;
             m_HaveOffset = false;
+            m_Approved = true;
         }
 
         // ---------------- spawning ----------------
