@@ -18,8 +18,25 @@ namespace AlsaTo.Core
             return cfg;
         }
 
+        static Transform s_Prefabs;
+
+        /// <summary>
+        /// A new prefab template: an active object under the scene's inactive "Prefabs" holder, so it never runs
+        /// itself while its Instantiate clones (made without that parent) are active, as a prefab asset's are.
+        /// </summary>
+        public static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_Prefabs, false);
+            return go;
+        }
+
         public static void Build()
         {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            s_Prefabs = holder.transform;
+
             var camera = new GameObject("Main Camera");
             camera.AddComponent<PostFxPolicy>();
 
