@@ -24,6 +24,8 @@ namespace UnityEngine
 
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+
         /// <summary>Approximate, as in Unity: closer than 1e-5.</summary>
         public static bool operator ==(Vector4 lhs, Vector4 rhs)
         {
