@@ -100,11 +100,20 @@ namespace UnityEngine
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
+            // As Unity: a bad call is reported and leaves the mesh as it was.
             if (submesh < 0 || submesh >= m_Indices.Length)
-                throw new IndexOutOfRangeException($"Mesh.SetIndices: submesh {submesh} is out of range ({m_Indices.Length} submeshes).");
+            {
+                Debug.LogError($"Failed setting triangles. Submesh index {submesh} is out of bounds (mesh '{name}' has {m_Indices.Length}).");
+                return;
+            }
             foreach (int i in indices)
+            {
                 if (i < 0 || i >= m_Vertices.Length)
-                    throw new ArgumentException($"Mesh.SetIndices: index {i} is out of bounds ({m_Vertices.Length} vertices) in mesh '{name}'.");
+                {
+                    Debug.LogError($"Failed setting triangles. Some indices are referencing out of bounds vertices (index {i}, {m_Vertices.Length} vertices in mesh '{name}').");
+                    return;
+                }
+            }
             // The outer arrays may be shared with a copy made by Instantiate: replace, never write into them.
             int[][] all = (int[][])m_Indices.Clone();
             var topo = (MeshTopology[])m_Topology.Clone();
