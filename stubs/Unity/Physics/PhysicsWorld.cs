@@ -1,0 +1,742 @@
+// Part of the Unity engine stand-in: the physics step, run by EngineLoop.PhysicsStep after FixedUpdate.
+// 1. Bodies: mass properties, kinematic velocities (from MovePosition targets or the pose change), then forces,
+//    torques, gravity and damping into the velocities of awake dynamic bodies.
+// 2. Contacts: collider pairs whose bounds meet (sort and sweep on x), filtered by the layer matrix,
+//    IgnoreCollision, shared bodies and joints; contact points from the colliders' signed distances, with a
+//    speculative margin so fast bodies don't tunnel.
+// 3. Sequential impulses over contacts (restitution, friction, penetration bias) and joints.
+// 4. Velocities into the poses (parents first), kinematic targets, joint projection, sleep.
+// 5. Messages: OnCollisionEnter/Stay/Exit, OnTriggerEnter/Stay/Exit, OnJointBreak.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    internal static class PhysicsWorld
+    {
+        internal static readonly List<Collider> s_Colliders = new List<Collider>();
+        static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+        static readonly List<Joint> s_Joints = new List<Joint>();
+        static Dictionary<(int, int), Pair> s_Touching = new Dictionary<(int, int), Pair>();
+        static bool s_Hooked;
+
+        const float k_ContactOffset = 0.01f, k_Slop = 0.005f, k_Baumgarte = 0.2f, k_BounceThreshold = 2f;
+        const float k_SleepEnergy = 0.005f, k_SleepDelay = 0.4f;
+
+        sealed class Point
+        {
+            public Vector3 p, n, rA, rB, jt;
+            public float sep, kN, target, jn;
+        }
+
+        sealed class Pair
+        {
+            public Collider a, b;
+            public Rigidbody ra, rb;
+            public bool trigger, asleep;
+            public readonly List<Point> points = new List<Point>();
+            public float friction, bounce;
+            public Vector3 relVel;
+        }
+
+        sealed class JointRows
+        {
+            public Joint joint;
+            public Rigidbody a, b;
+            public Vector3 rA, rB;
+            public readonly List<Row> rows = new List<Row>();
+            public Vector3 linear, angular;
+        }
+
+        sealed class Row
+        {
+            public bool angular;
+            public Vector3 axis;
+            public float k, bias, gamma, lambda, lo, hi;
+        }
+
+        // ---------------------------------------------------------------- registry
+
+        static void Hook()
+        {
+            if (s_Hooked)
+                return;
+            s_Hooked = true;
+            EngineLoop.PhysicsStep += Step;
+        }
+
+        internal static void Add(Collider c) { Hook(); s_Colliders.Add(c); }
+        internal static void Remove(Collider c) => s_Colliders.Remove(c);
+        internal static void Add(Rigidbody b) { Hook(); s_Bodies.Add(b); }
+        internal static void Remove(Rigidbody b) => s_Bodies.Remove(b);
+        internal static void Add(Joint j) { Hook(); s_Joints.Add(j); }
+        internal static void Remove(Joint j) => s_Joints.Remove(j);
+
+        static bool Live(Component c) => !c.m_Destroyed && c.gameObject != null && c.gameObject.activeInHierarchy;
+        static bool Dynamic(Rigidbody b) => b != null && !b.isKinematic;
+
+        /// <summary>Calls a message on every MonoBehaviour of the object (disabled ones too, as Unity does).</summary>
+        internal static void Send(GameObject go, string message, object arg)
+        {
+            if (go == null)
+                return;
+            foreach (Component c in go.m_Components.ToArray())
+                if (c is MonoBehaviour mb && !mb.m_Destroyed)
+                    EngineLoop.Guard(() => mb.InvokeMessage(message, arg));
+        }
+
+        // ---------------------------------------------------------------- step
+
+        static void Step(float dt)
+        {
+            var colliders = new List<Collider>();
+            var bodies = new List<Rigidbody>();
+            foreach (Rigidbody b in s_Bodies)
+                if (Live(b))
+                {
+                    b.m_StepColliders = new List<Collider>();
+                    bodies.Add(b);
+                }
+            foreach (Collider c in s_Colliders)
+            {
+                if (!c.Usable)
+                    continue;
+                c.m_Shape = c.GetShape();
+                c.m_Body = c.attachedRigidbody;
+                if (c.m_Body != null && !Live(c.m_Body))
+                    c.m_Body = null;
+                c.m_Body?.m_StepColliders.Add(c);
+                colliders.Add(c);
+            }
+            foreach (Rigidbody b in bodies)
+                BeginBody(b, dt);
+
+            var joints = PrepareJoints(dt);
+            var pairs = FindPairs(colliders, dt);
+            foreach (Pair p in pairs)
+                if (!p.trigger)
+                    PrepareContacts(p, dt);
+
+            int iterations = Physics.defaultSolverIterations;
+            foreach (Rigidbody b in bodies)
+                if (b.m_Solve)
+                    iterations = Math.Max(iterations, b.solverIterations);
+            iterations = Mathf.Clamp(iterations, 1, 32);
+            for (int i = 0; i < iterations; i++)
+            {
+                foreach (JointRows j in joints)
+                    SolveJoint(j);
+                foreach (Pair p in pairs)
+                    if (!p.trigger)
+                        SolveContacts(p);
+            }
+
+            var broken = new List<(Joint, float)>();
+            foreach (JointRows j in joints)
+            {
+                float force = j.linear.magnitude / dt, torque = j.angular.magnitude / dt;
+                if (force > j.joint.breakForce || torque > j.joint.breakTorque)
+                {
+                    j.joint.m_Broken = true;
+                    broken.Add((j.joint, force));
+                }
+            }
+
+            Integrate(bodies, dt);
+            Project(joints);
+            Messages(pairs);
+            foreach (var (joint, force) in broken)
+            {
+                Send(joint.gameObject, "OnJointBreak", force);
+                Object.Destroy(joint);
+            }
+        }
+
+        static void BeginBody(Rigidbody b, float dt)
+        {
+            Transform t = b.transform;
+            Vector3 pos = t.position;
+            Quaternion rot = t.rotation;
+            b.m_StartRotation = rot;
+            b.m_Depth = 0;
+            for (Transform p = t.parent; p != null; p = p.parent)
+                b.m_Depth++;
+
+            b.MassFrame(b.m_StepColliders, out b.m_LocalCom, out Vector3 inertia);
+            b.m_Com = pos + rot * b.m_LocalCom;
+            b.m_Frame = rot * b.inertiaTensorRotation;
+            b.m_FrameInv = Quaternion.Inverse(b.m_Frame);
+            b.m_InvInertia = new Vector3(1f / Mathf.Max(inertia.x, 1e-9f), 1f / Mathf.Max(inertia.y, 1e-9f), 1f / Mathf.Max(inertia.z, 1e-9f));
+            b.m_InvMass = 1f / b.mass;
+
+            if (b.isKinematic)
+            {
+                // Its velocity is the motion it makes this step (a target) or made since the last (moved by hand).
+                b.m_Solve = false;
+                Vector3 v = Vector3.zero, w = Vector3.zero;
+                if (b.m_TargetPosition.HasValue || b.m_TargetRotation.HasValue)
+                {
+                    v = ((b.m_TargetPosition ?? pos) - pos) / dt;
+                    w = AngularVelocity(rot, b.m_TargetRotation ?? rot, dt);
+                }
+                else if (b.m_HasPrev && (pos - b.m_PrevPosition).sqrMagnitude < 1f)
+                {
+                    v = (pos - b.m_PrevPosition) / dt;
+                    w = AngularVelocity(b.m_PrevRotation, rot, dt);
+                }
+                b.m_SV = v;
+                b.m_SW = w;
+                ClearForces(b);
+                return;
+            }
+
+            b.m_Solve = !b.m_Sleeping;
+            if (b.m_Solve)
+            {
+                Vector3 v = b.m_Velocity + b.m_DeltaV + (b.m_Force * b.m_InvMass + b.m_Acceleration) * dt;
+                if (b.useGravity)
+                    v += Physics.gravity * dt;
+                Vector3 w = b.m_AngularVelocity + b.m_DeltaW + b.m_AngularAcceleration * dt + b.InvI(b.m_AngularImpulse + b.m_Torque * dt);
+                v *= Mathf.Max(0f, 1f - b.linearDamping * dt);
+                w *= Mathf.Max(0f, 1f - b.angularDamping * dt);
+                if (w.magnitude > b.maxAngularVelocity)
+                    w = w.normalized * b.maxAngularVelocity;
+                b.m_SV = v;
+                b.m_SW = w;
+            }
+            else
+            {
+                b.m_SV = b.m_SW = Vector3.zero;
+            }
+            ClearForces(b);
+        }
+
+        static void ClearForces(Rigidbody b)
+        {
+            b.m_Force = b.m_Acceleration = b.m_DeltaV = Vector3.zero;
+            b.m_Torque = b.m_AngularAcceleration = b.m_AngularImpulse = b.m_DeltaW = Vector3.zero;
+        }
+
+        static Vector3 AngularVelocity(Quaternion from, Quaternion to, float dt)
+        {
+            (to * Quaternion.Inverse(from)).ToAngleAxis(out float angle, out Vector3 axis);
+            if (angle > 180f)
+                angle -= 360f;
+            if (Mathf.Abs(angle) < 1e-4f || float.IsNaN(axis.x) || float.IsInfinity(axis.x))
+                return Vector3.zero;
+            return axis * (angle * Mathf.Deg2Rad / dt);
+        }
+
+        // ---------------------------------------------------------------- contacts
+
+        static readonly HashSet<(int, int)> s_Jointed = new HashSet<(int, int)>();
+
+        static (int, int) Key(Object a, Object b)
+        {
+            int x = a.GetInstanceID(), y = b.GetInstanceID();
+            return x < y ? (x, y) : (y, x);
+        }
+
+        static List<Pair> FindPairs(List<Collider> colliders, float dt)
+        {
+            foreach (Collider c in colliders)
+            {
+                Vector3 e = c.m_Shape.Extents;
+                float m = k_ContactOffset;
+                if (c.m_Body != null)
+                    m += (c.m_Body.m_SV.magnitude + c.m_Body.m_SW.magnitude * e.magnitude) * dt;
+                c.m_Min = c.m_Shape.c - e - Vector3.one * m;
+                c.m_Max = c.m_Shape.c + e + Vector3.one * m;
+            }
+            colliders.Sort((x, y) => x.m_Min.x.CompareTo(y.m_Min.x));
+            var pairs = new List<Pair>();
+            for (int i = 0; i < colliders.Count; i++)
+            {
+                Collider a = colliders[i];
+                for (int j = i + 1; j < colliders.Count && colliders[j].m_Min.x <= a.m_Max.x; j++)
+                {
+                    Collider b = colliders[j];
+                    if (b.m_Min.y > a.m_Max.y || a.m_Min.y > b.m_Max.y || b.m_Min.z > a.m_Max.z || a.m_Min.z > b.m_Max.z)
+                        continue;
+                    Pair p = Test(a, b);
+                    if (p != null)
+                        pairs.Add(p);
+                }
+            }
+            return pairs;
+        }
+
+        static Pair Test(Collider a, Collider b)
+        {
+            Rigidbody ra = a.m_Body, rb = b.m_Body;
+            if (ra != null && ra == rb)
+                return null;
+            bool trigger = a.isTrigger || b.isTrigger;
+            if (trigger ? ra == null && rb == null && !(a is CharacterController) && !(b is CharacterController) : !Dynamic(ra) && !Dynamic(rb))
+                return null;
+            if (Physics.GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || Physics.Ignored(a, b))
+                return null;
+            if (!trigger && ra != null && rb != null && s_Jointed.Contains(Key(ra, rb)))
+                return null;
+
+            var p = new Pair { a = a, b = b, ra = ra, rb = rb, trigger = trigger };
+            // Speculative margin: what the two can close this step.
+            float margin = trigger ? 0f : k_ContactOffset + (Reach(ra, a) + Reach(rb, b)) * Time.fixedDeltaTime;
+            Collide(a.m_Shape, b.m_Shape, margin, p.points);
+            if (trigger)
+                return p.points.Exists(q => q.sep < 0f) ? p : null;
+            if (p.points.Count == 0)
+                return null;
+
+            bool awakeA = Dynamic(ra) && !ra.m_Sleeping, awakeB = Dynamic(rb) && !rb.m_Sleeping;
+            bool moverA = awakeA || (ra != null && ra.isKinematic && (ra.m_SV != Vector3.zero || ra.m_SW != Vector3.zero));
+            bool moverB = awakeB || (rb != null && rb.isKinematic && (rb.m_SV != Vector3.zero || rb.m_SW != Vector3.zero));
+            if (!awakeA && !awakeB && !moverA && !moverB)
+            {
+                p.asleep = true;
+                return p;
+            }
+            if (moverB && Dynamic(ra) && ra.m_Sleeping) Wake(ra);
+            if (moverA && Dynamic(rb) && rb.m_Sleeping) Wake(rb);
+
+            PhysicsMaterial ma = a.sharedMaterial, mb = b.sharedMaterial;
+            p.friction = PhysicsMaterial.Combine(ma != null ? ma.dynamicFriction : 0.6f, mb != null ? mb.dynamicFriction : 0.6f,
+                ma != null ? ma.frictionCombine : 0, mb != null ? mb.frictionCombine : 0);
+            p.bounce = PhysicsMaterial.Combine(ma != null ? ma.bounciness : 0f, mb != null ? mb.bounciness : 0f,
+                ma != null ? ma.bounceCombine : 0, mb != null ? mb.bounceCombine : 0);
+            return p;
+        }
+
+        static float Reach(Rigidbody b, Collider c) => b == null ? 0f : b.m_SV.magnitude + b.m_SW.magnitude * c.m_Shape.Extents.magnitude;
+
+        static void Wake(Rigidbody b)
+        {
+            b.WakeUp();
+            b.m_Solve = true;
+            b.m_SV = b.m_SW = Vector3.zero;
+        }
+
+        /// <summary>Contact points between two shapes, normals pointing from b to a, deepest first.</summary>
+        static void Collide(in Shape a, in Shape b, float margin, List<Point> points)
+        {
+            if (a.Round)
+                Features(a, b, margin, points, false);
+            else if (b.Round)
+                Features(b, a, margin, points, true);
+            else
+            {
+                for (int i = 0; i < 8; i++)
+                    AddPoint(a.Corner(i), 0f, b, margin, points, false);
+                for (int i = 0; i < 8; i++)
+                    AddPoint(b.Corner(i), 0f, a, margin, points, true);
+                if (points.Count == 0)
+                {
+                    Edges(a, b, margin, points, false);
+                    Edges(b, a, margin, points, true);
+                }
+            }
+            points.Sort((x, y) => x.sep.CompareTo(y.sep));
+            if (points.Count > 6)
+                points.RemoveRange(6, points.Count - 6);
+        }
+
+        static void Features(in Shape round, in Shape other, float margin, List<Point> points, bool flip)
+        {
+            round.Segment(out Vector3 s0, out Vector3 s1);
+            AddPoint(s0, round.r, other, margin, points, flip);
+            if (s0 == s1)
+                return;
+            AddPoint(s1, round.r, other, margin, points, flip);
+            other.MinOnSegment(s0, s1, out float t);
+            AddPoint(Vector3.LerpUnclamped(s0, s1, t), round.r, other, margin, points, flip);
+        }
+
+        static void Edges(in Shape box, in Shape other, float margin, List<Point> points, bool flip)
+        {
+            for (int i = 0; i < 8; i++)
+                for (int bit = 1; bit < 8; bit <<= 1)
+                {
+                    if ((i & bit) != 0)
+                        continue;
+                    Vector3 e0 = box.Corner(i), e1 = box.Corner(i | bit);
+                    other.MinOnSegment(e0, e1, out float t);
+                    AddPoint(Vector3.LerpUnclamped(e0, e1, t), 0f, other, margin, points, flip);
+                }
+        }
+
+        /// <summary>A point of one core (grown by radius) against the other shape.</summary>
+        static void AddPoint(Vector3 core, float radius, in Shape other, float margin, List<Point> points, bool flip)
+        {
+            float d = other.Distance(core, out Vector3 n);
+            float sep = d - radius;
+            if (sep >= margin)
+                return;
+            var p = new Point { p = core - n * ((d + radius) * 0.5f), n = flip ? -n : n, sep = sep };
+            foreach (Point q in points)
+            {
+                if ((q.p - p.p).sqrMagnitude < 1e-4f)
+                {
+                    if (p.sep < q.sep)
+                    {
+                        q.p = p.p;
+                        q.n = p.n;
+                        q.sep = p.sep;
+                    }
+                    return;
+                }
+            }
+            points.Add(p);
+        }
+
+        static Vector3 Vel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_SV + Vector3.Cross(b.m_SW, r);
+
+        static float K(Rigidbody b, Vector3 r, Vector3 n) =>
+            b == null || !b.m_Solve ? 0f : b.m_InvMass + Vector3.Dot(Vector3.Cross(b.InvI(Vector3.Cross(r, n)), r), n);
+
+        static float KAngular(Rigidbody b, Vector3 axis) => b == null || !b.m_Solve ? 0f : Vector3.Dot(axis, b.InvI(axis));
+
+        static void Apply(Rigidbody b, Vector3 impulse, Vector3 r)
+        {
+            if (b == null || !b.m_Solve)
+                return;
+            b.m_SV += impulse * b.m_InvMass;
+            b.m_SW += b.InvI(Vector3.Cross(r, impulse));
+        }
+
+        static void ApplyAngular(Rigidbody b, Vector3 impulse)
+        {
+            if (b != null && b.m_Solve)
+                b.m_SW += b.InvI(impulse);
+        }
+
+        static void PrepareContacts(Pair p, float dt)
+        {
+            if (p.asleep)
+                return;
+            Rigidbody a = p.ra, b = p.rb;
+            float maxDepen = Mathf.Min(Dynamic(a) ? a.maxDepenetrationVelocity : float.PositiveInfinity,
+                Dynamic(b) ? b.maxDepenetrationVelocity : float.PositiveInfinity);
+            for (int i = 0; i < p.points.Count; i++)
+            {
+                Point q = p.points[i];
+                q.rA = a != null ? q.p - a.m_Com : Vector3.zero;
+                q.rB = b != null ? q.p - b.m_Com : Vector3.zero;
+                Vector3 rel = Vel(a, q.rA) - Vel(b, q.rB);
+                float vn = Vector3.Dot(rel, q.n);
+                if (i == 0)
+                    p.relVel = -rel;
+                q.kN = K(a, q.rA, q.n) + K(b, q.rB, q.n);
+                float bounce = -vn > k_BounceThreshold ? -p.bounce * vn : 0f;
+                if (q.sep > 0f)
+                    q.target = vn * dt < -q.sep && bounce > 0f ? bounce : -q.sep / dt;
+                else
+                    q.target = Mathf.Max(bounce, Mathf.Min(k_Baumgarte * (-q.sep - k_Slop) / dt, maxDepen));
+            }
+        }
+
+        static void SolveContacts(Pair p)
+        {
+            if (p.asleep)
+                return;
+            Rigidbody a = p.ra, b = p.rb;
+            foreach (Point q in p.points)
+            {
+                if (q.kN <= 0f)
+                    continue;
+                float vn = Vector3.Dot(Vel(a, q.rA) - Vel(b, q.rB), q.n);
+                float jn = Mathf.Max(0f, q.jn + (q.target - vn) / q.kN);
+                Vector3 dj = q.n * (jn - q.jn);
+                q.jn = jn;
+                Apply(a, dj, q.rA);
+                Apply(b, -dj, q.rB);
+
+                Vector3 rel = Vel(a, q.rA) - Vel(b, q.rB);
+                Vector3 vt = rel - q.n * Vector3.Dot(rel, q.n);
+                float speed = vt.magnitude;
+                if (speed < 1e-6f)
+                    continue;
+                Vector3 t = vt / speed;
+                float kT = K(a, q.rA, t) + K(b, q.rB, t);
+                if (kT <= 0f)
+                    continue;
+                Vector3 jt = Vector3.ClampMagnitude(q.jt - t * (speed / kT), p.friction * q.jn);
+                Vector3 d = jt - q.jt;
+                q.jt = jt;
+                Apply(a, d, q.rA);
+                Apply(b, -d, q.rB);
+            }
+        }
+
+        // ---------------------------------------------------------------- joints
+
+        static List<JointRows> PrepareJoints(float dt)
+        {
+            s_Jointed.Clear();
+            var list = new List<JointRows>();
+            foreach (Joint j in s_Joints.ToArray())
+            {
+                if (j.m_Broken || !Live(j))
+                    continue;
+                Rigidbody a = j.GetComponent<Rigidbody>(), b = j.connectedBody;
+                if (a == null || !Live(a) || (!ReferenceEquals(b, null) && (b == null || !Live(b))))
+                    continue;
+                s_Jointed.Add(b != null ? Key(a, b) : (0, 0));
+
+                Vector3 pA = a.transform.TransformPoint(j.anchor);
+                Quaternion qA = a.transform.rotation, qB = b != null ? b.transform.rotation : Quaternion.identity;
+                if (!j.m_Configured)
+                {
+                    if (j.autoConfigureConnectedAnchor)
+                        j.connectedAnchor = b != null ? b.transform.InverseTransformPoint(pA) : pA;
+                    j.m_RestRotation = Quaternion.Inverse(qB) * qA;
+                    j.m_Configured = true;
+                }
+                Vector3 pB = b != null ? b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
+
+                bool moverA = a.m_Solve || a.m_SV != Vector3.zero || a.m_SW != Vector3.zero;
+                bool moverB = b != null && (b.m_Solve || b.m_SV != Vector3.zero || b.m_SW != Vector3.zero);
+                if (moverB && Dynamic(a) && a.m_Sleeping) Wake(a);
+                if (moverA && Dynamic(b) && b.m_Sleeping) Wake(b);
+                if (!a.m_Solve && (b == null || !b.m_Solve))
+                    continue;
+
+                var jr = new JointRows { joint = j, a = a, b = b, rA = pA - a.m_Com, rB = b != null ? pB - b.m_Com : Vector3.zero };
+                Vector3 err = pA - pB, limited = Vector3.zero;
+                bool anyLimited = false;
+                for (int i = 0; i < 3; i++)
+                {
+                    var axis = Vector3.zero;
+                    axis[i] = 1f;
+                    axis = qA * axis;
+                    switch (j.LinearMotion(i))
+                    {
+                        case ConfigurableJointMotion.Locked:
+                            AddRow(jr, false, axis, k_Baumgarte * Vector3.Dot(err, axis) / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
+                            break;
+                        case ConfigurableJointMotion.Limited:
+                            anyLimited = true;
+                            limited += axis * Vector3.Dot(err, axis);
+                            break;
+                        default:
+                            AddDrive(jr, false, axis, Vector3.Dot(err, axis), j.LinearDrive(i), dt);
+                            break;
+                    }
+                }
+                float dist = limited.magnitude;
+                if (anyLimited && dist > 1e-6f)
+                {
+                    float c = dist - j.LinearLimit;
+                    AddRow(jr, false, limited / dist, (c < 0f ? c : k_Baumgarte * c) / dt, 0f, float.NegativeInfinity, 0f);
+                }
+
+                Vector3 rotErr = RotationVector(qA * Quaternion.Inverse(qB * j.m_RestRotation));
+                for (int i = 0; i < 3; i++)
+                {
+                    var axis = Vector3.zero;
+                    axis[i] = 1f;
+                    if (j.AngularMotion == ConfigurableJointMotion.Locked)
+                        AddRow(jr, true, axis, k_Baumgarte * rotErr[i] / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
+                    else
+                        AddDrive(jr, true, axis, rotErr[i], j.AngularDrive, dt);
+                }
+                list.Add(jr);
+            }
+            return list;
+        }
+
+        static Vector3 RotationVector(Quaternion q)
+        {
+            q.ToAngleAxis(out float angle, out Vector3 axis);
+            if (angle > 180f)
+                angle -= 360f;
+            if (Mathf.Abs(angle) < 1e-5f || float.IsNaN(axis.x) || float.IsInfinity(axis.x))
+                return Vector3.zero;
+            return axis * (angle * Mathf.Deg2Rad);
+        }
+
+        static void AddRow(JointRows jr, bool angular, Vector3 axis, float bias, float gamma, float lo, float hi)
+        {
+            float k = angular ? KAngular(jr.a, axis) + KAngular(jr.b, axis) : K(jr.a, jr.rA, axis) + K(jr.b, jr.rB, axis);
+            if (k > 0f)
+                jr.rows.Add(new Row { angular = angular, axis = axis, k = k, bias = bias, gamma = gamma, lo = lo, hi = hi });
+        }
+
+        /// <summary>A spring-damper pulling the error to zero, solved implicitly (soft constraint), capped at maximumForce.</summary>
+        static void AddDrive(JointRows jr, bool angular, Vector3 axis, float error, JointDrive d, float dt)
+        {
+            float denom = d.positionDamper + dt * d.positionSpring;
+            if (denom <= 0f || d.maximumForce <= 0f)
+                return;
+            float max = d.maximumForce * dt;
+            AddRow(jr, angular, axis, error * d.positionSpring / denom, 1f / (dt * denom), -max, max);
+        }
+
+        static void SolveJoint(JointRows jr)
+        {
+            foreach (Row r in jr.rows)
+            {
+                float jv = r.angular
+                    ? Vector3.Dot(r.axis, (jr.a.m_SW) - (jr.b != null ? jr.b.m_SW : Vector3.zero))
+                    : Vector3.Dot(r.axis, Vel(jr.a, jr.rA) - Vel(jr.b, jr.rB));
+                float lambda = Mathf.Clamp(r.lambda - (jv + r.bias + r.gamma * r.lambda) / (r.k + r.gamma), r.lo, r.hi);
+                Vector3 impulse = r.axis * (lambda - r.lambda);
+                r.lambda = lambda;
+                if (r.angular)
+                {
+                    ApplyAngular(jr.a, impulse);
+                    ApplyAngular(jr.b, -impulse);
+                    jr.angular += impulse;
+                }
+                else
+                {
+                    Apply(jr.a, impulse, jr.rA);
+                    Apply(jr.b, -impulse, jr.rB);
+                    jr.linear += impulse;
+                }
+            }
+        }
+
+        /// <summary>Projection: a locked joint drifted further than its projection distance is snapped back.</summary>
+        static void Project(List<JointRows> joints)
+        {
+            foreach (JointRows jr in joints)
+            {
+                Joint j = jr.joint;
+                float limit = j.Projection;
+                if (limit < 0f || j.m_Broken || j.LinearMotion(0) != ConfigurableJointMotion.Locked)
+                    continue;
+                Vector3 pA = jr.a.transform.TransformPoint(j.anchor);
+                Vector3 pB = jr.b != null ? jr.b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
+                Vector3 err = pA - pB;
+                float d = err.magnitude;
+                if (d <= limit)
+                    continue;
+                Vector3 shift = err * ((d - limit) / d);
+                if (Dynamic(jr.a))
+                    jr.a.transform.position -= shift;
+                else if (Dynamic(jr.b))
+                    jr.b.transform.position += shift;
+            }
+        }
+
+        // ---------------------------------------------------------------- poses
+
+        static void Integrate(List<Rigidbody> bodies, float dt)
+        {
+            bodies.Sort((x, y) => x.m_Depth.CompareTo(y.m_Depth));
+            foreach (Rigidbody b in bodies)
+            {
+                Transform t = b.transform;
+                if (b.m_TargetPosition.HasValue || b.m_TargetRotation.HasValue)
+                {
+                    t.SetPositionAndRotation(b.m_TargetPosition ?? t.position, b.m_TargetRotation ?? t.rotation);
+                    b.m_TargetPosition = null;
+                    b.m_TargetRotation = null;
+                    continue;
+                }
+                if (!b.m_Solve)
+                    continue;
+                Vector3 v = b.m_SV, w = b.m_SW;
+                b.m_Velocity = v;
+                b.m_AngularVelocity = w;
+                Quaternion rot = b.m_StartRotation;
+                float wm = w.magnitude;
+                if (wm > 1e-9f)
+                    rot = Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, w / wm) * rot;
+                t.SetPositionAndRotation(b.m_Com + v * dt - rot * b.m_LocalCom, rot);
+
+                // Sleep once the mass-normalised kinetic energy stays low for a while.
+                Vector3 wl = b.m_FrameInv * w, iv = b.m_InvInertia;
+                float energy = 0.5f * (v.sqrMagnitude + (wl.x * wl.x / iv.x + wl.y * wl.y / iv.y + wl.z * wl.z / iv.z) * b.m_InvMass);
+                b.m_SleepTime = energy < k_SleepEnergy ? b.m_SleepTime + dt : 0f;
+                if (b.m_SleepTime >= k_SleepDelay)
+                {
+                    b.m_Sleeping = true;
+                    b.m_Velocity = b.m_AngularVelocity = Vector3.zero;
+                }
+            }
+            foreach (Rigidbody b in bodies)
+            {
+                b.m_PrevPosition = b.transform.position;
+                b.m_PrevRotation = b.transform.rotation;
+                b.m_HasPrev = true;
+            }
+        }
+
+        // ---------------------------------------------------------------- messages
+
+        static void Messages(List<Pair> pairs)
+        {
+            var now = new Dictionary<(int, int), Pair>();
+            var calls = new List<(Pair, string)>();
+            foreach (Pair p in pairs)
+            {
+                var key = Key(p.a, p.b);
+                if (p.asleep)
+                {
+                    if (s_Touching.TryGetValue(key, out Pair was))
+                        now[key] = was;
+                    continue;
+                }
+                if (!p.trigger)
+                {
+                    p.points.RemoveAll(q => q.sep > k_ContactOffset && q.jn <= 0f);
+                    if (p.points.Count == 0)
+                        continue;
+                }
+                now[key] = p;
+                string kind = p.trigger ? "OnTrigger" : "OnCollision";
+                calls.Add((p, kind + (s_Touching.ContainsKey(key) ? "Stay" : "Enter")));
+            }
+            foreach (var kv in s_Touching)
+                if (!now.ContainsKey(kv.Key))
+                    calls.Add((kv.Value, (kv.Value.trigger ? "OnTrigger" : "OnCollision") + "Exit"));
+            s_Touching = now;
+
+            foreach (var (p, message) in calls)
+            {
+                if (p.trigger)
+                {
+                    SendTrigger(p.a, p.ra, message, p.b);
+                    SendTrigger(p.b, p.rb, message, p.a);
+                    continue;
+                }
+                bool exit = message == "OnCollisionExit";
+                var impulse = Vector3.zero;
+                var contacts = new ContactPoint[exit ? 0 : p.points.Count];
+                for (int i = 0; i < contacts.Length; i++)
+                {
+                    Point q = p.points[i];
+                    contacts[i] = new ContactPoint { point = q.p, normal = q.n };
+                    impulse += q.n * q.jn + q.jt;
+                }
+                var toA = new Collision { m_Collider = p.b, m_Body = p.rb, m_Contacts = contacts, relativeVelocity = exit ? Vector3.zero : p.relVel, impulse = impulse };
+                var flipped = new ContactPoint[contacts.Length];
+                for (int i = 0; i < contacts.Length; i++)
+                    flipped[i] = new ContactPoint { point = contacts[i].point, normal = -contacts[i].normal };
+                var toB = new Collision { m_Collider = p.a, m_Body = p.ra, m_Contacts = flipped, relativeVelocity = -toA.relativeVelocity, impulse = -impulse };
+                SendCollision(p.a, p.ra, message, toA);
+                SendCollision(p.b, p.rb, message, toB);
+            }
+        }
+
+        /// <summary>Collision messages go to the rigidbody's object (compound colliders), else the collider's.</summary>
+        static void SendCollision(Collider c, Rigidbody body, string message, Collision collision)
+        {
+            GameObject go = body != null ? body.gameObject : c != null ? c.gameObject : null;
+            if (go != null && go.activeInHierarchy)
+                Send(go, message, collision);
+        }
+
+        /// <summary>Trigger messages go to the collider's object and its rigidbody's object.</summary>
+        static void SendTrigger(Collider c, Rigidbody body, string message, Collider other)
+        {
+            if (c == null || other == null)
+                return;
+            if (c.gameObject.activeInHierarchy)
+                Send(c.gameObject, message, other);
+            if (body != null && body.gameObject != c.gameObject && body.gameObject.activeInHierarchy)
+                Send(body.gameObject, message, other);
+        }
+    }
+}
