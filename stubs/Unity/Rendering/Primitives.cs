@@ -9,12 +9,19 @@ namespace UnityEngine
 
     public sealed partial class GameObject
     {
-        /// <summary>A new object with a MeshFilter holding the primitive's mesh and a MeshRenderer.</summary>
+        /// <summary>A new object with a MeshFilter holding the primitive's mesh, a MeshRenderer and the collider
+        /// Unity gives it (a cylinder gets a capsule); the colliders' defaults fit the meshes.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = Primitives.Get(type);
             go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+            }
             return go;
         }
     }
