@@ -6,7 +6,7 @@ namespace Unity.XR.CoreUtils
 
     public class XROrigin : MonoBehaviour
     {
-        public Behaviour Camera; // the tracked head camera (typed Camera once the rendering stand-in lands)
+        public Camera Camera; // the tracked head camera
 
         /// <summary>Turns the origin about the camera so its up is <paramref name="up"/> and the camera's
         /// flattened forward points along <paramref name="forward"/>.</summary>
