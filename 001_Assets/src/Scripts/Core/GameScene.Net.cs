@@ -1,0 +1,135 @@
+using AlsaTo.Body;
+using AlsaTo.Config;
+using AlsaTo.Net;
+using AlsaTo.Player;
+using AlsaTo.UI;
+using AlsaTo.Weapons;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.XR.Interaction.Toolkit.Interactables;
+
+namespace AlsaTo.Core
+{
+    public static partial class GameScene
+    {
+        /// <summary>
+        /// The network part of the scene: the NetworkManager and GameNetwork with the room browser and
+        /// status answerer, the network prefabs (the fighter, the fallback sword and shield), the
+        /// session that spawns them at the arena's spawn points, the server's combat and rewards, and
+        /// the network clock.
+        /// </summary>
+        static partial void BuildNetwork(Transform arena)
+        {
+            GameConfig cfg = GameConfig.Instance;
+
+            var network = new GameObject("Network");
+            var manager = network.AddComponent<NetworkManager>();
+            network.AddComponent<UnityTransport>();
+            network.AddComponent<GameNetwork>().manager = manager;
+            network.AddComponent<ShardMatchmaker>();
+            network.AddComponent<ShardStatusServer>();
+            network.AddComponent<NetClock>();
+
+            GameObject player = PlayerPrefab();
+            GameObject sword = WeaponPrefab("Sword", ItemKind.Sword, cfg);
+            GameObject shield = WeaponPrefab("Shield", ItemKind.Shield, cfg);
+            manager.AddNetworkPrefab(player);
+            manager.AddNetworkPrefab(sword);
+            manager.AddNetworkPrefab(shield);
+
+            var session = new GameObject("GameSession");
+            session.transform.SetParent(arena, false);
+            var gs = session.AddComponent<GameSession>();
+            gs.playerPrefab = player;
+            gs.swordPrefab = sword;
+            gs.shieldPrefab = shield;
+            session.AddComponent<ServerCombat>();
+            session.AddComponent<ServerProgression>();
+        }
+
+        /// <summary>
+        /// A fighter: the networked player, a scripted source for when it is the dummy, the avatar's
+        /// sixteen bones with the capsule that keeps walkers out of a remote body, and a health bar.
+        /// </summary>
+        static GameObject PlayerPrefab()
+        {
+            GameObject go = Prefab("Player");
+            go.AddComponent<NetworkObject>();
+            var np = go.AddComponent<NetworkPlayer>();
+            np.scripted = go.AddComponent<ScriptedPoseSource>();
+
+            var avatarGo = new GameObject("Avatar");
+            avatarGo.transform.SetParent(go.transform, false);
+            var avatar = avatarGo.AddComponent<AvatarView>();
+            avatar.bones = new Transform[(int)Bone.Count];
+            for (int i = 0; i < avatar.bones.Length; i++)
+            {
+                var bone = new GameObject(((Bone)i).ToString());
+                bone.transform.SetParent(avatarGo.transform, false);
+                avatar.bones[i] = bone.transform;
+            }
+            var blocker = new GameObject("BodyBlocker") { layer = Layers.RemoteBody };
+            blocker.transform.SetParent(avatarGo.transform, false);
+            avatar.bodyBlocker = blocker.AddComponent<CapsuleCollider>();
+            avatar.bodyBlocker.radius = 0.16f;
+            np.avatar = avatar;
+
+            var barGo = new GameObject("HealthBar");
+            barGo.transform.SetParent(go.transform, false);
+            barGo.transform.localPosition = new Vector3(0f, 2.1f, 0f);
+            var bar = barGo.AddComponent<HealthBar>();
+            GameObject fill = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            fill.name = "Fill";
+            fill.transform.SetParent(barGo.transform, false);
+            fill.transform.localScale = new Vector3(bar.width, 0.04f, 0.005f);
+            bar.fill = fill.transform;
+            bar.fillRenderer = fill.GetComponent<MeshRenderer>();
+            np.healthBar = bar;
+            return go;
+        }
+
+        /// <summary>
+        /// A held item as GameSession spawns it when the config has no catalog: a networked body that
+        /// follows the hand by forces, with its lodge, collision guard and local feedback, and its
+        /// collider on the Weapon layer.
+        /// </summary>
+        static GameObject WeaponPrefab(string name, ItemKind kind, GameConfig cfg)
+        {
+            GameObject go = Prefab(name);
+            go.layer = Layers.Weapon;
+            go.AddComponent<NetworkObject>();
+            var body = go.AddComponent<Rigidbody>();
+            body.isKinematic = true;
+            var follower = go.AddComponent<SwordPhysicsFollower>();
+            follower.body = body;
+            var sword = go.AddComponent<NetworkSword>();
+            sword.kind = kind;
+            sword.body = body;
+            sword.follower = follower;
+            sword.interactable = go.AddComponent<XRSimpleInteractable>();
+            sword.lodge = go.AddComponent<SwordLodge>();
+            sword.lodge.sword = sword;
+            sword.guard = go.AddComponent<SwordCollisionGuard>();
+            sword.guard.sword = sword;
+            sword.feedback = go.AddComponent<SwordLocalFeedback>();
+            sword.feedback.sword = sword;
+
+            if (kind == ItemKind.Shield && cfg.shield != null)
+            {
+                var disc = go.AddComponent<BoxCollider>();
+                float d = cfg.shield.radius * 2f;
+                disc.size = new Vector3(d, cfg.shield.thickness, d);
+            }
+            else
+            {
+                SwordDefinition def = cfg.sword;
+                var blade = go.AddComponent<CapsuleCollider>();
+                blade.direction = 1;
+                blade.radius = 0.025f;
+                blade.height = def.TipY - def.pommelY;
+                blade.center = new Vector3(0f, (def.TipY + def.pommelY) * 0.5f, 0f);
+            }
+            return go;
+        }
+    }
+}
