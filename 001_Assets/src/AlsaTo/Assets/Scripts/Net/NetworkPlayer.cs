@@ -76,6 +76,7 @@ namespace AlsaTo.Net
         BodyStateEstimator m_Estimator;
         PoseSnapshot m_Display;
         bool m_HasDisplay;
+        bool m_InView;
         int m_LastSentTick = -1;
         LocalPlayerRig m_Rig;
         readonly float[] m_TrackedSince = { -1f, -1f };
@@ -670,6 +671,11 @@ namespace AlsaTo.Net
         void RelayPoseRpc(PoseSnapshot s)
         {
             if (IsServer || s.lifeId != Life.Value.lifeId) return;
+            if (!m_InView)
+            {
+                m_InView = true;
+                Debug.Log($"[AlsaTo] {Name} in view, head at ({s.headPos.x:F1}, {s.headPos.y:F1}, {s.headPos.z:F1})");
+            }
             if (m_Remote.Add(in s)) NetClock.ObserveRemoteSample(s.time);
             m_Remote.Prune(NetClock.Now - m_Cfg.net.historySeconds);
         }
