@@ -90,6 +90,8 @@ namespace AlsaTo.Net
 
         // Grapples: the hands this fighter holds an opponent with, and who holds on to it.
         readonly bool[] m_Grappling = new bool[2];
+        readonly bool[] m_GripClosed = new bool[2];
+        readonly float[] m_NextPress = new float[2];
         struct HeldBy { public ulong grabber; public Hand hand; public ulong weapon; public float localY; }
         readonly List<HeldBy> m_HeldBy = new List<HeldBy>();
 
@@ -348,6 +350,100 @@ namespace AlsaTo.Net
             if (tick == m_LastSentTick) return;
             m_LastSentTick = tick;
             SubmitPoseRpc(m_Display);
+            if (!IsBot.Value) OwnerHands();
+        }
+
+        // Owner: what the empty hands ask of the server.  A closing hand at the belt takes a
+        // bandage or a tourniquet, on an opponent's weapon or wrist takes hold of it; a closed hand
+        // on a wound presses it (a held supply dresses or binds it); an opening hand stows what it
+        // held or lets go.  The server decides whether any of it happened.
+        void OwnerHands()
+        {
+            if (Knocked) return;
+            for (int i = 0; i < 2; i++)
+            {
+                Hand hand = i == 0 ? Hand.Left : Hand.Right;
+                bool closed = m_Display.Grip(hand) >= m_Cfg.combat.fistMinGrip;
+                bool closing = closed && !m_GripClosed[i];
+                m_GripClosed[i] = closed;
+                if (!Dismember.Value.HandUsable(hand) || ItemHand(hand)) continue;
+                Vector3 at = m_Display.HandPos(hand);
+                if (m_Grappling[i])
+                {
+                    if (!closed) GrappleEndRpc(hand);
+                    continue;
+                }
+                Supply held = Health.Value.SupplyIn(hand);
+                if (held != Supply.None && !closed)
+                {
+                    StowSupplyRpc(hand);
+                    continue;
+                }
+                if (closing && held == Supply.None)
+                {
+                    AnatomyConfig a = m_Cfg.anatomy;
+                    float reach = a.supplyReach + 0.1f;
+                    if (Vector3.Distance(at, ServerCombat.PouchPosition(in m_Display, a.bandagePouch)) <= reach)
+                    {
+                        TakeSupplyRpc(hand, Supply.Bandage);
+                        continue;
+                    }
+                    if (Vector3.Distance(at, ServerCombat.PouchPosition(in m_Display, a.tourniquetPouch)) <= reach)
+                    {
+                        TakeSupplyRpc(hand, Supply.Tourniquet);
+                        continue;
+                    }
+                    if (TryGrappleTarget(at, out NetworkPlayer target, out ulong weapon, out Hand targetHand))
+                    {
+                        GrappleRpc(hand, target.NetworkObjectId, weapon, targetHand);
+                        continue;
+                    }
+                }
+                if (closed && Time.time >= m_NextPress[i] && avatar != null
+                    && (avatar.OpenWoundNear(at, m_Cfg.anatomy.bandageReach)
+                        || held == Supply.Tourniquet && avatar.LimbWoundNear(at, m_Cfg.anatomy.bandageReach)))
+                {
+                    m_NextPress[i] = Time.time + 0.1f;
+                    PressRpc(hand);
+                }
+            }
+        }
+
+        bool ItemHand(Hand hand)
+        {
+            foreach (var item in Items)
+                if (item != null && (item.OwnerHeldHand == hand || item.OwnerSupportHand == hand)) return true;
+            return false;
+        }
+
+        // The nearest held weapon or wrist of another fighter within grappling reach of the hand.
+        bool TryGrappleTarget(Vector3 at, out NetworkPlayer target, out ulong weapon, out Hand targetHand)
+        {
+            target = null;
+            weapon = 0UL;
+            targetHand = Hand.None;
+            float best = m_Cfg.combat.grappleReach;
+            foreach (var p in All)
+            {
+                if (p == this || p == null || !p.IsSpawned || p.IsDead || !p.m_HasDisplay) continue;
+                foreach (var item in p.Items)
+                {
+                    if (item == null || item.IsRanged || item.ViewHeldHand == Hand.None) continue;
+                    Transform t = item.transform;
+                    float d = item.IsShield
+                        ? Vector3.Distance(at, t.position) - (m_Cfg.shield != null ? m_Cfg.shield.radius : 0.3f)
+                        : Vector3.Distance(at, Geometry.ClosestPointOnSegment(at,
+                            t.TransformPoint(new Vector3(0f, item.Def.pommelY, 0f)), t.TransformPoint(new Vector3(0f, item.Def.TipY, 0f))));
+                    if (d < best) { best = d; target = p; weapon = item.NetworkObjectId; targetHand = item.ViewHeldHand; }
+                }
+                for (int i = 0; i < 2; i++)
+                {
+                    Hand h = i == 0 ? Hand.Left : Hand.Right;
+                    float d = Vector3.Distance(at, p.m_Display.HandPos(h));
+                    if (d < best && p.Dismember.Value.HandUsable(h)) { best = d; target = p; weapon = 0UL; targetHand = h; }
+                }
+            }
+            return target != null;
         }
 
         // Owner: what the local human feels of the body - the vitals, a blade stuck in it, a hold on it.
@@ -486,12 +582,7 @@ namespace AlsaTo.Net
         }
 
         /// <summary>Owner: the hand holds an item (or supports one), or a first-aid supply.</summary>
-        public bool HandOccupied(Hand hand)
-        {
-            foreach (var item in Items)
-                if (item != null && (item.OwnerHeldHand == hand || item.OwnerSupportHand == hand)) return true;
-            return Health.Value.SupplyIn(hand) != Supply.None;
-        }
+        public bool HandOccupied(Hand hand) => ItemHand(hand) || Health.Value.SupplyIn(hand) != Supply.None;
 
         // ------------------------------------------------------------------ owner events
 
@@ -755,6 +846,36 @@ namespace AlsaTo.Net
             if (hand == Hand.None) return;
             m_Grappling[Side(hand)] = on;
             if (on && Source != null) Source.SendHaptic(hand, 0.5f, 0.06f);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void PressRpc(Hand hand)
+        {
+            if (ServerCombat.Instance != null) ServerCombat.Instance.HandlePressure(this, hand);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void TakeSupplyRpc(Hand hand, Supply kind)
+        {
+            if (ServerCombat.Instance != null) ServerCombat.Instance.HandleTakeSupply(this, hand, kind);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void StowSupplyRpc(Hand hand)
+        {
+            if (ServerCombat.Instance != null) ServerCombat.Instance.HandleStowSupply(this, hand);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void GrappleRpc(Hand hand, ulong target, ulong weapon, Hand targetHand)
+        {
+            if (ServerCombat.Instance != null) ServerCombat.Instance.HandleGrapple(this, hand, target, weapon, targetHand);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        void GrappleEndRpc(Hand hand)
+        {
+            if (ServerCombat.Instance != null) ServerCombat.Instance.HandleGrappleEnd(this, hand);
         }
 
         [Rpc(SendTo.NotOwner, InvokePermission = RpcInvokePermission.Owner)]
