@@ -177,7 +177,7 @@ namespace AlsaTo.Weapons
             if (b == Bone.Head) return true;
             if (m_Channel == Channel.Thrust) return m_Depth >= m_MaxDepth * 0.85f;
             if (b == Bone.Chest) return m_Depth >= 0.015f;
-            if (b == Bone.Hips) return m_Depth >= m_MaxDepth * 0.6f;
+            if (b == Bone.Pelvis) return m_Depth >= m_MaxDepth * 0.6f;
             if (b == Bone.Neck) return m_Depth >= 0.035f;
             float minAxial = (b == Bone.ThighL || b == Bone.ThighR) ? 0.075f :
                 (b == Bone.ShinL || b == Bone.ShinR) ? 0.05f :

@@ -70,20 +70,20 @@ namespace AlsaTo.Feedback
             }
             // Blood spatters onto the attacker from a deep enough cut or stab, more from a severed bone or an artery.
             if (attacker != null && attacker != victim && attacker.avatar != null && !r.projectile
-                && r.impactType != (byte)ImpactType.Blunt && r.depthCm >= 1f)
+                && r.impactType != (byte)ImpactType.Flat && r.depthCm >= 1f)
                 attacker.avatar.Spatter(r.point, Mathf.Clamp01(r.damage / 45f)
                     + (r.severedBoneCode != 0 || Organs.Bleed(r.organMask) == BleedKind.Arterial ? 0.6f : 0f));
             // Then the blood's on the blade: a stab coats the tip down to the depth, a cut coats a band
             // around the point of contact along the blade.
             NetworkSword weapon = FindSword(r.weaponObjectId);
-            if (weapon != null && !r.projectile && r.impactType != (byte)ImpactType.Blunt && r.depthCm > 0.2f)
+            if (weapon != null && !r.projectile && r.impactType != (byte)ImpactType.Flat && r.depthCm > 0.2f)
             {
                 var blood = weapon.GetComponent<BladeBlood>();
                 if (blood != null)
                 {
                     float along = r.bladeFraction / 255f;
                     float bladeLength = weapon.Def.bladeLength;
-                    if (r.impactType == (byte)ImpactType.Stab)
+                    if (r.impactType == (byte)ImpactType.Thrust)
                         blood.AddCoat(1f - r.depthCm * 0.01f / bladeLength, 1.05f, 1f);
                     else
                     {
@@ -93,12 +93,12 @@ namespace AlsaTo.Feedback
                 }
             }
 
-            ImpactAudio.Play(r.impactType == (byte)ImpactType.Blunt ? ImpactSound.Blunt
-                             : r.impactType == (byte)ImpactType.Stab && r.depthCm >= 3f ? ImpactSound.Stab
-                             : r.impactType == (byte)ImpactType.Slice && r.depthCm >= 2f ? ImpactSound.Slice
+            ImpactAudio.Play(r.impactType == (byte)ImpactType.Flat ? ImpactSound.Blunt
+                             : r.impactType == (byte)ImpactType.Thrust && r.depthCm >= 3f ? ImpactSound.Stab
+                             : r.impactType == (byte)ImpactType.Slash && r.depthCm >= 2f ? ImpactSound.Slice
                              : ImpactSound.Flesh, r.point, 0.3f + 0.7f * hitStrength);
             // The crunch of a severed bone or a heavy blunt blow to the brain…
-            bool braincrunch = Organs.Has(r.organMask, OrganType.Brain) && r.impactType == (byte)ImpactType.Blunt && r.damage >= 30f;
+            bool braincrunch = Organs.Has(r.organMask, OrganType.Brain) && r.impactType == (byte)ImpactType.Flat && r.damage >= 30f;
             if (r.severedBoneCode != 0 || braincrunch)
                 ImpactAudio.Play(ImpactSound.Bone, r.point, 0.9f);
             if (r.severedBoneCode != 0 || Organs.Bleed(r.organMask) == BleedKind.Arterial)

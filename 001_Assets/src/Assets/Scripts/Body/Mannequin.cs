@@ -238,7 +238,7 @@ namespace AlsaTo.Body
         void BuildHand(Bone handBone, float sx, int handIndex)
         {
             Vector3 wristOffset = m_Cfg.wristOffset;
-            Vector3 G(float x, float y, float z) => new(x * sx, y, z) - wristOffset;
+            Vector3 G(float x, float y, float z) => new Vector3(x * sx, y, z) - wristOffset;
             wristOffset.x *= sx;
             var h = B(handBone);
             NewPart(handBone, "Wrist", Sphere("Wrist", .025f), false).transform.localPosition = Vector3.zero;

@@ -328,7 +328,7 @@ namespace AlsaTo.Body
 			GoreConfig gcfg = GameConfig.Instance.gore;
 			if (effects && GoreFX.Instance != null)
 			{
-				for (int li = 0; li < Limbs.Count; li++)
+				for (int li = 0; li <= (int)LimbChain.Neck; li++)
 				{
 					LimbCut cut = current.Get((LimbChain)li);
 					LimbCut before = previous.Get((LimbChain)li);
@@ -351,11 +351,11 @@ namespace AlsaTo.Body
 						if (old_limb != null) Destroy(old_limb.gameObject);
 					}
 					Flinch(1f); // losing a limb hurts
-					if ((byte)li == (byte)LimbChain.Head && mannequin.HasFace)
+					if ((byte)li == (byte)LimbChain.Neck && mannequin.HasFace)
 						mannequin.SetFace(Mathf.Max(m_FaceJaw, 0.8f), -1f, 1f, 0f); // and the face never moves itself again
 					GameObject go = mannequin.CreateSeveredPiece(in cut, out Vector3 origin, out Vector3 revealDir);
 					GorePiece.Tag(go, ownerId, lifeId, 0, (byte)li);
-					bool isHead = li == (byte)LimbChain.Head;
+					bool isHead = li == (byte)LimbChain.Neck;
 					// A piece still soft-attached follows and dangles with you.
 					bool rides_along = cut.IsHanging && !isHead;
 					float w = isHead ? gcfg.headMass : (li >= 2 ? gcfg.legMass : gcfg.armMass);
@@ -845,7 +845,7 @@ namespace AlsaTo.Body
 			{
 				if (mannequin.leather == null || bones[(byte)Bone.Pelvis] == null) return;
 				GameConfig cfg = GameConfig.Instance;
-				m_Belt = new BeltKit(bones[(byte)Bone.Pelvis], bones[(byte)Bone.Head], bones[(byte)Bone.Hips], mannequin.leather,
+				m_Belt = new BeltKit(bones[(byte)Bone.Pelvis], bones[(byte)Bone.HandL], bones[(byte)Bone.HandR], mannequin.leather,
 					mannequin.linen != null ? mannequin.linen : mannequin.leather, cfg.anatomy, cfg.avatar, gameObject.layer);
 				m_Belt.SetVisible(!m_Dead);
 			}
