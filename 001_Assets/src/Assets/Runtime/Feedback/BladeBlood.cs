@@ -59,7 +59,7 @@ namespace AlsaTo.Feedback
             return true;
         }
 
-        Vector3 Tip() => transform.TransformPoint(0f, m_Def.TipY, 0f);
+        Vector3 Tip() => transform.TransformPoint(new Vector3(0f, m_Def.TipY, 0f));
 
         void Update()
         {
@@ -82,7 +82,7 @@ namespace AlsaTo.Feedback
                 // Wet blood flies off a fast swing, more of it toward the point.
                 float off = m_Coat[r] * m_Wet[r] * fling * along * dt * 3f;
                 if (off > 0f && Random.value < off * 40f)
-                    GoreFX.Drop(transform.TransformPoint(0f, Mathf.Lerp(y0, y1, along), 0f),
+                    GoreFX.Drop(transform.TransformPoint(new Vector3(0f, Mathf.Lerp(y0, y1, along), 0f)),
                         velocity * (along * Random.Range(0.7f, 1f)) + Random.insideUnitSphere * 0.4f,
                         Random.Range(cfg.dropSize.x, cfg.dropSize.y), Random.Range(0.8f, 1.4f));
                 m_Coat[r] = Mathf.Max(0f, m_Coat[r] - off - dt / Mathf.Max(1f, cfg.bladeFadeTime));
