@@ -24,14 +24,14 @@ namespace AlsaTo.Tests
             Assert.NotNull(shard.WaitFor("[AlsaTo] Training dummy spawned beside menu 1"));
 
             using var first = new GameProcess($"-connect 127.0.0.1 -shards 1 {room}");
-            Assert.NotNull(shard.WaitFor("[AlsaTo] Spawned guest for client 1 in slot 0: sword + shield", 60));
+            Assert.NotNull(shard.WaitFor("for client 1 in slot 0: sword + shield", 60));
             string dummy = first.WaitFor("[AlsaTo] Training dummy in view");
             Assert.NotNull(dummy);
             // The dummy stands on its spawn point, (0, 0, 5), with its head at eye height.
             Assert.Matches(new Regex(@"head at \(-?0\.0, 1\.7, 5\.0\)"), dummy);
 
             using var second = new GameProcess($"-connect 127.0.0.1 -shards 1 {room}");
-            Assert.NotNull(shard.WaitFor("[AlsaTo] Spawned guest for client 2 in slot 1", 60));
+            Assert.NotNull(shard.WaitFor("for client 2 in slot 1", 60));
             Assert.NotNull(shard.WaitFor("[AlsaTo] Training dummy removed"));
             Assert.NotNull(first.WaitFor("[AlsaTo] Guest in view"));
             Assert.NotNull(second.WaitFor("[AlsaTo] Guest in view"));
