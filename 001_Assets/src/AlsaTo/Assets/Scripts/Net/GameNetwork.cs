@@ -143,10 +143,16 @@ namespace AlsaTo.Net
                 return false;
             }
             Debug.Log($"[AlsaTo] Shard {ShardId} listening on port {Port} ({MaxPlayers} players{(string.IsNullOrEmpty(Password) ? "" : ", password")})");
+            AnswerStatus();
+            return true;
+        }
+
+        // The room browser's question, "who is here?", is answered next to the game port.
+        void AnswerStatus()
+        {
             var status = GetComponent<ShardStatusServer>();
             if (status == null) status = gameObject.AddComponent<ShardStatusServer>();
             status.Begin(Port, ShardId);
-            return true;
         }
 
         public bool StartHost()
@@ -164,6 +170,7 @@ namespace AlsaTo.Net
                 return false;
             }
             Debug.Log($"[AlsaTo] Hosting on port {Port}");
+            AnswerStatus();
             return true;
         }
 
@@ -268,6 +275,8 @@ namespace AlsaTo.Net
             var mm = ShardMatchmaker.Instance;
             if (mm != null) mm.Cancel();
             if (manager.IsListening) manager.Shutdown();
+            var status = GetComponent<ShardStatusServer>();
+            if (status != null) status.End();
             if (m_Role != Role.None) Debug.Log("[AlsaTo] Left the room");
             m_Role = Role.None;
             m_Status = "Offline";
