@@ -48,8 +48,9 @@ namespace AlsaTo.Core
         }
 
         /// <summary>
-        /// A fighter: the networked player, a scripted source for when it is the dummy, the avatar's
-        /// sixteen bones with the capsule that keeps walkers out of a remote body, and a health bar.
+        /// A fighter: the networked player, a scripted source for when it is the dummy, its voice, the
+        /// avatar's sixteen bones with the mannequin drawn on them and the capsule that keeps walkers
+        /// out of a remote body, and a health bar.
         /// </summary>
         static GameObject PlayerPrefab()
         {
@@ -57,6 +58,7 @@ namespace AlsaTo.Core
             go.AddComponent<NetworkObject>();
             var np = go.AddComponent<NetworkPlayer>();
             np.scripted = go.AddComponent<ScriptedPoseSource>();
+            go.AddComponent<PlayerVoice>().player = np;
 
             var avatarGo = new GameObject("Avatar");
             avatarGo.transform.SetParent(go.transform, false);
@@ -72,6 +74,9 @@ namespace AlsaTo.Core
             blocker.transform.SetParent(avatarGo.transform, false);
             avatar.bodyBlocker = blocker.AddComponent<CapsuleCollider>();
             avatar.bodyBlocker.radius = 0.16f;
+            var mannequin = avatarGo.AddComponent<Mannequin>();
+            mannequin.view = avatar;
+            avatar.mannequin = mannequin;
             np.avatar = avatar;
 
             var barGo = new GameObject("HealthBar");
