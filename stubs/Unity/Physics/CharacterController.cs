@@ -32,16 +32,16 @@ namespace UnityEngine
                 for (int iter = 0; iter < 4; iter++)
                 {
                     bool pushed = false;
-                    Shape me = GetShape();
-                    me.Segment(out Vector3 a, out Vector3 b);
                     foreach (Collider c in PhysicsWorld.s_Colliders)
                     {
                         if (c == this || c.isTrigger || !c.Usable || c.gameObject == gameObject
                             || Physics.GetIgnoreLayerCollision(gameObject.layer, c.gameObject.layer) || Physics.Ignored(this, c))
                             continue;
+                        Shape me = GetShape();
+                        me.Segment(out Vector3 a, out Vector3 b);
                         Shape o = c.GetShape();
                         float d = o.MinOnSegment(a, b, out float at) - me.r;
-                        if (d >= 0f)
+                        if (d >= -1e-5f)
                             continue;
                         Vector3 core = Vector3.LerpUnclamped(a, b, at);
                         float sd = o.Distance(core, out Vector3 n);
@@ -50,7 +50,6 @@ namespace UnityEngine
                         flags |= n.y > 0.7f ? CollisionFlags.Below : n.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
                         if (seen.Add(c))
                             hits.Add(new ControllerColliderHit { m_Collider = c, point = core - n * sd, moveDirection = motion.normalized });
-                        break;
                     }
                     if (!pushed)
                         break;

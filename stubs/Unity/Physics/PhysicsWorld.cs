@@ -20,7 +20,7 @@ namespace UnityEngine
         static Dictionary<(int, int), Pair> s_Touching = new Dictionary<(int, int), Pair>();
         static bool s_Hooked;
 
-        const float k_ContactOffset = 0.01f, k_Slop = 0.005f, k_Baumgarte = 0.2f, k_BounceThreshold = 2f;
+        const float k_ContactOffset = 0.01f, k_Slop = 0.005f, k_Baumgarte = 0.2f, k_JointBaumgarte = 0.5f, k_BounceThreshold = 2f;
         const float k_SleepEnergy = 0.005f, k_SleepDelay = 0.4f;
 
         sealed class Point
@@ -289,8 +289,7 @@ namespace UnityEngine
                 return null;
 
             bool awakeA = Dynamic(ra) && !ra.m_Sleeping, awakeB = Dynamic(rb) && !rb.m_Sleeping;
-            bool moverA = awakeA || (ra != null && ra.isKinematic && (ra.m_SV != Vector3.zero || ra.m_SW != Vector3.zero));
-            bool moverB = awakeB || (rb != null && rb.isKinematic && (rb.m_SV != Vector3.zero || rb.m_SW != Vector3.zero));
+            bool moverA = Mover(ra), moverB = Mover(rb);
             if (!awakeA && !awakeB && !moverA && !moverB)
             {
                 p.asleep = true;
@@ -306,6 +305,10 @@ namespace UnityEngine
                 ma != null ? ma.bounceCombine : 0, mb != null ? mb.bounceCombine : 0);
             return p;
         }
+
+        /// <summary>A body that wakes what it touches: a kinematic one moving, a dynamic one not settling.</summary>
+        static bool Mover(Rigidbody b) =>
+            b != null && (b.isKinematic ? b.m_SV != Vector3.zero || b.m_SW != Vector3.zero : !b.m_Sleeping && b.m_SleepTime == 0f);
 
         static float Reach(Rigidbody b, Collider c) => b == null ? 0f : b.m_SV.magnitude + b.m_SW.magnitude * c.m_Shape.Extents.magnitude;
 
@@ -324,17 +327,7 @@ namespace UnityEngine
             else if (b.Round)
                 Features(b, a, margin, points, true);
             else
-            {
-                for (int i = 0; i < 8; i++)
-                    AddPoint(a.Corner(i), 0f, b, margin, points, false);
-                for (int i = 0; i < 8; i++)
-                    AddPoint(b.Corner(i), 0f, a, margin, points, true);
-                if (points.Count == 0)
-                {
-                    Edges(a, b, margin, points, false);
-                    Edges(b, a, margin, points, true);
-                }
-            }
+                BoxBox(a, b, margin, points);
             points.Sort((x, y) => x.sep.CompareTo(y.sep));
             if (points.Count > 6)
                 points.RemoveRange(6, points.Count - 6);
@@ -351,17 +344,74 @@ namespace UnityEngine
             AddPoint(Vector3.LerpUnclamped(s0, s1, t), round.r, other, margin, points, flip);
         }
 
-        static void Edges(in Shape box, in Shape other, float margin, List<Point> points, bool flip)
+        /// <summary>
+        /// Two boxes: the separating-axis test picks the normal (faces preferred over edge pairs), then the corners
+        /// of each box lying over the other's face give the points; crossing edges give them when no corner does.
+        /// </summary>
+        static void BoxBox(in Shape a, in Shape b, float margin, List<Point> points)
         {
-            for (int i = 0; i < 8; i++)
-                for (int bit = 1; bit < 8; bit <<= 1)
+            Vector3[] ax = { a.q * Vector3.right, a.q * Vector3.up, a.q * Vector3.forward };
+            Vector3[] bx = { b.q * Vector3.right, b.q * Vector3.up, b.q * Vector3.forward };
+            Vector3 d = a.c - b.c, n = Vector3.up;
+            float best = float.NegativeInfinity;
+            for (int i = 0; i < 15; i++)
+            {
+                Vector3 l = i < 3 ? bx[i] : i < 6 ? ax[i - 3] : Vector3.Cross(ax[(i - 6) / 3], bx[(i - 6) % 3]);
+                float len = l.magnitude;
+                if (len < 1e-3f)
+                    continue;
+                l /= len;
+                float sep = Mathf.Abs(Vector3.Dot(l, d)) - Radius(ax, a.h, l) - Radius(bx, b.h, l);
+                if (sep > margin)
+                    return;
+                if (sep > best + (i < 6 ? 0f : 0.01f))
                 {
-                    if ((i & bit) != 0)
-                        continue;
-                    Vector3 e0 = box.Corner(i), e1 = box.Corner(i | bit);
-                    other.MinOnSegment(e0, e1, out float t);
-                    AddPoint(Vector3.LerpUnclamped(e0, e1, t), 0f, other, margin, points, flip);
+                    best = sep;
+                    n = Vector3.Dot(l, d) < 0f ? -l : l;
                 }
+            }
+            // Each box's corners against the face of the other that looks at it.
+            Corners(a, b, bx, n, margin, points, false);
+            Corners(b, a, ax, -n, margin, points, true);
+            if (points.Count > 0)
+                return;
+            for (int k = 0; k < 2; k++)
+            {
+                Shape box = k == 0 ? a : b, other = k == 0 ? b : a;
+                for (int i = 0; i < 8; i++)
+                    for (int bit = 1; bit < 8; bit <<= 1)
+                    {
+                        if ((i & bit) != 0)
+                            continue;
+                        Vector3 e0 = box.Corner(i), e1 = box.Corner(i | bit);
+                        float dist = other.MinOnSegment(e0, e1, out float t);
+                        if (dist < margin)
+                            Add(points, new Point { p = Vector3.LerpUnclamped(e0, e1, t), n = n, sep = Mathf.Max(best, dist) });
+                    }
+            }
+        }
+
+        static float Radius(Vector3[] axes, Vector3 h, Vector3 l) =>
+            h.x * Mathf.Abs(Vector3.Dot(axes[0], l)) + h.y * Mathf.Abs(Vector3.Dot(axes[1], l)) + h.z * Mathf.Abs(Vector3.Dot(axes[2], l));
+
+        /// <summary>Corners of one box below the face of the other box whose normal is nearest n, lying over that face.</summary>
+        static void Corners(in Shape corners, in Shape face, Vector3[] axes, Vector3 n, float margin, List<Point> points, bool flip)
+        {
+            int k = 0;
+            for (int j = 1; j < 3; j++)
+                if (Mathf.Abs(Vector3.Dot(axes[j], n)) > Mathf.Abs(Vector3.Dot(axes[k], n)))
+                    k = j;
+            Vector3 fn = Vector3.Dot(axes[k], n) < 0f ? -axes[k] : axes[k];
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 v = corners.Corner(i), rel = v - face.c;
+                float sep = Vector3.Dot(rel, fn) - face.h[k];
+                if (sep >= margin
+                    || Mathf.Abs(Vector3.Dot(rel, axes[(k + 1) % 3])) > face.h[(k + 1) % 3] + 1e-3f
+                    || Mathf.Abs(Vector3.Dot(rel, axes[(k + 2) % 3])) > face.h[(k + 2) % 3] + 1e-3f)
+                    continue;
+                Add(points, new Point { p = v - fn * (sep * 0.5f), n = flip ? -fn : fn, sep = sep });
+            }
         }
 
         /// <summary>A point of one core (grown by radius) against the other shape.</summary>
@@ -371,7 +421,12 @@ namespace UnityEngine
             float sep = d - radius;
             if (sep >= margin)
                 return;
-            var p = new Point { p = core - n * ((d + radius) * 0.5f), n = flip ? -n : n, sep = sep };
+            Add(points, new Point { p = core - n * ((d + radius) * 0.5f), n = flip ? -n : n, sep = sep });
+        }
+
+        /// <summary>Adds a contact point, merging it with one less than a centimetre away (the deeper stays).</summary>
+        static void Add(List<Point> points, Point p)
+        {
             foreach (Point q in points)
             {
                 if ((q.p - p.p).sqrMagnitude < 1e-4f)
@@ -416,6 +471,7 @@ namespace UnityEngine
             Rigidbody a = p.ra, b = p.rb;
             float maxDepen = Mathf.Min(Dynamic(a) ? a.maxDepenetrationVelocity : float.PositiveInfinity,
                 Dynamic(b) ? b.maxDepenetrationVelocity : float.PositiveInfinity);
+            s_Touching.TryGetValue(Key(p.a, p.b), out Pair last);
             for (int i = 0; i < p.points.Count; i++)
             {
                 Point q = p.points[i];
@@ -431,6 +487,20 @@ namespace UnityEngine
                     q.target = vn * dt < -q.sep && bounce > 0f ? bounce : -q.sep / dt;
                 else
                     q.target = Mathf.Max(bounce, Mathf.Min(k_Baumgarte * (-q.sep - k_Slop) / dt, maxDepen));
+
+                // Warm start from the same point last step: resting stacks settle instead of rocking.
+                if (last == null || last.a != p.a)
+                    continue;
+                foreach (Point o in last.points)
+                {
+                    if ((o.p - q.p).sqrMagnitude > 4e-4f)
+                        continue;
+                    q.jn = o.jn;
+                    q.jt = o.jt - q.n * Vector3.Dot(o.jt, q.n);
+                    Apply(a, q.n * q.jn + q.jt, q.rA);
+                    Apply(b, -(q.n * q.jn + q.jt), q.rB);
+                    break;
+                }
             }
         }
 
@@ -493,8 +563,7 @@ namespace UnityEngine
                 }
                 Vector3 pB = b != null ? b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
 
-                bool moverA = a.m_Solve || a.m_SV != Vector3.zero || a.m_SW != Vector3.zero;
-                bool moverB = b != null && (b.m_Solve || b.m_SV != Vector3.zero || b.m_SW != Vector3.zero);
+                bool moverA = Mover(a), moverB = Mover(b);
                 if (moverB && Dynamic(a) && a.m_Sleeping) Wake(a);
                 if (moverA && Dynamic(b) && b.m_Sleeping) Wake(b);
                 if (!a.m_Solve && (b == null || !b.m_Solve))
@@ -511,7 +580,7 @@ namespace UnityEngine
                     switch (j.LinearMotion(i))
                     {
                         case ConfigurableJointMotion.Locked:
-                            AddRow(jr, false, axis, k_Baumgarte * Vector3.Dot(err, axis) / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
+                            AddRow(jr, false, axis, k_JointBaumgarte * Vector3.Dot(err, axis) / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
                             break;
                         case ConfigurableJointMotion.Limited:
                             anyLimited = true;
@@ -526,7 +595,7 @@ namespace UnityEngine
                 if (anyLimited && dist > 1e-6f)
                 {
                     float c = dist - j.LinearLimit;
-                    AddRow(jr, false, limited / dist, (c < 0f ? c : k_Baumgarte * c) / dt, 0f, float.NegativeInfinity, 0f);
+                    AddRow(jr, false, limited / dist, (c < 0f ? c : k_JointBaumgarte * c) / dt, 0f, float.NegativeInfinity, 0f);
                 }
 
                 Vector3 rotErr = RotationVector(qA * Quaternion.Inverse(qB * j.m_RestRotation));
@@ -535,7 +604,7 @@ namespace UnityEngine
                     var axis = Vector3.zero;
                     axis[i] = 1f;
                     if (j.AngularMotion == ConfigurableJointMotion.Locked)
-                        AddRow(jr, true, axis, k_Baumgarte * rotErr[i] / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
+                        AddRow(jr, true, axis, k_JointBaumgarte * rotErr[i] / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
                     else
                         AddDrive(jr, true, axis, rotErr[i], j.AngularDrive, dt);
                 }
@@ -596,14 +665,18 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Projection: a locked joint drifted further than its projection distance is snapped back.</summary>
+        /// <summary>
+        /// Projection: a locked joint drifted further than its projection distance is snapped back; a limited one
+        /// is kept within its limit (the velocity rows alone let a slack link rattle open).
+        /// </summary>
         static void Project(List<JointRows> joints)
         {
             foreach (JointRows jr in joints)
             {
                 Joint j = jr.joint;
-                float limit = j.Projection;
-                if (limit < 0f || j.m_Broken || j.LinearMotion(0) != ConfigurableJointMotion.Locked)
+                ConfigurableJointMotion motion = j.LinearMotion(0);
+                float limit = motion == ConfigurableJointMotion.Limited ? j.LinearLimit : motion == ConfigurableJointMotion.Locked ? j.Projection : -1f;
+                if (limit < 0f || j.m_Broken)
                     continue;
                 Vector3 pA = jr.a.transform.TransformPoint(j.anchor);
                 Vector3 pB = jr.b != null ? jr.b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
