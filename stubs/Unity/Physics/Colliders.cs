@@ -1,4 +1,4 @@
-// Part of the Unity engine stand-in: colliders (sphere, capsule, box), physics materials and the shape maths
+// Part of the Unity engine stand-in: colliders (sphere, capsule, box, mesh by its bounds), physics materials and the shape maths
 // the queries and contacts share. Every collider is a "rounded box" in world space: a box core with half
 // extents h (zero for a sphere, one axis for a capsule) grown by a radius r.
 using System;
@@ -87,7 +87,8 @@ namespace UnityEngine
 
         internal virtual Shape GetShape() => new Shape(transform.position, transform.rotation, Vector3.zero, 0f);
 
-        internal bool Usable => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
+        internal bool Usable => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy && !Empty;
+        internal virtual bool Empty => false;
 
         internal override void OnAttached() => PhysicsWorld.Add(this);
         internal override void OnDetached() => PhysicsWorld.Remove(this);
@@ -138,6 +139,21 @@ namespace UnityEngine
 
         internal override Shape GetShape() =>
             new Shape(transform.TransformPoint(center), transform.rotation, Vector3.Scale(size, AbsScale(transform)) * 0.5f, 0f);
+    }
+
+    /// <summary>Stands in for its mesh by the box of the mesh's bounds.</summary>
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+
+        internal override bool Empty => sharedMesh == null;
+
+        internal override Shape GetShape()
+        {
+            Bounds b = sharedMesh.bounds;
+            return new Shape(transform.TransformPoint(b.center), transform.rotation, Vector3.Scale(b.extents, AbsScale(transform)), 0f);
+        }
     }
 
     /// <summary>A collider in world space: a box core (centre c, rotation q, half extents h) grown by radius r.</summary>
