@@ -31,18 +31,13 @@ namespace AlsaTo.Core
             network.AddComponent<NetClock>();
 
             GameObject player = PlayerPrefab();
-            GameObject sword = WeaponPrefab("Sword", ItemKind.Sword, cfg);
-            GameObject shield = WeaponPrefab("Shield", ItemKind.Shield, cfg);
             manager.AddNetworkPrefab(player);
-            manager.AddNetworkPrefab(sword);
-            manager.AddNetworkPrefab(shield);
 
             var session = new GameObject("GameSession");
             session.transform.SetParent(arena, false);
             var gs = session.AddComponent<GameSession>();
             gs.playerPrefab = player;
-            gs.swordPrefab = sword;
-            gs.shieldPrefab = shield;
+            BuildWeapons(manager, gs);
             session.AddComponent<ServerCombat>();
             session.AddComponent<ServerProgression>();
         }
@@ -90,50 +85,6 @@ namespace AlsaTo.Core
             bar.fill = fill.transform;
             bar.fillRenderer = fill.GetComponent<MeshRenderer>();
             np.healthBar = bar;
-            return go;
-        }
-
-        /// <summary>
-        /// A held item as GameSession spawns it when the config has no catalog: a networked body that
-        /// follows the hand by forces, with its lodge, collision guard and local feedback, and its
-        /// collider on the Weapon layer.
-        /// </summary>
-        static GameObject WeaponPrefab(string name, ItemKind kind, GameConfig cfg)
-        {
-            GameObject go = Prefab(name);
-            go.layer = Layers.Weapon;
-            go.AddComponent<NetworkObject>();
-            var body = go.AddComponent<Rigidbody>();
-            body.isKinematic = true;
-            var follower = go.AddComponent<SwordPhysicsFollower>();
-            follower.body = body;
-            var sword = go.AddComponent<NetworkSword>();
-            sword.kind = kind;
-            sword.body = body;
-            sword.follower = follower;
-            sword.interactable = go.AddComponent<XRSimpleInteractable>();
-            sword.lodge = go.AddComponent<SwordLodge>();
-            sword.lodge.sword = sword;
-            sword.guard = go.AddComponent<SwordCollisionGuard>();
-            sword.guard.sword = sword;
-            sword.feedback = go.AddComponent<SwordLocalFeedback>();
-            sword.feedback.sword = sword;
-
-            if (kind == ItemKind.Shield && cfg.shield != null)
-            {
-                var disc = go.AddComponent<BoxCollider>();
-                float d = cfg.shield.radius * 2f;
-                disc.size = new Vector3(d, cfg.shield.thickness, d);
-            }
-            else
-            {
-                SwordDefinition def = cfg.sword;
-                var blade = go.AddComponent<CapsuleCollider>();
-                blade.direction = 1;
-                blade.radius = 0.025f;
-                blade.height = def.TipY - def.pommelY;
-                blade.center = new Vector3(0f, (def.TipY + def.pommelY) * 0.5f, 0f);
-            }
             return go;
         }
     }

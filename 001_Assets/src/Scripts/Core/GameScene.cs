@@ -15,8 +15,11 @@ namespace AlsaTo.Core
         {
             GameConfig cfg = GameConfig.CreateDefault();
             cfg.name = GameConfig.ResourcePath;
+            BuildCatalog(cfg);
             return cfg;
         }
+
+        static partial void BuildCatalog(GameConfig cfg);
 
         static Transform s_Prefabs;
 

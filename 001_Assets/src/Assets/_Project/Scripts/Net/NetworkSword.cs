@@ -202,7 +202,7 @@ namespace AlsaTo.Net
             CancelXriSelection();
             if (follower != null && follower.IsHeld) follower.Release();
             m_Thrown = false;
-            if (lodge != null) lodge.Release(pulled: false);
+            if (lodge != null) lodge.Release(ripped: false);
             m_LostOwnership = true;
             ConfigureAuthority();
         }
@@ -244,7 +244,7 @@ namespace AlsaTo.Net
         public void OwnerReset()
         {
             if (!IsOwner || Player == null) return;
-            if (lodge != null) lodge.Release(pulled: false);
+            if (lodge != null) lodge.Release(ripped: false);
             CancelXriSelection();
             m_Thrown = false;
             follower.ResetGripShift();
@@ -281,7 +281,7 @@ namespace AlsaTo.Net
             m_Thrown = false;
             if (lodge != null)
             {
-                if (Player == null || Player.IsDead) lodge.Release(pulled: false);
+                if (Player == null || Player.IsDead) lodge.Release(ripped: false);
                 // Alive, borrowing from a lodged victim, and that victim died before you yanked:
                 // keep the lodge read-only so the fight's attribution survives. The ownership
                 // restoration (victim dies -> ServerEndBorrow) gives it back live.
@@ -303,7 +303,7 @@ namespace AlsaTo.Net
                     if (c.enabled) { c.enabled = false; m_GoneColliders.Add(c); }
                 if (IsOwner) // a lodge would keep a ghost blade hanging in the victim's wound
                 {
-                    if (lodge != null) lodge.Release(pulled: false);
+                    if (lodge != null) lodge.Release(ripped: false);
                     follower.Holster(Holster);
                 }
             }
@@ -862,7 +862,7 @@ namespace AlsaTo.Net
             GoreFX.Mist(wound, outward, 0.6f);
             if (m_LodgeDrip != null) Destroy(m_LodgeDrip.gameObject);
             m_LodgeDrip = GoreFX.Stream(victim != null ? victim.transform : null, anchor, wound,
-                outward * 0.3f + Vector3.down, 24f, 0f, 0.25f, attachFlow: false, kind: BleedKind.Capillary);
+                outward * 0.3f + Vector3.down, 24f, 0f, 0.25f, kind: BleedKind.Capillary);
         }
 
         private void OnUnlodged(bool ripped)
@@ -891,7 +891,7 @@ namespace AlsaTo.Net
                     UnityEngine.Random.value < 0.4f ? 1 : 0), skin, 0.9f);
             }
             GoreFX.Stream(victim != null ? victim.transform : null, m_ViewAnchor, wound, dir + Vector3.down * 0.4f,
-                ripped ? 55f : 30f, 4f, ripped ? 1.3f : 0.9f, attachFlow: true, kind: BleedKind.Capillary);
+                ripped ? 55f : 30f, 4f, ripped ? 1.3f : 0.9f, kind: BleedKind.Capillary);
             if (victim != null && victim.avatar != null)
                 victim.avatar.Wound(wound, dir, -transform.up, ripped ? 18f : 8f, ripped ? 2f : 1f,
                     transform.forward, ripped ? 6f : 3f, ImpactType.Slash);
@@ -968,7 +968,7 @@ namespace AlsaTo.Net
         [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
         private void RequestPullRpc(Hand hand, RpcParams p = default)
         {
-            ServerCombat.Instance?.ServerRequestPull(this, p.Receive.SenderClientId, hand);
+            ServerCombat.Instance?.HandlePullRequest(this, p.Receive.SenderClientId, hand);
         }
 
         /// <summary>Borrower → server: let go, give the weapon back to its owner.</summary>
@@ -981,7 +981,7 @@ namespace AlsaTo.Net
         [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
         private void SubmitSamplesRpc(BladeSampleBatch batch)
         {
-            ServerCombat.Instance?.ServerIngestSamples(this, batch);
+            ServerCombat.Instance?.OnBlade(this, batch);
         }
 
         [Rpc(SendTo.SpecifiedInParams, InvokePermission = RpcInvokePermission.Server)]
