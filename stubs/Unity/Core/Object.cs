@@ -17,7 +17,16 @@ namespace UnityEngine
         internal bool m_Destroyed;
         internal bool m_DestroyQueued;
 
-        public string name { get => m_Name; set => m_Name = value ?? ""; }
+        // A component's name is its object's, as in Unity.
+        public string name
+        {
+            get => this is Component c && !ReferenceEquals(c.m_GameObject, null) ? c.m_GameObject.name : m_Name;
+            set
+            {
+                if (this is Component c && !ReferenceEquals(c.m_GameObject, null)) c.m_GameObject.name = value;
+                else m_Name = value ?? "";
+            }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceId;
         public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
