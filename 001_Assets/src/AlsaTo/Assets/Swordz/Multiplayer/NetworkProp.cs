@@ -209,7 +209,7 @@ namespace AlsaTo.Net
 
             if (Simulates)
             {
-                if (layer != Layers.Player) return;
+                if (layer != Layers.RemoteBody) return;
 
                 var victim = c.collider.GetComponentInParent<NetworkPlayer>();
                 if (victim == null || victim == NetworkPlayer.Local || victim.IsDead) return;
@@ -231,7 +231,7 @@ namespace AlsaTo.Net
             {
                 RequestAuthority(false);
             }
-            else if (layer == Layers.PhysicsProp || layer == Layers.PhysicsNoHit)
+            else if (layer == Layers.Prop || layer == Layers.Gib)
             {
                 var body = c.rigidbody;
                 if (body != null && !body.isKinematic) RequestAuthority(false);
@@ -305,7 +305,7 @@ namespace AlsaTo.Net
         {
             m_Broken = true;
             if (DedicatedServer.Active || !m_Prop) return;
-            m_Prop.BreakLocal(at, blow, playBurst: false);
+            m_Prop.BreakLocal(at, blow, destroy: false);
         }
 
         private static NetworkPlayer PlayerOf(ulong clientId)

@@ -94,7 +94,7 @@ namespace AlsaTo.Phys
                 m_SupportAttach = null;
             }
             // Off my hand it goes where the simulator says (NetworkProp).
-            m_Body.isKinematic = true;
+            if (!mine) m_Body.isKinematic = true;
         }
 
         void Awake()
