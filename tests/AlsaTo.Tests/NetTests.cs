@@ -60,9 +60,10 @@ namespace AlsaTo.Tests
                 me.DebugSuicideRpc();
                 Assert.True(me.IsDead);
                 Assert.Equal(DeathCause.Debug, me.Life.Value.cause);
-                var clock = Stopwatch.StartNew();
+                double respawnAt = me.Life.Value.respawnTime;
+                Assert.Equal(5.0, respawnAt - me.Life.Value.deathTime, 3);
                 Assert.True(Pump(() => !me.IsDead, 8));
-                Assert.InRange(clock.Elapsed.TotalSeconds, 4.5, 6.5);
+                Assert.InRange(Unity.Netcode.NetworkManager.Singleton.ServerTime.Time, respawnAt, respawnAt + 0.5);
                 Assert.Equal(2, me.Life.Value.lifeId);
                 Assert.Contains(Object.FindObjectsByType<SpawnPoint>(FindObjectsSortMode.None),
                     sp => !sp.dummy && (sp.Position - me.Life.Value.spawnPos).sqrMagnitude < 0.01f);
