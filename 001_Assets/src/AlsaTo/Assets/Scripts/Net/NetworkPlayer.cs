@@ -249,7 +249,8 @@ namespace AlsaTo.Net
             if (scripted != null && ReferenceEquals(Source, scripted)) scripted.Place(life.spawnPos, life.spawnYaw);
             if (m_Rig != null && !IsBot.Value)
             {
-                if (ReferenceEquals(Source, m_Rig)) m_Rig.TeleportTo(life.spawnPos, life.spawnYaw);
+                // The view goes where the body is, whichever source moves it.
+                m_Rig.TeleportTo(life.spawnPos, life.spawnYaw);
                 m_Rig.SetControlsEnabled(true);
                 for (int i = 0; i < 2; i++) m_Rig.SetHandUsable(i == 0 ? Hand.Left : Hand.Right, true);
                 if (m_Rig.blackout != null) m_Rig.blackout.Hide();
