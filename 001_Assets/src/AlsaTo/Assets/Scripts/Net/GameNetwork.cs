@@ -236,9 +236,9 @@ namespace AlsaTo.Net
             {
                 if (serial != m_JoinSerial) return;     // left in the meantime
                 m_TicketPending = false;
+                m_Status = "Offline";
                 if (string.IsNullOrEmpty(ticket))
                 {
-                    m_Status = "Offline";
                     m_JoinError = "No ticket from the account server: " + error;
                     return;
                 }
