@@ -104,7 +104,7 @@ namespace AlsaTo.Net
             m_Frame = new short[m_FrameSamples];
             m_MicBuf = new float[m_MicRate];
 
-            m_Enc = OpusEncoder.Create(m_MicRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+            m_Enc = new OpusEncoder(m_MicRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
             m_Enc.Bitrate = 20000;
             m_Enc.Complexity = Application.isMobilePlatform ? 3 : 6;
             m_Enc.UseVBR = true;
@@ -262,7 +262,7 @@ namespace AlsaTo.Net
             m_Source.playOnAwake = false;
             m_Source.priority = 64;
 
-            m_Dec = OpusDecoder.Create(OutRate, 1);
+            m_Dec = new OpusDecoder(OutRate, 1);
 
             m_Source.clip = AudioClip.Create("Voice_" + OwnerClientId, OutRate, 1, OutRate, true, OnAudioRead);
         }
