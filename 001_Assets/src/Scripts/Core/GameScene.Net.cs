@@ -1,12 +1,9 @@
 using AlsaTo.Body;
-using AlsaTo.Config;
 using AlsaTo.Net;
 using AlsaTo.Player;
 using AlsaTo.UI;
-using AlsaTo.Weapons;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.XR.Interaction.Toolkit.Interactables;
 
 namespace AlsaTo.Core
 {
@@ -14,14 +11,12 @@ namespace AlsaTo.Core
     {
         /// <summary>
         /// The network part of the scene: the NetworkManager and GameNetwork with the room browser and
-        /// status answerer, the network prefabs (the fighter, the fallback sword and shield), the
+        /// status answerer, the network prefabs (the fighter, and the weapons GameScene.Weapons makes), the
         /// session that spawns them at the arena's spawn points, the server's combat and rewards, and
         /// the network clock.
         /// </summary>
         static partial void BuildNetwork(Transform arena)
         {
-            GameConfig cfg = GameConfig.Instance;
-
             var network = new GameObject("Network");
             var manager = network.AddComponent<NetworkManager>();
             network.AddComponent<UnityTransport>();
