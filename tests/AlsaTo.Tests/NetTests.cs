@@ -11,33 +11,38 @@ namespace AlsaTo.Tests
 {
     public class NetTests
     {
-        // A shard and clients as a user starts them, on a free loopback port: a guest is spawned in
-        // slot 0, sees the dummy's body where the dummy stands, the dummy goes when a second human
-        // comes, the two see each other, and a wrong password is refused with its reason.
+        // A shard and clients as a user starts them, on free loopback ports, with the account backend: a
+        // player (the smoke test's victim: signs in, sets up its fighter, quick-joins) is spawned in slot 0,
+        // sees the dummy's body where the dummy stands, the dummy goes when a second human comes, the two see
+        // each other, and a wrong password is refused with its reason.
         [Fact]
-        public void ShardSpawnsGuestsRelaysBodiesAndRefusesAWrongPassword()
+        public void ShardSpawnsPlayersRelaysBodiesAndRefusesAWrongPassword()
         {
-            int port = GameProcess.FreePort();
-            string room = $"-batchmode -port {port} -password oak";
-            using var shard = new GameProcess($"-server -shard 1 {room}");
+            int port = GameProcess.FreePort(), backendPort = GameProcess.FreePort();
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alsato-net-" + System.Guid.NewGuid().ToString("N"));
+            using var backend = new GameProcess($"--port {backendPort} --data {data}.json --serverKey netkey", "AlsaTo.Backend.dll");
+            Assert.NotNull(backend.WaitFor("[Backend] listening"));
+            string room = $"-batchmode -port {port} -password oak -backend http://127.0.0.1:{backendPort}";
+            using var shard = new GameProcess($"-server -shard 1 -serverKey netkey {room}");
             Assert.NotNull(shard.WaitFor($"[AlsaTo] Shard 1 status on UDP {port + 100}", 60));
             Assert.NotNull(shard.WaitFor("[AlsaTo] Training dummy spawned beside menu 1"));
 
-            using var first = new GameProcess($"-connect 127.0.0.1 -shards 1 {room}");
-            Assert.NotNull(shard.WaitFor("for client 1 in slot 0: sword + shield", 60));
+            string player = $"-connect 127.0.0.1 -shards 1 -smoketest victim {room}";
+            using var first = new GameProcess($"{player} -profile a -prefs {data}-a.prefs");
+            Assert.NotNull(shard.WaitFor("for client 1 in slot 0: sword + shield", 90));
             string dummy = first.WaitFor("[AlsaTo] Training dummy in view");
             Assert.NotNull(dummy);
             // The dummy stands on its spawn point, (0, 0, 5), with its head at eye height.
             Assert.Matches(new Regex(@"head at \(-?0\.0, 1\.7, 5\.0\)"), dummy);
 
-            using var second = new GameProcess($"-connect 127.0.0.1 -shards 1 {room}");
-            Assert.NotNull(shard.WaitFor("for client 2 in slot 1", 60));
+            using var second = new GameProcess($"{player} -profile b -prefs {data}-b.prefs");
+            Assert.NotNull(shard.WaitFor("for client 2 in slot 1", 90));
             Assert.NotNull(shard.WaitFor("[AlsaTo] Training dummy removed"));
-            Assert.NotNull(first.WaitFor("[AlsaTo] Guest in view"));
-            Assert.NotNull(second.WaitFor("[AlsaTo] Guest in view"));
+            Assert.NotNull(first.WaitFor("in view, head at", 30));
+            Assert.NotNull(second.WaitFor("in view, head at", 30));
 
-            using var wrong = new GameProcess($"-connect 127.0.0.1 -shards 1 -batchmode -port {port} -password ash");
-            Assert.NotNull(shard.WaitFor("[AlsaTo] Refused client 3: Wrong room password", 60));
+            using var wrong = new GameProcess($"{player.Replace("-password oak", "-password ash")} -profile c -prefs {data}-c.prefs");
+            Assert.NotNull(shard.WaitFor("[AlsaTo] Refused client 3: Wrong room password", 90));
             Assert.NotNull(wrong.WaitFor("[AlsaTo] Disconnected: Wrong room password"));
         }
 

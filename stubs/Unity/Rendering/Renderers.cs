@@ -49,6 +49,9 @@ namespace UnityEngine
                 m_Block.m_Values[kv.Key] = kv.Value;
         }
 
+        /// <summary>The block for one material slot (kept as the renderer's block: nothing is drawn).</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
+
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.m_Values.Clear();

@@ -15,6 +15,9 @@ namespace AlsaTo.Core
         {
             GameConfig cfg = GameConfig.CreateDefault();
             cfg.name = GameConfig.ResourcePath;
+            // The rooms and the account backend run on this machine (-connect / -backend point elsewhere).
+            cfg.net.serverAddress = "127.0.0.1";
+            cfg.net.backendUrl = "http://127.0.0.1:8787";
             BuildCatalog(cfg);
             return cfg;
         }
