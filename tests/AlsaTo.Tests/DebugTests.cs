@@ -20,7 +20,7 @@ namespace AlsaTo.Tests
             try
             {
                 string file = Path.Combine(dir, "out.png");
-                using var game = new GameProcess($"-batchmode -shot {file} -shotAt 0.5,1");
+                using var game = new GameProcess($"-shot {file} -shotAt 0.5,1");
                 Assert.Equal(0, game.WaitForExit(60));
                 for (int i = 0; i < 2; i++)
                 {
@@ -39,8 +39,8 @@ namespace AlsaTo.Tests
             }
         }
 
-        // The toggle switches the view on a host; while on it draws the fighters' blades (a line mesh
-        // each frame), and off again it draws nothing.
+        // The toggle switches the view on a host and logs it; while on it draws the fighters' blades (a
+        // line mesh each frame), and off again it draws nothing.
         [Fact]
         public void ToggleDrawsTheRoomWhileOn()
         {
@@ -56,15 +56,15 @@ namespace AlsaTo.Tests
                 Assert.NotEmpty(NetworkSword.All);
 
                 Mesh lines = (Mesh)typeof(DebugLines).GetField("m_Mesh", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(Object.FindAnyObjectByType<DebugLines>());
+                    .GetValue(UnityEngine.Object.FindAnyObjectByType<DebugLines>());
                 Assert.False(CombatDebugView.Enabled);
-                CombatDebugView.Toggle();
+                Assert.Contains("[AlsaTo] Debug view ON", Logged(CombatDebugView.Toggle));
                 Assert.True(CombatDebugView.Enabled);
                 EngineLoop.Frame(0.02f);
                 EngineLoop.Frame(0.02f);
                 Assert.NotEmpty(lines.vertices);
 
-                CombatDebugView.Toggle();
+                Assert.Contains("[AlsaTo] Debug view OFF", Logged(CombatDebugView.Toggle));
                 Assert.False(CombatDebugView.Enabled);
                 EngineLoop.Frame(0.02f);
                 EngineLoop.Frame(0.02f);
@@ -77,6 +77,16 @@ namespace AlsaTo.Tests
                 EngineLoop.Reset();
                 args.SetValue(null, saved);
             }
+        }
+
+        static string Logged(Action action)
+        {
+            TextWriter was = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); }
+            finally { Console.SetOut(was); }
+            return log.ToString();
         }
 
         static int BigEndian(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
