@@ -49,6 +49,19 @@ namespace UnityEngine
                 m_Block.m_Values[kv.Key] = kv.Value;
         }
 
+        [NonSerialized] System.Collections.Generic.Dictionary<int, MaterialPropertyBlock> m_SlotBlocks;
+
+        /// <summary>A block for one material slot only, kept beside the renderer's own.</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            m_SlotBlocks ??= new System.Collections.Generic.Dictionary<int, MaterialPropertyBlock>();
+            var block = new MaterialPropertyBlock();
+            if (properties != null)
+                foreach (var kv in properties.m_Values)
+                    block.m_Values[kv.Key] = kv.Value;
+            m_SlotBlocks[materialIndex] = block;
+        }
+
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.m_Values.Clear();

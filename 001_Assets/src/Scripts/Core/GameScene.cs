@@ -54,6 +54,7 @@ namespace AlsaTo.Core
             BuildCapture();
             BuildProps(arena.transform);
             BuildDebug();
+            BuildBody(arena.transform);
         }
 
         static partial void BuildNetwork(Transform arena);
@@ -61,6 +62,7 @@ namespace AlsaTo.Core
         static partial void BuildCapture();
         static partial void BuildProps(Transform arena);
         static partial void BuildDebug();
+        static partial void BuildBody(Transform arena);
 
         static void Spawn(Transform parent, string name, int index, bool dummy, Vector3 position)
         {
