@@ -50,7 +50,7 @@ namespace AlsaTo.Tests
         }
 
         // A server-confirmed cut into the upper arm: a wound decal laid on the arm's surface opens, and the
-        // artery it struck pours a stream.
+        // artery it struck pours a stream; with gore off, none of it.
         [Fact]
         public void ConfirmedCutOpensAWoundAndAnArteryStreams()
         {
@@ -59,12 +59,20 @@ namespace AlsaTo.Tests
                 AnatomyConfig anatomy = GameConfig.Instance.anatomy;
                 Transform arm = me.avatar.bones[(int)Bone.UpperArmL];
                 Vector3 point = arm.TransformPoint(new Vector3(-0.047f, 0.13f, 0f));
-                me.HitReportRpc(new HitReport
+                var hit = new HitReport
                 {
                     victimObjectId = me.NetworkObjectId, point = point, normal = -arm.right, bladeVelocity = arm.forward * 4f,
                     impactType = (byte)ImpactType.Slash, damage = 18f, bleedRate = 2f, depthCm = 2.5f,
                     volume = (byte)Array.FindIndex(anatomy.volumes, v => v.bone == Bone.UpperArmL), organMask = (ushort)(1 << (int)OrganType.Artery),
-                });
+                };
+                // With gore switched off the body only flinches.
+                GoreFX.LocalGoreEnabled = false;
+                try { me.HitReportRpc(hit); }
+                finally { GoreFX.LocalGoreEnabled = true; }
+                Assert.Empty(arm.GetComponentsInChildren<WoundDecal>());
+                Assert.Empty(arm.GetComponentsInChildren<BloodStream>());
+
+                me.HitReportRpc(hit);
                 WoundDecal wound = arm.GetComponentsInChildren<WoundDecal>().First(w => w.name == "Wound");
                 Assert.True(wound.enabled);
                 foreach (Vector3 v in wound.GetComponent<MeshFilter>().sharedMesh.vertices)
@@ -106,21 +114,30 @@ namespace AlsaTo.Tests
         {
             Host(me =>
             {
-                GameConfig.Instance.gore.corpseLifetime = 1f;
-                Vector3 chest = me.avatar.bones[(int)Bone.Chest].position;
-                GameSession.Instance.Kill(me, new FatalWound
+                GoreConfig gore = GameConfig.Instance.gore;
+                float lifetime = gore.corpseLifetime;
+                gore.corpseLifetime = 1f;
+                try
                 {
-                    cause = DeathCause.HealthDepleted, bone = (byte)Bone.Chest, point = chest, impulse = me.transform.forward * 60f,
-                    region = FatalWound.None, organ = FatalWound.None, impactType = FatalWound.None, weapon = FatalWound.None,
-                });
-                Assert.Equal(1, Corpse.Count);
-                Corpse corpse = Object.FindObjectsByType<Corpse>(FindObjectsSortMode.None).First(c => c.name == "Corpse");
-                Rigidbody body = corpse.BodyOf(Bone.Chest);
+                    Vector3 chest = me.avatar.bones[(int)Bone.Chest].position;
+                    GameSession.Instance.Kill(me, new FatalWound
+                    {
+                        cause = DeathCause.HealthDepleted, bone = (byte)Bone.Chest, point = chest, impulse = me.transform.forward * 60f,
+                        region = FatalWound.None, organ = FatalWound.None, impactType = FatalWound.None, weapon = FatalWound.None,
+                    });
+                    Assert.Equal(1, Corpse.Count);
+                    Corpse corpse = Object.FindObjectsByType<Corpse>(FindObjectsSortMode.None).First(c => c.name == "Corpse");
+                    Rigidbody body = corpse.BodyOf(Bone.Chest);
 
-                Pump(() => false, 0.6f);
-                Assert.True(Vector3.Dot(body.position - chest, me.transform.forward) > 0.1f);
-                Assert.True(body.position.y < chest.y - 0.1f);
-                Assert.True(Pump(() => Corpse.Count == 0 && corpse == null, 5));
+                    Pump(() => false, 0.6f);
+                    Assert.True(Vector3.Dot(body.position - chest, me.transform.forward) > 0.1f);
+                    Assert.True(body.position.y < chest.y - 0.1f);
+                    Assert.True(Pump(() => Corpse.Count == 0 && corpse == null, 5));
+                }
+                finally
+                {
+                    gore.corpseLifetime = lifetime;
+                }
             });
         }
 
