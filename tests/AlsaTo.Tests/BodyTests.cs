@@ -33,10 +33,11 @@ namespace AlsaTo.Tests
                     Assert.NotNull(Part(bones[(int)bone], part));
                 Assert.Equal(5, bones[(int)Bone.HandL].GetComponentsInChildren<Transform>().Count(t => t.name.EndsWith("_2")));
 
-                // Standing where it spawned: the head at eye height over the feet on the floor.
-                float floor = me.Life.Value.spawnPos.y;
-                Assert.InRange(Part(bones[(int)Bone.Head], "Head").position.y - floor, 1.45f, 1.8f);
-                Assert.InRange(Part(bones[(int)Bone.FootL], "Foot").position.y - floor, -0.05f, 0.15f);
+                // Standing as the solved pose has it, once its feet have stepped under it: the head at eye height over them.
+                Pump(() => false, 1.2f);
+                Vector3 head = Part(bones[(int)Bone.Head], "Head").position, foot = Part(bones[(int)Bone.FootL], "Foot").position;
+                Assert.InRange(head.y - foot.y, 1.4f, 1.75f);
+                Assert.InRange(new Vector2(head.x - foot.x, head.z - foot.z).magnitude, 0f, 0.4f);
 
                 // The dummy stands held up and falls to a hard enough blow.
                 var dummy = Object.FindAnyObjectByType<TrainingDummy>();

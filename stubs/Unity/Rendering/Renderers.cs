@@ -49,18 +49,8 @@ namespace UnityEngine
                 m_Block.m_Values[kv.Key] = kv.Value;
         }
 
-        [NonSerialized] System.Collections.Generic.Dictionary<int, MaterialPropertyBlock> m_SlotBlocks;
-
-        /// <summary>A block for one material slot only, kept beside the renderer's own.</summary>
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            m_SlotBlocks ??= new System.Collections.Generic.Dictionary<int, MaterialPropertyBlock>();
-            var block = new MaterialPropertyBlock();
-            if (properties != null)
-                foreach (var kv in properties.m_Values)
-                    block.m_Values[kv.Key] = kv.Value;
-            m_SlotBlocks[materialIndex] = block;
-        }
+        /// <summary>The block for one material slot (kept as the renderer's block: nothing is drawn).</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
