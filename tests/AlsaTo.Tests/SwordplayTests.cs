@@ -1,89 +1,39 @@
-using System.Diagnostics;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
-using AlsaTo.Core;
-using AlsaTo.Feedback;
-using AlsaTo.Net;
-using AlsaTo.Weapons;
-using UnityEngine;
 using Xunit;
 
 namespace AlsaTo.Tests
 {
     public class SwordplayTests
     {
-        // A shard and a victim as processes; the attacker is this process, a client whose scripted source the
-        // smoke test's attacker set-up drives: it walks to the victim and swings its sword, which follows the hand
-        // by forces. The shard confirms the hits and their damage, every peer hears of them, the victim dies on its
-        // own peer, killed by the blade, and lives again five seconds later, whole and with its weapons put away.
+        // The smoke test's two fighters on a shard, as a user starts them on loopback with the account backend:
+        // the attacker walks up to the victim and swings its sword, which follows its hand by forces; the shard
+        // confirms the hits and their damage, the victim's own peer sees its health drop, then its death and the
+        // death screen, and five seconds later a new life with full health, all its limbs and both weapons holstered.
         [Fact]
-        public void ScriptedAttackerWoundsAndKillsTheVictimWhoRespawnsWhole()
+        public void TheAttackersSwordWoundsAndKillsTheVictimWhoRespawnsWhole()
         {
-            int port = GameProcess.FreePort();
-            using var shard = new GameProcess($"-server -batchmode -noDummy -port {port}");
+            int port = GameProcess.FreePort(), backendPort = GameProcess.FreePort();
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "alsato-sword-" + System.Guid.NewGuid().ToString("N"));
+            using var backend = new GameProcess($"--port {backendPort} --data {data}.json --serverKey swordkey", "AlsaTo.Backend.dll");
+            Assert.NotNull(backend.WaitFor("[Backend] listening"));
+            string room = $"-batchmode -port {port} -backend http://127.0.0.1:{backendPort}";
+            using var shard = new GameProcess($"-server -shard 1 -serverKey swordkey {room}");
             Assert.NotNull(shard.WaitFor($"listening on port {port}", 60));
-            using var victimProcess = new GameProcess($"-connect 127.0.0.1 -batchmode -port {port}");
-            Assert.NotNull(shard.WaitFor("for client 1 in slot 0", 60));
 
-            FieldInfo args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
-            object saved = args.GetValue(null);
-            args.SetValue(null, new[] { "game", "-connect", "127.0.0.1", "-port", port.ToString(), "-batchmode" });
-            try
-            {
-                EngineLoop.Boot(GameScene.Build);
-                NetworkPlayer victim = null;
-                Assert.True(Pump(() => (victim = Other()) != null && NetworkPlayer.Local != null && NetworkPlayer.Local.Items.Count == 2, 20));
-                NetworkPlayer me = NetworkPlayer.Local;
-                SmokeTest.ConfigureLocalSource(me.scripted);
-                int hitsBefore = CombatFeedback.HitCount;
+            string player = $"-connect 127.0.0.1 -shards 1 {room}";
+            // The attacker joins some seconds after it is signed in, so the victim has slot 0.
+            using var victim = new GameProcess($"{player} -smoketest victim -profile v -prefs {data}-v.prefs");
+            using var attacker = new GameProcess($"{player} -smoketest attacker -profile a -prefs {data}-a.prefs");
+            Assert.Contains("Smoke Victim", shard.WaitFor("in slot 0: sword + shield", 60));
+            Assert.Contains("Smoke Attacker", shard.WaitFor("in slot 1: sword + shield", 60));
 
-                // The sword leaves the holster for the hand, and swings with it.
-                SwordPhysicsFollower follower = me.Primary.follower;
-                Assert.True(Pump(() => follower.IsHeld && follower.Separation < 0.05f, 5));
-                Assert.True(Pump(() => me.Primary.body.linearVelocity.magnitude > 4f && follower.Separation < 0.3f, 15));
-
-                var clock = Stopwatch.StartNew();
-                Assert.True(Pump(() => victim.IsDead, 40), shard.Output);
-                double diedAt = clock.Elapsed.TotalSeconds;
-                Assert.True(CombatFeedback.HitCount > hitsBefore);
-                Assert.Equal(victim.NetworkObjectId, CombatFeedback.LastHit.victimObjectId);
-                Assert.Matches(new Regex(@"\[AlsaTo\] HIT Player2 -> Player1: Sword \w+ \w+ .* dmg=[1-9]"), shard.Output);
-                Assert.Contains(", killed by ", victimProcess.WaitFor("[AlsaTo] DEATH Guest: ", 5));
-
-                Assert.True(Pump(() => !victim.IsDead, 8));
-                Assert.InRange(clock.Elapsed.TotalSeconds - diedAt, 4.5, 6.5);
-                Assert.NotNull(victimProcess.WaitFor("[AlsaTo] RESPAWN Guest (life 2)", 5));
-                Assert.True(Pump(() => victim.Health.Value.health == victim.Health.Value.maxHealth, 1));
-                Assert.False(victim.Dismember.Value.Any);
-                Assert.Equal(2, victim.Items.Count);
-                Assert.All(victim.Items, item => Assert.Equal(Hand.None, item.ViewHeldHand));
-            }
-            finally
-            {
-                GameNetwork.Instance?.Leave();
-                EngineLoop.Reset();
-                args.SetValue(null, saved);
-            }
-        }
-
-        static NetworkPlayer Other()
-        {
-            foreach (NetworkPlayer p in NetworkPlayer.All)
-                if (!p.IsOwner && p.HasDisplayPose) return p;
-            return null;
-        }
-
-        static bool Pump(System.Func<bool> done, double seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
-            {
-                EngineLoop.Frame(0.02f);
-                if (done()) return true;
-                Thread.Sleep(20);
-            }
-            return false;
+            Assert.NotNull(victim.WaitFor("SMOKE: took server-confirmed damage", 40));
+            Assert.Matches(new Regex(@"Sword \w+ \w+ .* dmg=\d+\.\d bleed=.* hp=\d"), shard.WaitFor("[AlsaTo] HIT Player2 -> Player1: ", 5));
+            Assert.NotNull(victim.WaitFor("SMOKE: death 1 confirmed", 40));
+            Assert.Contains("killed by", shard.WaitFor("[AlsaTo] DEATH Player1: "));
+            Assert.NotNull(victim.WaitFor("SMOKE: respawned automatically", 10));
+            Assert.NotNull(victim.WaitFor("SMOKE: respawn restored full health, limbs", 5));
+            Assert.DoesNotContain("SMOKE FAIL", victim.Output + attacker.Output);
         }
     }
 }
