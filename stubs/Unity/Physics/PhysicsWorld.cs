@@ -52,7 +52,7 @@ namespace UnityEngine
         {
             public bool angular;
             public Vector3 axis;
-            public float k, bias, gamma, lambda, lo, hi;
+            public float bias, gamma, lambda, lo, hi;
         }
 
         // ---------------------------------------------------------------- registry
@@ -174,10 +174,14 @@ namespace UnityEngine
                 // Its velocity is the motion it makes this step (a target) or made since the last (moved by hand).
                 b.m_Solve = false;
                 Vector3 v = Vector3.zero, w = Vector3.zero;
+                // A jump of a metre or more is a teleport, whether moved to a target or by hand: it pushes nothing.
                 if (b.m_TargetPosition.HasValue || b.m_TargetRotation.HasValue)
                 {
-                    v = ((b.m_TargetPosition ?? pos) - pos) / dt;
-                    w = AngularVelocity(rot, b.m_TargetRotation ?? rot, dt);
+                    if (((b.m_TargetPosition ?? pos) - pos).sqrMagnitude < 1f)
+                    {
+                        v = ((b.m_TargetPosition ?? pos) - pos) / dt;
+                        w = AngularVelocity(rot, b.m_TargetRotation ?? rot, dt);
+                    }
                 }
                 else if (b.m_HasPrev && (pos - b.m_PrevPosition).sqrMagnitude < 1f)
                 {
@@ -627,7 +631,7 @@ namespace UnityEngine
         {
             float k = angular ? KAngular(jr.a, axis) + KAngular(jr.b, axis) : K(jr.a, jr.rA, axis) + K(jr.b, jr.rB, axis);
             if (k > 0f)
-                jr.rows.Add(new Row { angular = angular, axis = axis, k = k, bias = bias, gamma = gamma, lo = lo, hi = hi });
+                jr.rows.Add(new Row { angular = angular, axis = axis, bias = bias, gamma = gamma, lo = lo, hi = hi });
         }
 
         /// <summary>A spring-damper pulling the error to zero, solved implicitly (soft constraint), capped at maximumForce.</summary>
@@ -644,10 +648,12 @@ namespace UnityEngine
         {
             foreach (Row r in jr.rows)
             {
+                // A body a contact woke after the rows were made is solved too: its mass counts, or the row overshoots.
+                float k = r.angular ? KAngular(jr.a, r.axis) + KAngular(jr.b, r.axis) : K(jr.a, jr.rA, r.axis) + K(jr.b, jr.rB, r.axis);
                 float jv = r.angular
                     ? Vector3.Dot(r.axis, (jr.a.m_SW) - (jr.b != null ? jr.b.m_SW : Vector3.zero))
                     : Vector3.Dot(r.axis, Vel(jr.a, jr.rA) - Vel(jr.b, jr.rB));
-                float lambda = Mathf.Clamp(r.lambda - (jv + r.bias + r.gamma * r.lambda) / (r.k + r.gamma), r.lo, r.hi);
+                float lambda = Mathf.Clamp(r.lambda - (jv + r.bias + r.gamma * r.lambda) / (k + r.gamma), r.lo, r.hi);
                 Vector3 impulse = r.axis * (lambda - r.lambda);
                 r.lambda = lambda;
                 if (r.angular)
