@@ -50,6 +50,8 @@ namespace AlsaTo.Net
         private void RelayStateRpc(PropSample s, RpcParams rpcParams)
         {
             if (IsServer || Simulates) return;
+            if (!m_Remote.HasData)
+                Debug.Log($"[AlsaTo] {name} moved by client {OwnerClientId}, at ({s.position.x:F1}, {s.position.y:F1}, {s.position.z:F1})");
             m_Remote.Add(s);
             NetClock.ObserveRemoteSample(s.time);
             m_Remote.Prune(NetClock.Now - GameConfig.Instance.net.historySeconds);
