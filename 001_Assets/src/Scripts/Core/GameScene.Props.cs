@@ -38,9 +38,9 @@ namespace AlsaTo.Core
         }
 
         /// <summary>
-        /// A loose wooden thing of the given shape (a cube or a cylinder), size (m), mass (kg) and break impulse (N s, 0: it
-        /// does not break), on the Prop layer. The NetworkProp comes before the PhysProp so that a
-        /// throw's hit reaches the server before the break it causes.
+        /// A loose wooden thing of the given shape (a cube or a cylinder), size (m), mass (kg) and
+        /// break impulse (N s, 0: it does not break), on the Prop layer. The NetworkProp comes before
+        /// the PhysProp so that a throw's hit reaches the server before the break it causes.
         /// </summary>
         static GameObject PropPrefab(string name, PrimitiveType shape, Vector3 size, string title, float mass, float breakImpulse)
         {

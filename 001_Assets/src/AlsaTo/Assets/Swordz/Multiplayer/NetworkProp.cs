@@ -407,7 +407,7 @@ namespace AlsaTo.Net
             // A prop left held by someone who is no longer around is given back.
             var h = Hold.Value;
             if (h.holder == 0) return;
-            bool stale = OwnerClientId == NetworkManager.ServerClientId;
+            bool stale = OwnerClientId == NetworkManager.ServerClientId && !IsHost;
             if (!stale)
             {
                 var body = NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(h.holder, out var no) ? no : null;
