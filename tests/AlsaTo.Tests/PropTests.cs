@@ -1,10 +1,11 @@
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using AlsaTo.Accounts;
 using AlsaTo.Core;
 using AlsaTo.Net;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -12,29 +13,40 @@ namespace AlsaTo.Tests
 {
     public class PropTests
     {
-        // A shard sets the room's props out and a guest stands in it (processes); this test is a second
-        // guest. It sees every prop where the shard put it, takes the nearest crate over and tosses it
-        // (the other guest sees it move), throws it at the other guest's head (the shard hurts them,
-        // which this guest sees), and the crate, broken by the blow, goes to boards and is despawned.
+        // A shard sets the room's props out and a player stands in it (processes, with the account
+        // backend); this test is a second player, signed in and quick-joined. It sees every prop where
+        // the shard put it, takes the nearest crate over and tosses it (the other player sees it move),
+        // throws it at the other player's head (the shard hurts them, which this player sees), and the
+        // crate, broken by the blow, goes to boards and is despawned.
         [Fact]
         public void RoomPropsAreSetOutTakenOverThrownAndBroken()
         {
-            int port = GameProcess.FreePort();
-            string room = $"-batchmode -port {port}";
-            using var shard = new GameProcess($"-server -shard 1 {room}");
+            int port = GameProcess.FreePort(), backendPort = GameProcess.FreePort();
+            string data = Path.Combine(Path.GetTempPath(), "alsato-props-" + System.Guid.NewGuid().ToString("N"));
+            using var backend = new GameProcess($"--port {backendPort} --data {data}.json --serverKey propkey", "AlsaTo.Backend.dll");
+            Assert.NotNull(backend.WaitFor("[Backend] listening"));
+            string url = "http://127.0.0.1:" + backendPort;
+            using var shard = new GameProcess($"-server -batchmode -shard 1 -port {port} -serverKey propkey -backend {url}");
             Assert.NotNull(shard.WaitFor("[AlsaTo] 3 loose things set out in the room", 60));
-            using var victim = new GameProcess($"-connect 127.0.0.1 -shards 1 {room}");
-            Assert.NotNull(shard.WaitFor("for client 1 in slot 0", 60));
+            using var victim = new GameProcess($"-batchmode -smoketest victim -connect 127.0.0.1:{port} -shards 1 -prefs {data}.prefs -backend {url}");
+            Assert.NotNull(shard.WaitFor("for client 1 in slot 0", 90));
 
             FieldInfo args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
             object saved = args.GetValue(null);
-            args.SetValue(null, new[] { "game", "-connect", "127.0.0.1", "-shards", "1", "-port", port.ToString() });
+            args.SetValue(null, new[] { "game", "-backend", url, "-profile", Path.GetFileName(data), "-nosplash", "-shards", "1" });
             try
             {
                 EngineLoop.Boot(GameScene.Build);
+                var accounts = AccountService.Instance;
+                Assert.True(Pump(() => accounts.Current == AccountService.State.NeedsOnboarding && !accounts.Busy, 20));
+                accounts.CompleteOnboarding("Prop Thrower", "snap45", "male");
+                Assert.True(Pump(() => accounts.Current == AccountService.State.Ready && !accounts.Busy, 20));
+                GameNetwork.Instance.ServerAddress = "127.0.0.1:" + port;
+                GameNetwork.Instance.JoinRoom(0);
+
                 PropSpawner.Entry[] entries = Object.FindFirstObjectByType<PropSpawner>().entries;
                 Assert.True(Pump(() => NetworkProp.All.Count == entries.Length && Other() != null &&
-                    NetworkPlayer.Local != null && NetworkPlayer.Local.HasDisplayPose, 20));
+                    NetworkPlayer.Local != null && NetworkPlayer.Local.HasDisplayPose, 30));
                 foreach (NetworkProp p in NetworkProp.All)
                     Assert.Contains(entries, e => (e.position - p.transform.position).sqrMagnitude < 0.0001f);
 
@@ -50,22 +62,25 @@ namespace AlsaTo.Tests
 
                 NetworkPlayer target = Other();
                 Vector3 at = target.DisplayPose.headPos;
-                // Carried up to them and held still a moment, as a hand would, then thrown.
-                Vector3 from = at + new Vector3(0f, 0.3f, 0f) + (head - at).normalized * 1.2f;
+                // Carried up to their face and held still a moment, as a hand would, then thrown.
+                Vector3 from = at + Quaternion.Euler(0f, target.DisplayPose.torsoYaw, 0f) * new Vector3(0f, 0f, 1.2f);
                 Pump(() => { body.position = from; body.linearVelocity = Vector3.zero; return false; }, 0.5);
                 body.linearVelocity = (at - from).normalized * 9f;
                 float health = target.Health.Value.health;
-                Assert.True(Pump(() => shard.Output.Contains("[AlsaTo] HIT Player -> Player: Prop"), 5));
+                Assert.True(Pump(() => shard.Output.Contains(": Prop Flat "), 5), shard.Output);
                 Assert.True(Pump(() => target.Health.Value.health < health, 3));
 
                 Assert.True(Pump(() => crate == null, 3));
-                Assert.Equal(6, Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Count(b => b.name.EndsWith("_Board")));
+                string[] boards = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Select(b => b.name).Where(n => n.EndsWith("_Board")).ToArray();
+                Assert.True(boards.Length == 6, string.Join(", ", boards));
             }
             finally
             {
                 GameNetwork.Instance?.Leave();
                 EngineLoop.Reset();
                 args.SetValue(null, saved);
+                File.Delete(data + ".json");
+                File.Delete(data + ".prefs");
             }
         }
 
