@@ -143,7 +143,7 @@ namespace AlsaTo.Core
             trigger.radius = 0.08f;
             GameObject g = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             g.name = "Ghost";
-            Object.Destroy(g.GetComponent<Collider>());
+            Object.DestroyImmediate(g.GetComponent<Collider>());
             g.transform.SetParent(c, false);
             g.transform.localScale = Vector3.one * 0.09f;
             ghost = g.GetComponent<MeshRenderer>();
@@ -421,7 +421,7 @@ namespace AlsaTo.Core
                 float h = char.IsUpper(word[i]) || word[i] == 'l' ? 0.3f : 0.2f;
                 GameObject letter = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 letter.name = word[i].ToString();
-                Object.Destroy(letter.GetComponent<Collider>());
+                Object.DestroyImmediate(letter.GetComponent<Collider>());
                 letter.layer = Layers.Overlay;
                 letter.transform.SetParent(logo, false);
                 letter.transform.localPosition = new Vector3(x, h * 0.5f, 0f);
@@ -433,7 +433,7 @@ namespace AlsaTo.Core
 
             GameObject fish = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             fish.name = "Fish";
-            Object.Destroy(fish.GetComponent<Collider>());
+            Object.DestroyImmediate(fish.GetComponent<Collider>());
             fish.layer = Layers.Overlay;
             fish.transform.SetParent(logo, false);
             fish.transform.localPosition = new Vector3(0f, 0.15f, 0f);
@@ -533,7 +533,7 @@ namespace AlsaTo.Core
             slider.fillBar = LobbyCard(go.transform, "Fill", 0f, 0f, slider.width, 0.012f, -0.001f);
             GameObject knob = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             knob.name = "Knob";
-            Object.Destroy(knob.GetComponent<Collider>());
+            Object.DestroyImmediate(knob.GetComponent<Collider>());
             knob.transform.SetParent(go.transform, false);
             knob.transform.localScale = Vector3.one * 0.03f;
             slider.knob = knob.transform;
