@@ -231,7 +231,8 @@ namespace AlsaTo.Tests
             Assert.DoesNotContain("Exception", game.Errors);
         }
 
-        // The profile board's name change goes through its keyboard; its body button switches the account's body.
+        // The profile board's name change goes through its keyboard, which takes no name shorter than three; its
+        // body button switches the account's body.
         [Fact]
         public void TheProfileBoardRenamesAndSwitchesTheBody()
         {
@@ -244,15 +245,19 @@ namespace AlsaTo.Tests
             Assert.True(board.keyboard.gameObject.activeInHierarchy);
             Assert.False(board.record.activeSelf);
             Assert.Equal("Profile Tester", board.keyboard.Text);
-            for (int i = 0; i < "Tester".Length; i++)
+            for (int i = 0; i < "Profile Tester".Length; i++)
                 board.keyboard.backspace.Press();
-            foreach (char c in "kai")
+            foreach (char c in "ka")
                 board.keyboard.keys.Single(k => k.value == c.ToString()).button.Press();
-            Assert.Equal("Profile Kai", board.keyboard.Text);
+            // Two characters are no name: done does nothing yet.
             Press(game, board.keyboard.done);
-            Assert.True(game.Pump(() => Accounts.Profile.displayName == "Profile Kai" && !Accounts.Busy), Accounts.Message);
+            Assert.True(board.keyboard.gameObject.activeSelf);
+            board.keyboard.keys.Single(k => k.value == "i").button.Press();
+            Assert.Equal("Kai", board.keyboard.Text);
+            Press(game, board.keyboard.done);
+            Assert.True(game.Pump(() => Accounts.Profile.displayName == "Kai" && !Accounts.Busy), Accounts.Message);
             Assert.True(board.record.activeSelf);
-            Assert.Equal("Name changed to Profile Kai", Accounts.Message);
+            Assert.Equal("Name changed to Kai", Accounts.Message);
 
             Press(game, board.bodyButton);
             Assert.True(game.Pump(() => Accounts.Profile.body == "female" && !Accounts.Busy), Accounts.Message);
