@@ -119,11 +119,19 @@ namespace AlsaTo.Tests
         Game ReadyPlayer(string name, params string[] more)
         {
             var game = new Game(new[] { "-backend", m_Backend.Url, "-profile", "lobby-" + Guid.NewGuid().ToString("N"), "-nosplash" }.Concat(more).ToArray());
-            Assert.True(game.Pump(() => Accounts.Current == AccountService.State.NeedsOnboarding && !Accounts.Busy), Accounts.Message);
-            Accounts.CompleteOnboarding(name, "snap45", "male");
-            Assert.True(game.Pump(() => Accounts.Current == AccountService.State.Ready && !Accounts.Busy), Accounts.Message);
-            game.Frames(20);
-            return game;
+            try
+            {
+                Assert.True(game.Pump(() => Accounts.Current == AccountService.State.NeedsOnboarding && !Accounts.Busy), Accounts.Message);
+                Accounts.CompleteOnboarding(name, "snap45", "male");
+                Assert.True(game.Pump(() => Accounts.Current == AccountService.State.Ready && !Accounts.Busy), Accounts.Message);
+                game.Frames(20);
+                return game;
+            }
+            catch
+            {
+                game.Dispose();
+                throw;
+            }
         }
 
         static void Tab(Game game, string page)
