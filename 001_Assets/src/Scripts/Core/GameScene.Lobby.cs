@@ -1,6 +1,5 @@
 using AlsaTo.Accounts;
 using AlsaTo.Body;
-using AlsaTo.Config;
 using AlsaTo.Net;
 using AlsaTo.Phys;
 using AlsaTo.Player;
@@ -36,11 +35,6 @@ namespace AlsaTo.Core
         /// </summary>
         static partial void BuildLobby()
         {
-            // This machine's account server and rooms are on loopback, not at the deployed address.
-            NetConfig net = GameConfig.Instance.net;
-            net.backendUrl = "http://127.0.0.1:8787";
-            net.serverAddress = "127.0.0.1";
-
             new GameObject("AccountService").AddComponent<AccountService>();
 
             LocalPlayerRig rig = BuildRig();
