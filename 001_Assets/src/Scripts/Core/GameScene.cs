@@ -15,6 +15,9 @@ namespace AlsaTo.Core
         {
             GameConfig cfg = GameConfig.CreateDefault();
             cfg.name = GameConfig.ResourcePath;
+            // The rooms and the account backend run on this machine (-connect / -backend point elsewhere).
+            cfg.net.serverAddress = "127.0.0.1";
+            cfg.net.backendUrl = "http://127.0.0.1:8787";
             BuildCatalog(cfg);
             return cfg;
         }
@@ -54,6 +57,7 @@ namespace AlsaTo.Core
             BuildCapture();
             BuildProps(arena.transform);
             BuildDebug();
+            BuildBody(arena.transform);
         }
 
         static partial void BuildNetwork(Transform arena);
@@ -61,6 +65,7 @@ namespace AlsaTo.Core
         static partial void BuildCapture();
         static partial void BuildProps(Transform arena);
         static partial void BuildDebug();
+        static partial void BuildBody(Transform arena);
 
         static void Spawn(Transform parent, string name, int index, bool dummy, Vector3 position)
         {
