@@ -215,6 +215,8 @@ namespace AlsaTo.Net
             if (IsRunning) return;
             m_JoinError = "";
             m_Ticket = null;
+            var mm = ShardMatchmaker.Instance;
+            if (mm != null) mm.Cancel();    // the last try's failure is old news
             var accounts = AccountService.Instance;
             if (accounts == null)
             {
@@ -375,6 +377,8 @@ namespace AlsaTo.Net
             m_Status = string.IsNullOrEmpty(reason) ? $"Lost the connection to {m_ClientIp}:{m_ClientPort}" : reason;
             m_JoinError = m_Status;
             Debug.LogWarning("[AlsaTo] Disconnected: " + m_Status);
+            var mm = ShardMatchmaker.Instance;
+            if (mm != null && mm.HasJoined) mm.Cancel();    // the room is gone: the board browses again
             if (wasIn && LobbyRoom.Instance != null) LobbyRoom.Instance.ReturnPlayer();
         }
     }

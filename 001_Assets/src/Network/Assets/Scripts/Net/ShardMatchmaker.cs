@@ -66,7 +66,7 @@ namespace AlsaTo.Net
             if (m_Run != null) StopCoroutine(m_Run);
             m_Run = null;
             CloseSocket();
-            if (Current != Phase.Connected) Current = Phase.Idle;
+            Current = Phase.Idle;
             HasJoined = false;
         }
 
