@@ -22,8 +22,8 @@ namespace AlsaTo.Tests
 
         // Two shards on consecutive free ports, room 1 holding one player and full at that; a client in this
         // process that knows of three rooms browses them, is told room 3 did not answer and room 1 is full,
-        // quick-joins room 2, leaves back to the lobby room with the connection shut down, and joins room 2
-        // by number.
+        // quick-joins room 2, leaves back to the lobby room with the connection shut down, joins room 2 by
+        // number, and is back in the lobby, browsing again, when that shard goes away.
         [Fact]
         public void ClientBrowsesTwoShardsJoinsByRuleAndNumberAndLeavesToTheLobby()
         {
