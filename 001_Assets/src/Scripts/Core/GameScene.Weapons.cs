@@ -59,6 +59,7 @@ namespace AlsaTo.Core
                     manager.AddNetworkPrefab(entries[i].prefab);
                 }
             }
+            BuildRanged(manager, cfg);
         }
 
         /// <summary>

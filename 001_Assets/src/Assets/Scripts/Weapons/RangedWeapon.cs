@@ -443,7 +443,7 @@ namespace AlsaTo.Weapons
                         return $"draw too short ({draw:F2} m)";
                     if (off > 0.22f) return $"hand off the draw line ({off:F2} m)";
                     m_SvLastShot = r.t1;
-                    sc.LaunchProjectile(item, muzzle, vel, r.t1, r.shotId, crossbow: false);
+                    sc.LaunchProjectile(item, muzzle, vel, r.t1, r.shotId, bolt: false);
                     return null;
 
                 case RequestKind.Cock:
@@ -475,7 +475,7 @@ namespace AlsaTo.Weapons
                     m_SvCocked = m_SvLoaded = false;
                     m_SvLastShot = r.t1;
                     Ballistics.CrossbowShot(d, w, out var origin, out var v);
-                    sc.LaunchProjectile(item, origin, v, r.t1, r.shotId, crossbow: true);
+                    sc.LaunchProjectile(item, origin, v, r.t1, r.shotId, bolt: true);
                     return null;
 
                 default:
