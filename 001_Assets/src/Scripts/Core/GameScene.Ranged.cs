@@ -53,6 +53,7 @@ namespace AlsaTo.Core
             d.guardWidth = 0f;
             d.overrideGrip = true;
             d.gripEuler = new Vector3(90f, 0f, 0f);
+            d.fireCooldown = 1f;
             if (kind == ItemKind.Bow)
             {
                 d.description = "Longbow: reach over the shoulder for an arrow, nock it, draw and let go.";
@@ -79,7 +80,6 @@ namespace AlsaTo.Core
                 d.centerOfMass = new Vector3(0f, 0.04f, 0.08f);
                 d.inertiaTensor = new Vector3(0.08f, 0.08f, 0.02f);
                 d.maxDraw = 0.3f;
-                d.fireCooldown = 1f;
                 d.projectileMass = 0.06f;
                 d.projectileRadius = 0.006f;
                 d.projectileLength = 0.35f;
