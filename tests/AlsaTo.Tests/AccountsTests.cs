@@ -55,6 +55,9 @@ namespace AlsaTo.Tests
             return false;
         }
 
+        // A device signs in and is set up through the game's BackendClient; the shard (ServerAccounts.Admit, as the
+        // approval calls it) admits its ticket once and refuses it replayed, expired or signed with another key, each
+        // with the reason; with a key it admits no guest unless -allowGuests, without one it admits everyone as a guest.
         [Fact]
         public void DeviceSignInOnboardingAndATicketTheShardAdmitsOnce()
         {
