@@ -20,9 +20,10 @@ namespace AlsaTo.Tests
     {
         // The host's own fighter is drawn as the procedural mannequin: its parts hang on the skeleton's bones
         // under the names the mannequin gives them and stand where the solved pose puts them; the training
-        // dummy beside the arena stands as a ragdoll held up, and a hard blow knocks it down.
+        // dummy beside the arena stands as a ragdoll held up, a hard blow knocks it down, it lies still where it
+        // fell till its down time is up, and gets back up.
         [Fact]
-        public void FighterIsBuiltOnItsSkeletonAndTheDummyStandsTillKnockedDown()
+        public void FighterIsBuiltOnItsSkeletonAndTheDummyIsKnockedDownAndGetsUp()
         {
             Host(me =>
             {
@@ -47,6 +48,9 @@ namespace AlsaTo.Tests
                 Assert.True(dummy.Down);
                 Assert.True(Pump(() => HeadHeight(dummy) < 0.6f, 3), dummy.Report());
                 Assert.Equal(0, Corpse.Count);
+                Assert.True(Pump(() => !dummy.Down, 6), dummy.Report());
+                Assert.True(HeadHeight(dummy) < 0.6f && FastestPart(dummy) < 0.1f, dummy.Report());
+                Assert.True(Pump(() => HeadHeight(dummy) > 1.4f, 3), dummy.Report());
             });
         }
 
@@ -120,6 +124,8 @@ namespace AlsaTo.Tests
                 gore.corpseLifetime = 1f;
                 try
                 {
+                    // Standing where it spawned first: killed while its body still slides there, the ragdoll is stretched.
+                    Pump(() => false, 1.2f);
                     Vector3 chest = me.avatar.bones[(int)Bone.Chest].position;
                     GameSession.Instance.Kill(me, new FatalWound
                     {
@@ -143,6 +149,8 @@ namespace AlsaTo.Tests
         }
 
         static float HeadHeight(TrainingDummy d) => float.Parse(Regex.Match(d.Report(), @"head (-?[\d.]+) m").Groups[1].Value, CultureInfo.InvariantCulture);
+
+        static float FastestPart(TrainingDummy d) => float.Parse(Regex.Match(d.Report(), @"fastest part (-?[\d.]+) m/s").Groups[1].Value, CultureInfo.InvariantCulture);
 
         static Transform Part(Transform bone, string name) => bone.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 

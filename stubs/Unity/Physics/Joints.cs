@@ -1,6 +1,6 @@
 // Part of the Unity engine stand-in: joints. PhysicsWorld holds each joint's anchors together (a point lock, a
 // distance limit or a spring drive per the motions set), holds a locked relative rotation, runs the slerp drive,
-// and breaks the joint past breakForce/breakTorque (OnJointBreak, then the joint is destroyed).
+// holds a character joint's twist and swing limits, and breaks the joint past breakForce/breakTorque (OnJointBreak, then the joint is destroyed).
 using System;
 
 namespace UnityEngine
@@ -52,7 +52,7 @@ namespace UnityEngine
         internal override void OnDetached() => PhysicsWorld.Remove(this);
     }
 
-    /// <summary>A ball joint; the twist and swing limits are kept but not enforced by the stand-in.</summary>
+    /// <summary>A ball joint whose twist and swings are held within their limits (in degrees from the configured pose).</summary>
     public class CharacterJoint : Joint
     {
         public Vector3 swingAxis { get; set; } = Vector3.up;

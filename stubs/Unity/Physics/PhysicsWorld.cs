@@ -4,7 +4,11 @@
 // 2. Contacts: collider pairs whose bounds meet (sort and sweep on x), filtered by the layer matrix,
 //    IgnoreCollision, shared bodies and joints; contact points from the colliders' signed distances, with a
 //    speculative margin so fast bodies don't tunnel.
-// 3. Sequential impulses over contacts (restitution, friction, penetration bias) and joints.
+// 3. Sequential impulses over joints and contacts (restitution, friction); then the position errors (penetration,
+//    joints drifted apart or past their limits) are solved apart into pseudo velocities that move the poses this
+//    step only, so a correction never stays in the bodies as motion (split impulses).
+//    Bodies held by joints or touching each other form islands that wake and sleep as one; the wakes are
+//    settled before any solver row is built.
 // 4. Velocities into the poses (parents first), kinematic targets, joint projection, sleep.
 // 5. Messages: OnCollisionEnter/Stay/Exit, OnTriggerEnter/Stay/Exit, OnJointBreak.
 using System;
@@ -26,7 +30,7 @@ namespace UnityEngine
         sealed class Point
         {
             public Vector3 p, n, rA, rB, jt;
-            public float sep, kN, target, jn;
+            public float sep, kN, target, push, jn, jp;
         }
 
         sealed class Pair
@@ -52,7 +56,8 @@ namespace UnityEngine
         {
             public bool angular;
             public Vector3 axis;
-            public float k, bias, gamma, lambda, lo, hi;
+            public float k, bias, gamma, lambda, lo, hi, lambdaPush;
+            public float? push;
         }
 
         // ---------------------------------------------------------------- registry
@@ -111,8 +116,12 @@ namespace UnityEngine
             foreach (Rigidbody b in bodies)
                 BeginBody(b, dt);
 
-            var joints = PrepareJoints(dt);
+            var joints = GatherJoints();
             var pairs = FindPairs(colliders, dt);
+            var islands = Islands(bodies, joints, pairs, dt);
+            joints.RemoveAll(j => !j.a.m_Solve && (j.b == null || !j.b.m_Solve));
+            foreach (JointRows j in joints)
+                PrepareJoint(j, dt);
             foreach (Pair p in pairs)
                 if (!p.trigger)
                     PrepareContacts(p, dt);
@@ -130,6 +139,14 @@ namespace UnityEngine
                     if (!p.trigger)
                         SolveContacts(p);
             }
+            for (int i = 0; i < iterations; i++)
+            {
+                foreach (JointRows j in joints)
+                    PushJoint(j);
+                foreach (Pair p in pairs)
+                    if (!p.trigger)
+                        PushContacts(p);
+            }
 
             var broken = new List<(Joint, float)>();
             foreach (JointRows j in joints)
@@ -143,6 +160,7 @@ namespace UnityEngine
             }
 
             Integrate(bodies, dt);
+            Sleep(islands);
             Project(joints);
             Messages(pairs);
             foreach (var (joint, force) in broken)
@@ -158,6 +176,7 @@ namespace UnityEngine
             Vector3 pos = t.position;
             Quaternion rot = t.rotation;
             b.m_StartRotation = rot;
+            b.m_PV = b.m_PW = Vector3.zero;
             b.m_Depth = 0;
             for (Transform p = t.parent; p != null; p = p.parent)
                 b.m_Depth++;
@@ -288,16 +307,6 @@ namespace UnityEngine
             if (p.points.Count == 0)
                 return null;
 
-            bool awakeA = Dynamic(ra) && !ra.m_Sleeping, awakeB = Dynamic(rb) && !rb.m_Sleeping;
-            bool moverA = Mover(ra), moverB = Mover(rb);
-            if (!awakeA && !awakeB && !moverA && !moverB)
-            {
-                p.asleep = true;
-                return p;
-            }
-            if (moverB && Dynamic(ra) && ra.m_Sleeping) Wake(ra);
-            if (moverA && Dynamic(rb) && rb.m_Sleeping) Wake(rb);
-
             PhysicsMaterial ma = a.sharedMaterial, mb = b.sharedMaterial;
             p.friction = PhysicsMaterial.Combine(ma != null ? ma.dynamicFriction : 0.6f, mb != null ? mb.dynamicFriction : 0.6f,
                 ma != null ? ma.frictionCombine : 0, mb != null ? mb.frictionCombine : 0);
@@ -306,17 +315,92 @@ namespace UnityEngine
             return p;
         }
 
-        /// <summary>A body that wakes what it touches: a kinematic one moving, a dynamic one not settling.</summary>
-        static bool Mover(Rigidbody b) =>
-            b != null && (b.isKinematic ? b.m_SV != Vector3.zero || b.m_SW != Vector3.zero : !b.m_Sleeping && b.m_SleepTime == 0f);
+        /// <summary>A kinematic body moving: it wakes what it touches.</summary>
+        static bool Mover(Rigidbody b) => b != null && b.isKinematic && (b.m_SV != Vector3.zero || b.m_SW != Vector3.zero);
 
         static float Reach(Rigidbody b, Collider c) => b == null ? 0f : b.m_SV.magnitude + b.m_SW.magnitude * c.m_Shape.Extents.magnitude;
 
-        static void Wake(Rigidbody b)
+        static void Wake(Rigidbody b, float dt)
         {
             b.WakeUp();
             b.m_Solve = true;
-            b.m_SV = b.m_SW = Vector3.zero;
+            b.m_SV = b.useGravity ? Physics.gravity * dt : Vector3.zero;
+            b.m_SW = Vector3.zero;
+        }
+
+        // ---------------------------------------------------------------- islands
+
+        /// <summary>
+        /// Groups the dynamic bodies held together by joints or touching each other. An island with an awake member,
+        /// or touched by a moving kinematic body, is woken whole (a sleeping part would hold its awake neighbours
+        /// like a wall); pairs between bodies still asleep are skipped by the solver.
+        /// </summary>
+        static List<List<Rigidbody>> Islands(List<Rigidbody> bodies, List<JointRows> joints, List<Pair> pairs, float dt)
+        {
+            var root = new int[bodies.Count];
+            var woken = new bool[bodies.Count];
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                root[i] = i;
+                bodies[i].m_Island = i;
+            }
+            int Find(int i)
+            {
+                while (root[i] != i)
+                    i = root[i] = root[root[i]];
+                return i;
+            }
+            void Link(Rigidbody a, Rigidbody b)
+            {
+                if (Dynamic(a) && Dynamic(b))
+                    root[Find(a.m_Island)] = Find(b.m_Island);
+                else if (Dynamic(a) && Mover(b))
+                    woken[a.m_Island] = true;
+                else if (Dynamic(b) && Mover(a))
+                    woken[b.m_Island] = true;
+            }
+            foreach (JointRows j in joints)
+                Link(j.a, j.b);
+            foreach (Pair p in pairs)
+                if (!p.trigger)
+                    Link(p.ra, p.rb);
+
+            var groups = new Dictionary<int, List<Rigidbody>>();
+            var awake = new HashSet<int>();
+            for (int i = 0; i < bodies.Count; i++)
+            {
+                Rigidbody b = bodies[i];
+                if (!Dynamic(b))
+                    continue;
+                int r = Find(i);
+                if (!groups.TryGetValue(r, out List<Rigidbody> group))
+                    groups[r] = group = new List<Rigidbody>();
+                group.Add(b);
+                if (b.m_Solve || woken[i])
+                    awake.Add(r);
+            }
+            foreach (int r in awake)
+                foreach (Rigidbody b in groups[r])
+                    if (!b.m_Solve)
+                        Wake(b, dt);
+            foreach (Pair p in pairs)
+                p.asleep = !p.trigger && !(Dynamic(p.ra) && p.ra.m_Solve) && !(Dynamic(p.rb) && p.rb.m_Solve);
+            return new List<List<Rigidbody>>(groups.Values);
+        }
+
+        /// <summary>An island goes to sleep once every body in it has stayed still long enough.</summary>
+        static void Sleep(List<List<Rigidbody>> islands)
+        {
+            foreach (List<Rigidbody> island in islands)
+            {
+                if (!island.TrueForAll(b => b.m_Solve && b.m_SleepTime >= k_SleepDelay))
+                    continue;
+                foreach (Rigidbody b in island)
+                {
+                    b.m_Sleeping = true;
+                    b.m_Velocity = b.m_AngularVelocity = Vector3.zero;
+                }
+            }
         }
 
         /// <summary>Contact points between two shapes, normals pointing from b to a, deepest first.</summary>
@@ -445,6 +529,8 @@ namespace UnityEngine
 
         static Vector3 Vel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_SV + Vector3.Cross(b.m_SW, r);
 
+        static Vector3 PushVel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_PV + Vector3.Cross(b.m_PW, r);
+
         static float K(Rigidbody b, Vector3 r, Vector3 n) =>
             b == null || !b.m_Solve ? 0f : b.m_InvMass + Vector3.Dot(Vector3.Cross(b.InvI(Vector3.Cross(r, n)), r), n);
 
@@ -462,6 +548,15 @@ namespace UnityEngine
         {
             if (b != null && b.m_Solve)
                 b.m_SW += b.InvI(impulse);
+        }
+
+        static void ApplyPush(Rigidbody b, Vector3 impulse, Vector3 r, bool angular)
+        {
+            if (b == null || !b.m_Solve)
+                return;
+            if (!angular)
+                b.m_PV += impulse * b.m_InvMass;
+            b.m_PW += b.InvI(angular ? impulse : Vector3.Cross(r, impulse));
         }
 
         static void PrepareContacts(Pair p, float dt)
@@ -486,7 +581,8 @@ namespace UnityEngine
                 if (q.sep > 0f)
                     q.target = vn * dt < -q.sep && bounce > 0f ? bounce : -q.sep / dt;
                 else
-                    q.target = Mathf.Max(bounce, Mathf.Min(k_Baumgarte * (-q.sep - k_Slop) / dt, maxDepen));
+                    q.target = bounce;
+                q.push = Mathf.Min(k_Baumgarte * (-q.sep - k_Slop) / dt, maxDepen);
 
                 // Warm start from the same point last step: resting stacks settle instead of rocking.
                 if (last == null || last.a != p.a)
@@ -537,9 +633,28 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The penetration pushed out through the pseudo velocities.</summary>
+        static void PushContacts(Pair p)
+        {
+            if (p.asleep)
+                return;
+            foreach (Point q in p.points)
+            {
+                if (q.kN <= 0f || q.push <= 0f)
+                    continue;
+                float vn = Vector3.Dot(PushVel(p.ra, q.rA) - PushVel(p.rb, q.rB), q.n);
+                float jp = Mathf.Max(0f, q.jp + (q.push - vn) / q.kN);
+                Vector3 dj = q.n * (jp - q.jp);
+                q.jp = jp;
+                ApplyPush(p.ra, dj, q.rA, false);
+                ApplyPush(p.rb, -dj, q.rB, false);
+            }
+        }
+
         // ---------------------------------------------------------------- joints
 
-        static List<JointRows> PrepareJoints(float dt)
+        /// <summary>The joints to hold this step, configured on their first; the rows come once the islands are woken.</summary>
+        static List<JointRows> GatherJoints()
         {
             s_Jointed.Clear();
             var list = new List<JointRows>();
@@ -561,56 +676,95 @@ namespace UnityEngine
                     j.m_RestRotation = Quaternion.Inverse(qB) * qA;
                     j.m_Configured = true;
                 }
-                Vector3 pB = b != null ? b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
-
-                bool moverA = Mover(a), moverB = Mover(b);
-                if (moverB && Dynamic(a) && a.m_Sleeping) Wake(a);
-                if (moverA && Dynamic(b) && b.m_Sleeping) Wake(b);
-                if (!a.m_Solve && (b == null || !b.m_Solve))
-                    continue;
-
-                var jr = new JointRows { joint = j, a = a, b = b, rA = pA - a.m_Com, rB = b != null ? pB - b.m_Com : Vector3.zero };
-                Vector3 err = pA - pB, limited = Vector3.zero;
-                bool anyLimited = false;
-                for (int i = 0; i < 3; i++)
-                {
-                    var axis = Vector3.zero;
-                    axis[i] = 1f;
-                    axis = qA * axis;
-                    switch (j.LinearMotion(i))
-                    {
-                        case ConfigurableJointMotion.Locked:
-                            AddRow(jr, false, axis, k_JointBaumgarte * Vector3.Dot(err, axis) / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
-                            break;
-                        case ConfigurableJointMotion.Limited:
-                            anyLimited = true;
-                            limited += axis * Vector3.Dot(err, axis);
-                            break;
-                        default:
-                            AddDrive(jr, false, axis, Vector3.Dot(err, axis), j.LinearDrive(i), dt);
-                            break;
-                    }
-                }
-                float dist = limited.magnitude;
-                if (anyLimited && dist > 1e-6f)
-                {
-                    float c = dist - j.LinearLimit;
-                    AddRow(jr, false, limited / dist, (c < 0f ? c : k_JointBaumgarte * c) / dt, 0f, float.NegativeInfinity, 0f);
-                }
-
-                Vector3 rotErr = RotationVector(qA * Quaternion.Inverse(qB * j.m_RestRotation));
-                for (int i = 0; i < 3; i++)
-                {
-                    var axis = Vector3.zero;
-                    axis[i] = 1f;
-                    if (j.AngularMotion == ConfigurableJointMotion.Locked)
-                        AddRow(jr, true, axis, k_JointBaumgarte * rotErr[i] / dt, 0f, float.NegativeInfinity, float.PositiveInfinity);
-                    else
-                        AddDrive(jr, true, axis, rotErr[i], j.AngularDrive, dt);
-                }
-                list.Add(jr);
+                list.Add(new JointRows { joint = j, a = a, b = b });
             }
             return list;
+        }
+
+        static void PrepareJoint(JointRows jr, float dt)
+        {
+            Joint j = jr.joint;
+            Rigidbody a = jr.a, b = jr.b;
+            Vector3 pA = a.transform.TransformPoint(j.anchor);
+            Vector3 pB = b != null ? b.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
+            Quaternion qA = a.transform.rotation, qB = b != null ? b.transform.rotation : Quaternion.identity;
+            jr.rA = pA - a.m_Com;
+            jr.rB = b != null ? pB - b.m_Com : Vector3.zero;
+            Vector3 err = pA - pB, limited = Vector3.zero;
+            bool anyLimited = false;
+            for (int i = 0; i < 3; i++)
+            {
+                var axis = Vector3.zero;
+                axis[i] = 1f;
+                axis = qA * axis;
+                switch (j.LinearMotion(i))
+                {
+                    case ConfigurableJointMotion.Locked:
+                        AddRow(jr, false, axis, 0f, 0f, float.NegativeInfinity, float.PositiveInfinity, k_JointBaumgarte * Vector3.Dot(err, axis) / dt);
+                        break;
+                    case ConfigurableJointMotion.Limited:
+                        anyLimited = true;
+                        limited += axis * Vector3.Dot(err, axis);
+                        break;
+                    default:
+                        AddDrive(jr, false, axis, Vector3.Dot(err, axis), j.LinearDrive(i), dt);
+                        break;
+                }
+            }
+            float dist = limited.magnitude;
+            if (anyLimited && dist > 1e-6f)
+            {
+                float c = dist - j.LinearLimit;
+                AddRow(jr, false, limited / dist, Mathf.Min(c, 0f) / dt, 0f, float.NegativeInfinity, 0f, c > 0f ? k_JointBaumgarte * c / dt : null);
+            }
+
+            Vector3 rotErr = RotationVector(qA * Quaternion.Inverse(qB * j.m_RestRotation));
+            for (int i = 0; i < 3; i++)
+            {
+                var axis = Vector3.zero;
+                axis[i] = 1f;
+                if (j.AngularMotion == ConfigurableJointMotion.Locked)
+                    AddRow(jr, true, axis, 0f, 0f, float.NegativeInfinity, float.PositiveInfinity, k_JointBaumgarte * rotErr[i] / dt);
+                else
+                    AddDrive(jr, true, axis, rotErr[i], j.AngularDrive, dt);
+            }
+            if (j is CharacterJoint cj)
+                AddLimits(jr, cj, qA, qB * j.m_RestRotation, dt);
+        }
+
+        /// <summary>
+        /// A character joint's limits, in degrees from the pose it was configured in: the twist about its axis, and
+        /// the swing of that axis within an elliptical cone, swing1Limit about swingAxis and swing2Limit about the
+        /// axis square to both.
+        /// </summary>
+        static void AddLimits(JointRows jr, CharacterJoint j, Quaternion qA, Quaternion rest, float dt)
+        {
+            Vector3 axis = j.axis.normalized;
+            Quaternion turn = Quaternion.Inverse(rest) * qA;
+            float twist = 2f * Mathf.Atan2(Vector3.Dot(new Vector3(turn.x, turn.y, turn.z), axis), turn.w);
+            if (twist > Mathf.PI)
+                twist -= 2f * Mathf.PI;
+            else if (twist < -Mathf.PI)
+                twist += 2f * Mathf.PI;
+            Vector3 now = qA * axis, was = rest * axis;
+            AddLimit(jr, now, twist, j.highTwistLimit.limit, dt);
+            AddLimit(jr, -now, -twist, -j.lowTwistLimit.limit, dt);
+
+            Vector3 n = Vector3.Cross(was, now);
+            float sin = n.magnitude;
+            if (sin < 1e-6f)
+                return;
+            n /= sin;
+            Vector3 local = Quaternion.Inverse(rest) * n, swing1 = Vector3.ProjectOnPlane(j.swingAxis, axis).normalized;
+            float c1 = Vector3.Dot(local, swing1) / Mathf.Max(j.swing1Limit.limit, 0.1f), c2 = Vector3.Dot(local, Vector3.Cross(axis, swing1)) / Mathf.Max(j.swing2Limit.limit, 0.1f);
+            AddLimit(jr, n, Mathf.Atan2(sin, Vector3.Dot(was, now)), 1f / Mathf.Sqrt(c1 * c1 + c2 * c2), dt);
+        }
+
+        /// <summary>A one-sided row keeping an angle (radians, growing about a world axis) below a limit in degrees.</summary>
+        static void AddLimit(JointRows jr, Vector3 axis, float angle, float limit, float dt)
+        {
+            float over = angle - limit * Mathf.Deg2Rad;
+            AddRow(jr, true, axis, Mathf.Min(over, 0f) / dt, 0f, float.NegativeInfinity, 0f, over > 0f ? k_JointBaumgarte * over / dt : null);
         }
 
         static Vector3 RotationVector(Quaternion q)
@@ -623,11 +777,12 @@ namespace UnityEngine
             return axis * (angle * Mathf.Deg2Rad);
         }
 
-        static void AddRow(JointRows jr, bool angular, Vector3 axis, float bias, float gamma, float lo, float hi)
+        /// <summary>A row held on the velocity (bias: the rate it may close at), and with push, its position error too.</summary>
+        static void AddRow(JointRows jr, bool angular, Vector3 axis, float bias, float gamma, float lo, float hi, float? push = null)
         {
             float k = angular ? KAngular(jr.a, axis) + KAngular(jr.b, axis) : K(jr.a, jr.rA, axis) + K(jr.b, jr.rB, axis);
             if (k > 0f)
-                jr.rows.Add(new Row { angular = angular, axis = axis, k = k, bias = bias, gamma = gamma, lo = lo, hi = hi });
+                jr.rows.Add(new Row { angular = angular, axis = axis, k = k, bias = bias, gamma = gamma, lo = lo, hi = hi, push = push });
         }
 
         /// <summary>A spring-damper pulling the error to zero, solved implicitly (soft constraint), capped at maximumForce.</summary>
@@ -662,6 +817,24 @@ namespace UnityEngine
                     Apply(jr.b, -impulse, jr.rB);
                     jr.linear += impulse;
                 }
+            }
+        }
+
+        /// <summary>The rows' position errors corrected through the pseudo velocities.</summary>
+        static void PushJoint(JointRows jr)
+        {
+            foreach (Row r in jr.rows)
+            {
+                if (!r.push.HasValue)
+                    continue;
+                float jv = r.angular
+                    ? Vector3.Dot(r.axis, jr.a.m_PW - (jr.b != null ? jr.b.m_PW : Vector3.zero))
+                    : Vector3.Dot(r.axis, PushVel(jr.a, jr.rA) - PushVel(jr.b, jr.rB));
+                float lambda = Mathf.Clamp(r.lambdaPush - (jv + r.push.Value) / r.k, r.lo, r.hi);
+                Vector3 impulse = r.axis * (lambda - r.lambdaPush);
+                r.lambdaPush = lambda;
+                ApplyPush(jr.a, impulse, jr.rA, r.angular);
+                ApplyPush(jr.b, -impulse, jr.rB, r.angular);
             }
         }
 
@@ -713,20 +886,16 @@ namespace UnityEngine
                 b.m_Velocity = v;
                 b.m_AngularVelocity = w;
                 Quaternion rot = b.m_StartRotation;
-                float wm = w.magnitude;
+                Vector3 turn = w + b.m_PW;
+                float wm = turn.magnitude;
                 if (wm > 1e-9f)
-                    rot = Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, w / wm) * rot;
-                t.SetPositionAndRotation(b.m_Com + v * dt - rot * b.m_LocalCom, rot);
+                    rot = Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, turn / wm) * rot;
+                t.SetPositionAndRotation(b.m_Com + (v + b.m_PV) * dt - rot * b.m_LocalCom, rot);
 
-                // Sleep once the mass-normalised kinetic energy stays low for a while.
+                // How long the mass-normalised kinetic energy has stayed low (its island sleeps on it).
                 Vector3 wl = b.m_FrameInv * w, iv = b.m_InvInertia;
                 float energy = 0.5f * (v.sqrMagnitude + (wl.x * wl.x / iv.x + wl.y * wl.y / iv.y + wl.z * wl.z / iv.z) * b.m_InvMass);
                 b.m_SleepTime = energy < k_SleepEnergy ? b.m_SleepTime + dt : 0f;
-                if (b.m_SleepTime >= k_SleepDelay)
-                {
-                    b.m_Sleeping = true;
-                    b.m_Velocity = b.m_AngularVelocity = Vector3.zero;
-                }
             }
             foreach (Rigidbody b in bodies)
             {

@@ -30,10 +30,10 @@ namespace UnityEngine
         // Per-step solver state (PhysicsWorld).
         [NonSerialized] internal bool m_Solve;
         [NonSerialized] internal float m_InvMass;
-        [NonSerialized] internal Vector3 m_InvInertia, m_Com, m_LocalCom, m_SV, m_SW;
+        [NonSerialized] internal Vector3 m_InvInertia, m_Com, m_LocalCom, m_SV, m_SW, m_PV, m_PW;
         [NonSerialized] internal Quaternion m_Frame, m_FrameInv, m_StartRotation;
         [NonSerialized] internal List<Collider> m_StepColliders;
-        [NonSerialized] internal int m_Depth;
+        [NonSerialized] internal int m_Depth, m_Island;
 
         public float mass { get => m_Mass; set { m_Mass = Mathf.Max(1e-7f, value); } }
         public float linearDamping { get; set; }
