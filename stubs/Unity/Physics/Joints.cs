@@ -1,6 +1,7 @@
 // Part of the Unity engine stand-in: joints. PhysicsWorld holds each joint's anchors together (a point lock, a
 // distance limit or a spring drive per the motions set), holds a locked relative rotation, runs the slerp drive,
-// holds a character joint's twist and swing limits, and breaks the joint past breakForce/breakTorque (OnJointBreak, then the joint is destroyed).
+// keeps a character joint within its twist and swing limits, and breaks the joint past breakForce/breakTorque
+// (OnJointBreak, then the joint is destroyed).
 using System;
 
 namespace UnityEngine
