@@ -384,6 +384,8 @@ namespace AlsaTo.Tests
             game.Frames(20);
             Assert.Equal("Room one", rooms.rows[0].label.Text);
             Assert.EndsWith("of 8", rooms.rows[0].players.Text);
+            // The board refreshes its rooms every few seconds and takes no join meanwhile: a player waits for it.
+            Assert.True(game.Pump(() => rooms.rows[0].join.Interactable), ShardMatchmaker.Instance.Status);
             Press(game, rooms.rows[0].join);
             Assert.True(game.Pump(() => NetworkPlayer.Local != null, 30), GameNetwork.Instance.Status + " " + GameNetwork.Instance.JoinError);
             Assert.False(LobbyRoom.InLobby);
@@ -417,6 +419,7 @@ namespace AlsaTo.Tests
             Assert.True(game.Pump(InLobbyRoom, 5));
 
             Tab(game, "Rooms");
+            Assert.True(game.Pump(() => rooms.quickJoin.Interactable), ShardMatchmaker.Instance.Status);
             Press(game, rooms.quickJoin);
             Assert.True(game.Pump(() => NetworkPlayer.Local != null, 30), GameNetwork.Instance.JoinError);
             Assert.DoesNotContain("Exception", game.Errors);

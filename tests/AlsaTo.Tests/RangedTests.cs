@@ -68,6 +68,7 @@ namespace AlsaTo.Tests
         {
             using var a = new Archer();
             a.Hold(a.Bow, Hand.Left);
+            a.Bow.Def.fireCooldown = 4f;    // the client looses from 0.8 of it, the server refuses inside it: a window slow frames cannot miss
             a.AimBow(a.Me.DisplayPose.headPos + new Vector3(-2f, -1.7f, 0.5f));
             typeof(RangedWeapon).GetMethod("NockRpc", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(a.Bow.GetComponent<RangedWeapon>(), new object[] { NetClock.Now });
@@ -79,7 +80,7 @@ namespace AlsaTo.Tests
             double firstShot = Time.timeAsDouble;
             a.Nock();
             a.Draw(0.5f);
-            a.Pump(() => Time.timeAsDouble - firstShot >= 0.82, 1);
+            a.Pump(() => Time.timeAsDouble - firstShot >= 0.8 * a.Bow.Def.fireCooldown + 0.02, 6);
             a.Loose();
             Assert.True(a.Pump(() => a.Log.Contains("Player1 Bow Release rejected: too fast"), 2), a.Log);
             Assert.Single(Regex.Matches(a.Log, @"SHOT Player1 Bow"));
@@ -176,7 +177,7 @@ namespace AlsaTo.Tests
                 {
                     Thread.Sleep(10);
                     double now = m_Clock.Elapsed.TotalSeconds;
-                    EngineLoop.Frame((float)Math.Clamp(now - m_LastFrame, 0.005, 0.05));
+                    EngineLoop.Frame((float)(now - m_LastFrame));
                     m_LastFrame = now;
                     if (done()) return true;
                 }
