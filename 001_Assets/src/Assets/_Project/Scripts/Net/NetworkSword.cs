@@ -985,7 +985,7 @@ namespace AlsaTo.Net
         }
 
         [Rpc(SendTo.SpecifiedInParams, InvokePermission = RpcInvokePermission.Server)]
-        private void RelaySamplesRpc(BladeSampleBatch batch, RpcParams p) => ServerAcceptSamples(batch);
+        private void RelaySamplesRpc(BladeSampleBatch batch, RpcParams p) { if (!IsServer) ServerAcceptSamples(batch); } // a host took them already
 
         public void ServerAcceptSamples(in BladeSampleBatch accepted)
         {
