@@ -75,6 +75,7 @@ namespace AlsaTo.Core
             var bar = barGo.AddComponent<HealthBar>();
             GameObject fill = GameObject.CreatePrimitive(PrimitiveType.Cube);
             fill.name = "Fill";
+            Object.DestroyImmediate(fill.GetComponent<Collider>());
             fill.transform.SetParent(barGo.transform, false);
             fill.transform.localScale = new Vector3(bar.width, 0.04f, 0.005f);
             bar.fill = fill.transform;
