@@ -335,8 +335,8 @@ namespace AlsaTo.Net
                     }
                     break;
                 case 10:
-                    // The attacker's last stage knocks this life down with a thrown prop: wait for it (at most 20 s).
-                    if (!m_SuicideSent && (dt > 2f && me.Knock.Value.start > 0d && me.Knock.Value.lifeId == me.Life.Value.lifeId || dt > 20f) && !me.IsDead)
+                    // The attacker's last stage knocks this life down with a thrown prop: wait for it (at most 15 s).
+                    if (!m_SuicideSent && (dt > 2f && me.Knock.Value.start > 0d && me.Knock.Value.lifeId == me.Life.Value.lifeId || dt > 15f) && !me.IsDead)
                     {
                         me.DebugSuicideRpc();
                         m_SuicideSent = true;
