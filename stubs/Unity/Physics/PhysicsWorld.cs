@@ -193,10 +193,14 @@ namespace UnityEngine
                 // Its velocity is the motion it makes this step (a target) or made since the last (moved by hand).
                 b.m_Solve = false;
                 Vector3 v = Vector3.zero, w = Vector3.zero;
+                // A jump of a metre or more is a teleport, whether moved to a target or by hand: it pushes nothing.
                 if (b.m_TargetPosition.HasValue || b.m_TargetRotation.HasValue)
                 {
-                    v = ((b.m_TargetPosition ?? pos) - pos) / dt;
-                    w = AngularVelocity(rot, b.m_TargetRotation ?? rot, dt);
+                    if (((b.m_TargetPosition ?? pos) - pos).sqrMagnitude < 1f)
+                    {
+                        v = ((b.m_TargetPosition ?? pos) - pos) / dt;
+                        w = AngularVelocity(rot, b.m_TargetRotation ?? rot, dt);
+                    }
                 }
                 else if (b.m_HasPrev && (pos - b.m_PrevPosition).sqrMagnitude < 1f)
                 {
