@@ -62,7 +62,7 @@ namespace AlsaTo.Net
         {
             var nm = NetworkManager.Singleton;
             var net = GameConfig.Instance.net;
-            if (nm == null || !nm.IsListening)
+            if (nm == null || !nm.IsListening || !nm.IsServer && !nm.IsConnectedClient)   // a client knows the server's time once connected
             {
                 s_Valid = false;
                 s_Offset = 0;
