@@ -77,6 +77,24 @@ namespace AlsaTo.Tests
             return m_Process.ExitCode;
         }
 
+        /// <summary>
+        /// Writes the backend's account file before it starts, holding one onboarded account that owns
+        /// <paramref name="primary"/> and <paramref name="secondary"/> and has them as its loadout (the shop
+        /// sells them only for coins that kills earn), and gives this process's <paramref name="profile"/> its
+        /// device credential, so signing in with that profile finds the account.
+        /// </summary>
+        public static void SeedAccount(string storeFile, string profile, string name, string primary, string secondary)
+        {
+            string device = "seed" + Guid.NewGuid().ToString("N"), secret = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+            string hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(secret)));
+            File.WriteAllText(storeFile, $$$"""
+                {"accounts":[{"deviceId":"{{{device}}}","secretHash":"{{{hash}}}","profile":{"accountId":"{{{device}}}",
+                "displayName":"{{{name}}}","onboarded":true,"primary":"{{{primary}}}","secondary":"{{{secondary}}}",
+                "owned":["{{{string.Join("\",\"", new[] { "sword", "shield", primary, secondary }.Distinct())}}}"]}}],"rewardedKills":[]}
+                """);
+            UnityEngine.PlayerPrefs.SetString("alsato.device." + profile, device + "|" + secret);
+        }
+
         /// <summary>A free loopback TCP port.</summary>
         public static int FreePort()
         {
