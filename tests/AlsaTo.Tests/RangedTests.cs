@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using AlsaTo.Accounts;
 using AlsaTo.Config;
 using AlsaTo.Core;
 using AlsaTo.Net;
@@ -17,47 +18,53 @@ namespace AlsaTo.Tests
 {
     public class RangedTests
     {
-        // A host whose fighter carries a bow and a crossbow, its hands moved by the test, beside the training
-        // dummy: an arrow loosed at the dummy's chest wounds it and stays in the body, one at its raised shield
-        // stays in the shield, one at the floor stays in the world; a crossbow, cocked, loaded and fired, wounds
-        // it with a bolt. The shooter's own shot shows at once.
+        // A shard and its account backend run as processes, as a user starts them; this test is the client, its
+        // account's loadout a bow and a crossbow, its hands moved by the test, alone in the room with the shard's
+        // training dummy: an arrow loosed at the dummy's chest wounds it and stays in the body, one at the floor
+        // stays in the world; a crossbow, cocked, loaded and fired, wounds it with a bolt. The shard checks and
+        // flies every shot; the shooter's own shows at once.
         [Fact]
-        public void ArrowsAndBoltsFlyAndStickInABodyAShieldAndTheWorld()
+        public void ArrowsAndBoltsFromAClientFlyOnTheShardAndStickInABodyAndTheWorld()
         {
-            using var a = new Archer();
+            using var a = new Archer(shard: true);
             NetworkPlayer dummy = a.Dummy;
             Vector3 chest = dummy.DisplayPose.headPos + Vector3.down * 0.4f;
 
             a.Hold(a.Bow, Hand.Left);
             a.Shoot(chest);
             Assert.NotNull(GameObject.Find("PredictedShot"));
-            Projectile arrow = a.Landed(ProjectileState.InBody);
-            Assert.Equal(dummy.NetworkObjectId, arrow.State.Value.target);
-            Assert.Matches(@"\[AlsaTo\] SHOT Player1 Bow: [1-9]\d\.\d m/s", a.Log);
-            Assert.Matches(@"\[AlsaTo\] ARROW Player1 -> TrainingDummy: \w+ .* dmg=[1-9]", a.Log);
-            Assert.True(dummy.Health.Value.health < dummy.Health.Value.maxHealth);
-
-            dummy.scripted.SetMode(ScriptedPoseSource.Mode.Shield);
-            NetworkSword shield = dummy.Secondary;
-            Assert.True(a.Pump(() => shield.follower.IsHeld && shield.follower.Separation < 0.03f, 5));
-            a.Frames(20);
-            a.Shoot(shield.transform.position);
-            Assert.Equal(shield.NetworkObjectId, a.Landed(ProjectileState.InShield).State.Value.target);
+            Assert.Equal(dummy.NetworkObjectId, a.Landed(ProjectileState.InBody).State.Value.target);
+            a.Expect(@"\[AlsaTo\] SHOT Player1 Bow: [1-9]\d\.\d m/s");
+            a.Expect(@"\[AlsaTo\] ARROW Player1 -> TrainingDummy: \w+ .* dmg=[1-9]");
+            Assert.True(a.Pump(() => dummy.Health.Value.health < dummy.Health.Value.maxHealth, 2));
 
             a.Shoot(a.Me.DisplayPose.headPos + new Vector3(-2f, -1.7f, 0.5f));
             Assert.InRange(a.Landed(ProjectileState.InWorld).State.Value.stuckPos.y, -0.15f, 0.02f);
 
-            dummy.scripted.SetMode(ScriptedPoseSource.Mode.Guard);
-            a.Frames(30);
             a.Bow.OwnerReset();
             a.Hold(a.Crossbow, Hand.Right);
-            a.AimCrossbow(dummy.DisplayPose.headPos + Vector3.down * 0.4f);
+            a.AimCrossbow(chest);
             a.Cock(0.3f);
             a.Load();
             a.Fire();
             Assert.Equal(dummy.NetworkObjectId, a.Landed(ProjectileState.InBody).State.Value.target);
-            Assert.Matches(@"\[AlsaTo\] SHOT Player1 Crossbow: [1-9]\d\.\d m/s", a.Log);
-            Assert.Matches(@"\[AlsaTo\] BOLT Player1 -> TrainingDummy: \w+ .* dmg=[1-9]", a.Log);
+            a.Expect(@"\[AlsaTo\] SHOT Player1 Crossbow: [1-9]\d\.\d m/s");
+            a.Expect(@"\[AlsaTo\] BOLT Player1 -> TrainingDummy: \w+ .* dmg=[1-9]");
+        }
+
+        // On a host, whose dummy the test can turn to its shield (a shard's keeps its guard): an arrow loosed at
+        // the raised shield stays in the shield.
+        [Fact]
+        public void AnArrowAtARaisedShieldStaysInTheShield()
+        {
+            using var a = new Archer();
+            a.Dummy.scripted.SetMode(ScriptedPoseSource.Mode.Shield);
+            NetworkSword shield = a.Dummy.Secondary;
+            a.Hold(a.Bow, Hand.Left);
+            Assert.True(a.Pump(() => shield.follower.IsHeld && shield.follower.Separation < 0.03f, 5));
+            a.Frames(20);
+            a.Shoot(shield.transform.position);
+            Assert.Equal(shield.NetworkObjectId, a.Landed(ProjectileState.InShield).State.Value.target);
         }
 
         // The server judges each request against the shooter's pose history: a nock with the hand nowhere near
@@ -93,8 +100,9 @@ namespace AlsaTo.Tests
         }
 
         /// <summary>
-        /// An in-process host with the bow and crossbow loadout, its fighter's pose source replaced by hands the
-        /// test moves (the scripted source holds a sword or a shield, it cannot draw a string), its log captured.
+        /// A fighter with the bow and crossbow loadout, its pose source replaced by hands the test moves (the
+        /// scripted source holds a sword or a shield, it cannot draw a string): an in-process host, or the client
+        /// of a shard started as a process with its account backend. Its log is the server's.
         /// </summary>
         sealed class Archer : IPoseSource, IDisposable
         {
@@ -108,26 +116,41 @@ namespace AlsaTo.Tests
             readonly Transform[] m_Hands = new Transform[2];
             readonly List<Projectile> m_Landed = new List<Projectile>(Projectile.All);
             readonly float[] m_Grip = new float[2], m_Trigger = new float[2];
+            GameProcess m_Backend, m_Shard;
+            string m_Data;
             Vector3 m_Head;
             Quaternion m_Facing;
 
             public NetworkPlayer Me, Dummy;
             public NetworkSword Bow => Me.Primary;
             public NetworkSword Crossbow => Me.Secondary;
-            public string Log => m_Log.ToString();
+            public string Log => m_Shard != null ? m_Shard.Output : m_Log.ToString();
 
-            public Archer()
+            public Archer(bool shard = false)
             {
-                s_Args.SetValue(null, new[] { "game", "-port", GameProcess.FreePort().ToString() });
-                Console.SetOut(TextWriter.Synchronized(m_Log));
-                GameConfig cfg = GameScene.CreateConfig();
-                cfg.catalog.starterPrimary = "bow";
-                cfg.catalog.starterSecondary = "crossbow";
-                GameConfig.SetInstance(cfg);
-                EngineLoop.Boot(GameScene.Build);
-                Assert.True(GameNetwork.Instance.StartHost());
-                Assert.True(Pump(() => (Me = NetworkPlayer.Local) != null && Me.HasDisplayPose && Me.Items.Count == 2
-                                       && (Dummy = FindDummy()) != null && Dummy.HasDisplayPose, 10), Log);
+                try
+                {
+                    Console.SetOut(TextWriter.Synchronized(m_Log));
+                    GameConfig cfg = GameScene.CreateConfig();
+                    GameConfig.SetInstance(cfg);
+                    if (shard)
+                        JoinShard();
+                    else
+                    {
+                        s_Args.SetValue(null, new[] { "game", "-port", GameProcess.FreePort().ToString() });
+                        cfg.catalog.starterPrimary = "bow";
+                        cfg.catalog.starterSecondary = "crossbow";
+                        EngineLoop.Boot(GameScene.Build);
+                        Assert.True(GameNetwork.Instance.StartHost());
+                    }
+                    Assert.True(Pump(() => (Me = NetworkPlayer.Local) != null && Me.HasDisplayPose && Me.Items.Count == 2
+                                           && (Dummy = FindDummy()) != null && Dummy.HasDisplayPose, 30), Log);
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
 
                 // Stand on the spawn point facing the dummy, the hands at the sides.
                 m_Head = Me.Life.Value.spawnPos + Vector3.up * 1.7f;
@@ -141,6 +164,26 @@ namespace AlsaTo.Tests
                 }
                 typeof(NetworkPlayer).GetProperty(nameof(NetworkPlayer.Source)).SetValue(Me, this);
                 Frames(10);
+            }
+
+            // The account, seeded before its backend starts, owns the bow and the crossbow and carries them.
+            void JoinShard()
+            {
+                int port = GameProcess.FreePort(), backendPort = GameProcess.FreePort();
+                m_Data = Path.Combine(Path.GetTempPath(), "alsato-bows-" + Guid.NewGuid().ToString("N"));
+                string profile = Path.GetFileName(m_Data), url = "http://127.0.0.1:" + backendPort;
+                GameProcess.SeedAccount(m_Data + ".json", profile, "Archer", "bow", "crossbow");
+                m_Backend = new GameProcess($"--port {backendPort} --data {m_Data}.json --serverKey bowkey", "AlsaTo.Backend.dll");
+                Assert.NotNull(m_Backend.WaitFor("[Backend] listening"));
+                m_Shard = new GameProcess($"-server -batchmode -shard 1 -port {port} -serverKey bowkey -backend {url}");
+                Assert.NotNull(m_Shard.WaitFor($"listening on port {port}", 60));
+
+                s_Args.SetValue(null, new[] { "game", "-backend", url, "-profile", profile, "-nosplash", "-shards", "1" });
+                EngineLoop.Boot(GameScene.Build);
+                AccountService accounts = AccountService.Instance;
+                Assert.True(Pump(() => accounts.Current == AccountService.State.Ready && !accounts.Busy, 20));
+                GameNetwork.Instance.ServerAddress = "127.0.0.1:" + port;
+                GameNetwork.Instance.JoinRoom(0);
             }
 
             static NetworkPlayer FindDummy()
@@ -185,6 +228,9 @@ namespace AlsaTo.Tests
             }
 
             public void Frames(int n) => Pump(() => --n <= 0, 10);
+
+            /// <summary>The server has logged a line matching the pattern (a shard's output arrives a little later).</summary>
+            public void Expect(string pattern) => Assert.True(Pump(() => Regex.IsMatch(Log, pattern), 3), Log);
 
             void Glide(Hand hand, Vector3 to, Quaternion rot, float seconds)
             {
@@ -304,6 +350,9 @@ namespace AlsaTo.Tests
                 Console.SetOut(m_Out);
                 s_Args.SetValue(null, m_SavedArgs);
                 s_Config.SetValue(null, m_SavedConfig);
+                m_Shard?.Dispose();
+                m_Backend?.Dispose();
+                if (m_Data != null) File.Delete(m_Data + ".json");
             }
         }
     }
