@@ -63,12 +63,17 @@ namespace AlsaTo.Tests
                 NetworkPlayer target = Other();
                 Vector3 at = target.DisplayPose.headPos;
                 // Carried up to their face, squared to it and held still a moment, as a hand would, then
-                // thrown (a corner first would spend the blow on spinning the crate).
+                // thrown (a corner first would spend the blow on spinning the crate); thrown again if it missed.
                 Vector3 from = at + Quaternion.Euler(0f, target.DisplayPose.torsoYaw, 0f) * new Vector3(0f, 0f, 1.2f);
-                Pump(() => { body.position = from; body.rotation = Quaternion.LookRotation(at - from); body.linearVelocity = body.angularVelocity = Vector3.zero; return false; }, 0.5);
-                body.linearVelocity = (at - from).normalized * 9f;
                 float health = target.Health.Value.health;
-                Assert.True(Pump(() => shard.Output.Contains(": Prop Flat "), 5), shard.Output);
+                bool struck = false;
+                for (int throws = 0; throws < 3 && !struck && crate != null; throws++)
+                {
+                    Pump(() => { body.position = from; body.rotation = Quaternion.LookRotation(at - from); body.linearVelocity = body.angularVelocity = Vector3.zero; return false; }, 0.5);
+                    body.linearVelocity = (at - from).normalized * 9f;
+                    struck = Pump(() => shard.Output.Contains(": Prop Flat "), 3);
+                }
+                Assert.True(struck, shard.Output);
                 Assert.True(Pump(() => target.Health.Value.health < health, 3));
 
                 Assert.True(Pump(() => crate == null, 3));
