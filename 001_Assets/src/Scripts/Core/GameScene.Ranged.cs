@@ -41,16 +41,11 @@ namespace AlsaTo.Core
         /// </summary>
         static SwordDefinition RangedDefinition(string id, string name, ItemKind kind)
         {
-            var d = ScriptableObject.CreateInstance<SwordDefinition>();
-            d.name = name;
-            d.weaponId = id;
-            d.displayName = name;
-            d.kind = kind;
+            SwordDefinition d = Definition(id, name, kind);
             d.strikes = false;
             d.canSlash = false;
             d.canThrust = false;
             d.canBlock = false;
-            d.guardWidth = 0f;
             d.overrideGrip = true;
             d.gripEuler = new Vector3(90f, 0f, 0f);
             d.fireCooldown = 1f;
