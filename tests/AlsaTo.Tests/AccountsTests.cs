@@ -181,7 +181,7 @@ namespace AlsaTo.Tests
                 Assert.Equal((1, $"+20 coins to {killerAccount} (balance 20)"), (progression.Awarded, progression.LastResult));
                 progression.RecordWound(victim, killer, ItemKind.Sword);
                 progression.OnKill(victim, victim.Life.Value.wound);
-                Assert.Equal("no reward for Player2's death: this death was already rewarded", progression.LastResult);
+                Assert.Equal($"no reward for {victim.name}'s death: this death was already rewarded", progression.LastResult);
 
                 Assert.Equal(ServerModeration.ReportOutcome.Sent, moderation.PlayerReport(killer, victim.NetworkObjectId));
                 Assert.True(Pump(() => backend.Output.Contains($"[Backend] report {killerAccount} -> {victimAccount} (shard 1): name \"Smoke Victim\""), 10), backend.Output);
@@ -189,7 +189,7 @@ namespace AlsaTo.Tests
                 Assert.True(Pump(() => !victim.IsDead, 8));
                 progression.RecordWound(victim, killer, ItemKind.Sword);
                 session.Kill(victim, DeathCause.Debug);     // as its DebugSuicideRpc asks
-                Assert.Equal("no reward for Player2's death: no killer (died without an opponent's wound)", progression.LastResult);
+                Assert.Equal($"no reward for {victim.name}'s death: no killer (died without an opponent's wound)", progression.LastResult);
 
                 RefuseReach(victim, 10);
                 Assert.Equal((1, 1), (moderation.Flags, moderation.Kicks));

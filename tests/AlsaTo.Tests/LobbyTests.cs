@@ -140,6 +140,7 @@ namespace AlsaTo.Tests
             int i = Array.FindIndex(tabs.pages, p => p.name == page);
             Press(game, tabs.buttons[i]);
             Assert.True(tabs.pages[i].activeInHierarchy);
+            Assert.Equal(page, tabs.buttons[i].label.Text);
         }
 
         // A new device signs in while the splash plays, is set up on the onboarding board (name, turn and body
@@ -239,8 +240,8 @@ namespace AlsaTo.Tests
             Assert.DoesNotContain("Exception", game.Errors);
         }
 
-        // The profile board's name change goes through its keyboard, which takes no name shorter than three; its
-        // body button switches the account's body.
+        // The profile board's name change goes through its keyboard (its keys labelled), which takes no name shorter
+        // than three; its body button switches the account's body.
         [Fact]
         public void TheProfileBoardRenamesAndSwitchesTheBody()
         {
@@ -253,6 +254,9 @@ namespace AlsaTo.Tests
             Assert.True(board.keyboard.gameObject.activeInHierarchy);
             Assert.False(board.record.activeSelf);
             Assert.Equal("Profile Tester", board.keyboard.Text);
+            NameKeyboard keys = board.keyboard;
+            Assert.Equal(new[] { "Shift", "Space", "Backspace", "Cancel", "Done" },
+                new[] { keys.shift, keys.space, keys.backspace, keys.cancel, keys.done }.Select(k => k.label.Text));
             for (int i = 0; i < "Profile Tester".Length; i++)
                 board.keyboard.backspace.Press();
             foreach (char c in "ka")

@@ -21,9 +21,9 @@ namespace AlsaTo.Tests
         public RoomTests(LobbyBackend backend) { m_Backend = backend; }
 
         // Two shards on consecutive free ports, room 1 holding one player and full at that; a client in this
-        // process that knows of three rooms browses them, is told room 3 did not answer and room 1 is full,
-        // quick-joins room 2, leaves back to the lobby room with the connection shut down, joins room 2 by
-        // number, and is back in the lobby, browsing again, when that shard goes away.
+        // process that knows of three rooms (its address given with the port) browses them, is told room 3 did
+        // not answer and room 1 is full, quick-joins room 2, leaves back to the lobby room with the connection
+        // shut down, joins room 2 by number, and is back in the lobby, browsing again, when that shard goes away.
         [Fact]
         public void ClientBrowsesTwoShardsJoinsByRuleAndNumberAndLeavesToTheLobby()
         {
@@ -40,7 +40,7 @@ namespace AlsaTo.Tests
 
             FieldInfo args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
             object saved = args.GetValue(null);
-            args.SetValue(null, new[] { "game", "-port", port.ToString(), "-shards", "3", "-backend", m_Backend.Url,
+            args.SetValue(null, new[] { "game", "-shards", "3", "-backend", m_Backend.Url,
                 "-profile", "rooms-" + Guid.NewGuid().ToString("N"), "-nosplash" });
             try
             {
@@ -51,6 +51,7 @@ namespace AlsaTo.Tests
                 accounts.CompleteOnboarding("Room Browser", "snap45", "male");
                 Assert.True(Pump(() => accounts.CanJoinRooms && !accounts.Busy), accounts.Message);
                 GameNetwork net = GameNetwork.Instance;
+                net.ServerAddress = "127.0.0.1:" + port;
                 ShardMatchmaker mm = ShardMatchmaker.Instance;
 
                 Browse(net, mm, "1: 1/1", "2: 0/8", "3: -");

@@ -264,6 +264,7 @@ namespace AlsaTo.Core
             for (int i = 0; i < names.Length; i++)
             {
                 tabs.buttons[i] = LobbyButton(menu, names[i] + " Tab", -0.3f + i * 0.2f, 0.3f, 0.18f, ButtonLook.Tab);
+                tabs.buttons[i].SetLabel(names[i]);
                 tabs.pages[i] = LobbyNode(names[i], menu, 0f, 0f, 0f).gameObject;
             }
             BuildProfilePage(tabs.pages[0].transform, preview);
@@ -558,6 +559,8 @@ namespace AlsaTo.Core
             keyboard.backspace = LobbyButton(go.transform, "Backspace", 0.2f, -0.14f, 0.12f);
             keyboard.cancel = LobbyButton(go.transform, "Cancel", -0.15f, -0.22f, 0.18f);
             keyboard.done = LobbyButton(go.transform, "Done", 0.15f, -0.22f, 0.18f, ButtonLook.Primary);
+            foreach (TouchButton key in new[] { keyboard.shift, keyboard.space, keyboard.backspace, keyboard.cancel, keyboard.done })
+                key.SetLabel(key.name);
             keyboard.display = LobbyText(go.transform, "Display", 0f, 0.27f, 0.04f);
             keyboard.note = LobbyText(go.transform, "Note", 0f, 0.2f, 0.018f);
             go.SetActive(false);

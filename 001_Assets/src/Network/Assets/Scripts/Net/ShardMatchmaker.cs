@@ -223,7 +223,7 @@ namespace AlsaTo.Net
                     Current = Phase.Connected;
                     HasJoined = true;
                     Joined = s;
-                    Status = string.Format("Room {0} ({1}:{2}, {3:F0} ms)", s.shard, address, s.port, s.pingMs);
+                    Status = string.Format("Room {0} ({1}:{2}, {3:F0} ms)", s.shard, ip, s.port, s.pingMs);
                     Debug.Log("[AlsaTo] " + string.Format("Joined shard {0} on port {1} ({2}/{3} before joining, {4:F0} ms)", s.shard, s.port, s.players, s.max, s.pingMs));
                     m_Run = null;
                     yield break;
