@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -5,8 +6,10 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlsaTo.Accounts;
+using AlsaTo.Combat;
 using AlsaTo.Config;
 using AlsaTo.Core;
+using AlsaTo.Feedback;
 using AlsaTo.Net;
 using AlsaTo.Player;
 using UnityEngine;
@@ -98,6 +101,140 @@ namespace AlsaTo.Tests
                 args.SetValue(null, saved);
                 File.Delete(data + ".json");
             }
+        }
+
+        // First aid on a host: its fighter holds its left arm out to the training dummy, cycled to its attack, and
+        // the dummy's blade cuts into the forearm, which bleeds; a step back out of its reach, a closed hand away from
+        // the pouches takes nothing, the right hand takes a bandage from the belt kit under the pelvis (the roll shows
+        // in the hand) and holds it on the wound till the server dresses it (less bleeding, a bandage fewer), then a
+        // tourniquet, held on the arm till the server binds it.
+        [Fact]
+        public void AWoundIsDressedWithABandageAndBoundWithATourniquetFromTheBelt()
+        {
+            FieldInfo args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
+            object saved = args.GetValue(null);
+            TextWriter stdout = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            args.SetValue(null, new[] { "game", "-port", GameProcess.FreePort().ToString() });
+            try
+            {
+                EngineLoop.Boot(GameScene.Build);
+                Assert.True(GameNetwork.Instance.StartHost());
+                NetworkPlayer me = null, dummy = null;
+                Assert.True(Pump(() => (me = NetworkPlayer.Local) != null && me.HasDisplayPose
+                    && (dummy = NetworkPlayer.All.FirstOrDefault(p => p.IsBot.Value)) != null && dummy.HasDisplayPose, 10));
+                var medic = new Medic(me, dummy.DisplayPose.headPos);
+                typeof(NetworkPlayer).GetProperty(nameof(NetworkPlayer.Source)).SetValue(me, medic);
+                GameSession.Instance.SpawnOrCycleDummy();
+                Assert.True(Pump(() => me.Health.Value.bleedRate > 0f, 20), log.ToString());
+                Assert.Matches(@"HIT TrainingDummy -> Player1: Sword \w+ Arm ", log.ToString());
+                medic.Step(Vector3.back, 1f);
+                Transform pelvis = me.avatar.bones[(int)Bone.Pelvis], hand = me.avatar.bones[(int)Bone.HandR];
+                Assert.NotNull(pelvis.Find("BeltKit")?.Find("BandagePouch"));
+                bool RollInHand() => hand.GetComponentsInChildren<MeshRenderer>().Any(r => r.sharedMaterial != null && r.sharedMaterial.name == "Linen");
+
+                // A closed hand in front of the chest takes nothing.
+                medic.Move(medic.Front(new Vector3(0.25f, -0.3f, 0.4f)), 1f);
+                Pump(() => false, 0.5);
+                Assert.Equal(Supply.None, me.Health.Value.SupplyIn(Hand.Right));
+
+                AnatomyConfig a = GameConfig.Instance.anatomy;
+                LimbCut cut = me.Dismember.Value.leftArm;
+                Assert.True(cut.IsCut);
+                Vector3 Wound() => me.avatar.bones[(int)cut.Bone].TransformPoint(new Vector3(0f, cut.T * GameConfig.Instance.avatar.BoneLength(cut.Bone), 0f));
+                float bleed = me.Health.Value.bleedRate;
+                int bandages = me.Health.Value.bandages, tourniquets = me.Health.Value.tourniquets;
+                medic.Take(ServerCombat.PouchPosition(me.DisplayPose, a.bandagePouch));
+                Assert.True(Pump(() => me.Health.Value.SupplyIn(Hand.Right) == Supply.Bandage && RollInHand(), 2));
+                medic.Move(Wound(), 1f);
+                Assert.True(Pump(() => log.ToString().Contains("[AlsaTo] BANDAGE Player1: "), 5), log.ToString());
+                Assert.Matches($@"BANDAGE Player1: {cut.Bone}( stump)?, bleed now \d+\.\d HP/s, {bandages - 1} left", log.ToString());
+                Assert.True(Pump(() => me.Health.Value.bandages == bandages - 1 && !RollInHand(), 2));
+                Assert.True(me.Health.Value.bleedRate < bleed);
+
+                // At the outer side of its pouch: a hand between the two pouches is at the bandages too, and takes one.
+                medic.Take(ServerCombat.PouchPosition(me.DisplayPose, a.tourniquetPouch + new Vector3(0.06f, 0f, 0f)));
+                Assert.True(Pump(() => me.Health.Value.SupplyIn(Hand.Right) == Supply.Tourniquet, 2));
+                medic.Move(Wound(), 1f);
+                Assert.True(Pump(() => log.ToString().Contains("[AlsaTo] TOURNIQUET Player1: "), 6), log.ToString());
+                Assert.Matches($@"TOURNIQUET Player1: {cut.Bone}, bleed now \d+\.\d HP/s, {tourniquets - 1} left", log.ToString());
+            }
+            finally
+            {
+                GameNetwork.Instance?.Leave();
+                EngineLoop.Reset();
+                args.SetValue(null, saved);
+                Console.SetOut(stdout);
+            }
+        }
+
+        /// <summary>A fighter at arm's length from the dummy, its left arm held out to it; the test steps it back and
+        /// moves its right hand and grip.</summary>
+        sealed class Medic : IPoseSource
+        {
+            readonly Transform m_Left = new GameObject("Left Hand").transform, m_Right = new GameObject("Right Hand").transform;
+            readonly Quaternion m_Facing;
+            Vector3 m_Head, m_Hand = new Vector3(0.25f, -0.75f, 0.1f);
+            float m_Grip;
+
+            public Medic(NetworkPlayer me, Vector3 dummyHead)
+            {
+                Vector3 away = me.DisplayPose.headPos - dummyHead;
+                away.y = 0f;
+                m_Facing = Quaternion.LookRotation(-away);
+                m_Head = new Vector3(dummyHead.x, 1.7f, dummyHead.z) + away.normalized * 1.6f;
+            }
+
+            /// <summary>Steps this far (in its own frame) over the time, the hands going along.</summary>
+            public void Step(Vector3 by, float seconds)
+            {
+                Vector3 from = m_Head, to = m_Head + m_Facing * by;
+                var clock = Stopwatch.StartNew();
+                Pump(() => (m_Head = Vector3.Lerp(from, to, (float)clock.Elapsed.TotalSeconds / seconds)) == to, seconds + 1);
+            }
+
+            /// <summary>The right hand glides to a point in the world, then closes or opens.</summary>
+            public void Move(Vector3 world, float grip)
+            {
+                Vector3 from = m_Hand, to = Quaternion.Inverse(m_Facing) * (world - m_Head);
+                var clock = Stopwatch.StartNew();
+                Pump(() => (m_Hand = Vector3.Lerp(from, to, (float)clock.Elapsed.TotalSeconds / 0.3f)) == to, 2);
+                m_Grip = grip;
+            }
+
+            /// <summary>An open hand goes to the pouch and closes on what is there.</summary>
+            public void Take(Vector3 pouch)
+            {
+                m_Grip = 0f;
+                Pump(() => false, 0.2);
+                Move(pouch, 1f);
+            }
+
+            public Vector3 Front(Vector3 local) => m_Head + m_Facing * local;
+
+            public bool IsValid => true;
+            public float FloorY => 0f;
+            public void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
+            public void GetHand(Hand hand, out Vector3 pos, out Quaternion rot, out bool tracked)
+            {
+                Transform t = GetHandAttach(hand);
+                pos = t.position;
+                rot = t.rotation;
+                tracked = true;
+            }
+            public Transform GetHandAttach(Hand hand)
+            {
+                m_Left.SetPositionAndRotation(m_Head + m_Facing * new Vector3(-0.15f, -0.4f, 0.6f), m_Facing);
+                m_Right.SetPositionAndRotation(m_Head + m_Facing * m_Hand, m_Facing);
+                return hand == Hand.Left ? m_Left : m_Right;
+            }
+            public void GetFingerInput(Hand hand, out float grip, out float trigger)
+            {
+                grip = hand == Hand.Right ? m_Grip : 0f;
+                trigger = 0f;
+            }
+            public void SendHaptic(Hand hand, float amplitude, float duration) { }
         }
 
         /// <summary>A fighter standing at its spawn, facing its foe, its shield up and circling; it notes the parry stun's

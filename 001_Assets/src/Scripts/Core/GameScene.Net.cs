@@ -66,6 +66,8 @@ namespace AlsaTo.Core
             avatar.bodyBlocker.radius = 0.16f;
             var mannequin = avatarGo.AddComponent<Mannequin>();
             mannequin.view = avatar;
+            mannequin.leather = Placeholder("Leather");
+            mannequin.linen = Placeholder("Linen");
             avatar.mannequin = mannequin;
             np.avatar = avatar;
 

@@ -410,10 +410,13 @@ namespace AlsaTo.Net
             }
         }
 
+        // Its own items, and a weapon it holds as borrower (pulled out of its body).
         bool ItemHand(Hand hand)
         {
-            foreach (var item in Items)
-                if (item != null && (item.OwnerHeldHand == hand || item.OwnerSupportHand == hand)) return true;
+            foreach (var p in All)
+                foreach (var item in p.Items)
+                    if (item != null && (p == this || item.Borrower.Value == NetworkObjectId)
+                        && (item.OwnerHeldHand == hand || item.OwnerSupportHand == hand)) return true;
             return false;
         }
 
@@ -575,10 +578,10 @@ namespace AlsaTo.Net
             return null;
         }
 
-        // Owner: something is in this hand - an item, a supply, a carried piece, a hold on someone.
+        // Owner: something is in this hand - an item, a carried piece, a hold on someone (a supply is the server's own).
         bool Holding(Hand hand)
         {
-            if (HandOccupied(hand) || m_Carrying[Side(hand)] || m_Grappling[Side(hand)]) return true;
+            if (ItemHand(hand) || m_Carrying[Side(hand)] || m_Grappling[Side(hand)]) return true;
             return m_Rig != null && ReferenceEquals(Source, m_Rig) && m_Rig.HandHolding(hand);
         }
 
