@@ -64,12 +64,16 @@ namespace AlsaTo.Tests
                 Vector3 at = target.DisplayPose.headPos;
                 // Carried up to their face, squared to it and held still a moment, as a hand would, then
                 // thrown (a corner first would spend the blow on spinning the crate); thrown again if it missed.
+                // Lying still there it is anyone's to claim, and the other player's side may take it: taken back.
                 Vector3 from = at + Quaternion.Euler(0f, target.DisplayPose.torsoYaw, 0f) * new Vector3(0f, 0f, 1.2f);
                 float health = target.Health.Value.health;
                 bool struck = false;
                 for (int throws = 0; throws < 3 && !struck && crate != null; throws++)
                 {
-                    Pump(() => { body.position = from; body.rotation = Quaternion.LookRotation(at - from); body.linearVelocity = body.angularVelocity = Vector3.zero; return false; }, 0.5);
+                    Pump(() => { crate.RequestAuthority(true); body.position = from; body.rotation = Quaternion.LookRotation(at - from); body.linearVelocity = body.angularVelocity = Vector3.zero; return false; }, 0.5);
+                    Assert.True(Pump(() => { crate.RequestAuthority(true); return crate.Simulates && !body.isKinematic; }, 3));
+                    body.position = from;
+                    body.rotation = Quaternion.LookRotation(at - from);
                     body.linearVelocity = (at - from).normalized * 9f;
                     struck = Pump(() => shard.Output.Contains(": Prop Flat "), 3);
                 }
