@@ -104,7 +104,7 @@ namespace AlsaTo.Tests
         /// scripted source holds a sword or a shield, it cannot draw a string): an in-process host, or the client
         /// of a shard started as a process with its account backend. Its log is the server's.
         /// </summary>
-        sealed class Archer : IPoseSource, IDisposable
+        sealed class Archer : PlacedPose, IDisposable
         {
             static readonly FieldInfo s_Args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
             static readonly FieldInfo s_Config = typeof(GameConfig).GetField("s_Instance", BindingFlags.NonPublic | BindingFlags.Static);
@@ -194,23 +194,13 @@ namespace AlsaTo.Tests
             }
 
             // ---- IPoseSource
-            public bool IsValid => true;
-            public float FloorY => 0f;
-            public void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
-            public void GetHand(Hand hand, out Vector3 pos, out Quaternion rot, out bool tracked)
-            {
-                Transform t = GetHandAttach(hand);
-                pos = t.position;
-                rot = t.rotation;
-                tracked = true;
-            }
-            public Transform GetHandAttach(Hand hand) => m_Hands[hand == Hand.Left ? 0 : 1];
-            public void GetFingerInput(Hand hand, out float grip, out float trigger)
+            public override void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
+            public override Transform GetHandAttach(Hand hand) => m_Hands[hand == Hand.Left ? 0 : 1];
+            public override void GetFingerInput(Hand hand, out float grip, out float trigger)
             {
                 grip = m_Grip[hand == Hand.Left ? 0 : 1];
                 trigger = m_Trigger[hand == Hand.Left ? 0 : 1];
             }
-            public void SendHaptic(Hand hand, float amplitude, float duration) { }
 
             // ---- frames, in step with the clock (requests are stamped with it)
             public bool Pump(Func<bool> done, double seconds)

@@ -171,7 +171,7 @@ namespace AlsaTo.Tests
 
         /// <summary>A fighter at arm's length from the dummy, its left arm held out to it; the test steps it back and
         /// moves its right hand and grip.</summary>
-        sealed class Medic : IPoseSource
+        sealed class Medic : PlacedPose
         {
             readonly Transform m_Left = new GameObject("Left Hand").transform, m_Right = new GameObject("Right Hand").transform;
             readonly Quaternion m_Facing;
@@ -213,33 +213,23 @@ namespace AlsaTo.Tests
 
             public Vector3 Front(Vector3 local) => m_Head + m_Facing * local;
 
-            public bool IsValid => true;
-            public float FloorY => 0f;
-            public void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
-            public void GetHand(Hand hand, out Vector3 pos, out Quaternion rot, out bool tracked)
-            {
-                Transform t = GetHandAttach(hand);
-                pos = t.position;
-                rot = t.rotation;
-                tracked = true;
-            }
-            public Transform GetHandAttach(Hand hand)
+            public override void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
+            public override Transform GetHandAttach(Hand hand)
             {
                 m_Left.SetPositionAndRotation(m_Head + m_Facing * new Vector3(-0.15f, -0.4f, 0.6f), m_Facing);
                 m_Right.SetPositionAndRotation(m_Head + m_Facing * m_Hand, m_Facing);
                 return hand == Hand.Left ? m_Left : m_Right;
             }
-            public void GetFingerInput(Hand hand, out float grip, out float trigger)
+            public override void GetFingerInput(Hand hand, out float grip, out float trigger)
             {
                 grip = hand == Hand.Right ? m_Grip : 0f;
                 trigger = 0f;
             }
-            public void SendHaptic(Hand hand, float amplitude, float duration) { }
         }
 
         /// <summary>A fighter standing at its spawn, facing its foe, its shield up and circling; it notes the parry stun's
         /// shake in the shield hand.</summary>
-        sealed class Fencer : IPoseSource
+        sealed class Fencer : PlacedPose
         {
             readonly NetworkPlayer m_Me, m_Foe;
             readonly Transform m_Left = new GameObject("Left Hand").transform, m_Right = new GameObject("Right Hand").transform;
@@ -255,23 +245,14 @@ namespace AlsaTo.Tests
                 }
             }
 
-            public bool IsValid => true;
-            public float FloorY => 0f;
-            public void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked)
+            public override void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked)
             {
                 pos = m_Me.Life.Value.spawnPos + Vector3.up * 1.72f;
                 rot = Yaw;
                 tracked = true;
             }
-            public void GetHand(Hand hand, out Vector3 pos, out Quaternion rot, out bool tracked)
-            {
-                Transform t = GetHandAttach(hand);
-                pos = t.position;
-                rot = t.rotation;
-                tracked = true;
-            }
 
-            public Transform GetHandAttach(Hand hand)
+            public override Transform GetHandAttach(Hand hand)
             {
                 Quaternion yaw = Yaw;
                 Vector3 feet = m_Me.Life.Value.spawnPos;
@@ -281,13 +262,13 @@ namespace AlsaTo.Tests
                 m_Right.SetPositionAndRotation(feet + yaw * new Vector3(0.26f, 0.96f, 0.12f), yaw);
                 return hand == Hand.Left ? m_Left : m_Right;
             }
-            public void GetFingerInput(Hand hand, out float grip, out float trigger)
+            public override void GetFingerInput(Hand hand, out float grip, out float trigger)
             {
                 grip = hand == Hand.Left ? 1f : 0f;
                 trigger = 0f;
             }
             public bool Stunned;
-            public void SendHaptic(Hand hand, float amplitude, float duration)
+            public override void SendHaptic(Hand hand, float amplitude, float duration)
             {
                 Vector2 stun = GameConfig.Instance.handling.parryHaptic;
                 if (hand == Hand.Left && amplitude == stun.x && duration == stun.y) Stunned = true;
