@@ -153,8 +153,8 @@ namespace AlsaTo.Tests
                 Assert.True(Pump(() => me.Health.Value.bandages == bandages - 1 && !RollInHand(), 2));
                 Assert.True(me.Health.Value.bleedRate < bleed);
 
-                // At the outer side of its pouch: a hand between the two pouches is at the bandages too, and takes one.
-                medic.Take(ServerCombat.PouchPosition(me.DisplayPose, a.tourniquetPouch + new Vector3(0.06f, 0f, 0f)));
+                // On the tourniquet pouch itself: a tourniquet, not a bandage from the pouch beside it.
+                medic.Take(ServerCombat.PouchPosition(me.DisplayPose, a.tourniquetPouch));
                 Assert.True(Pump(() => me.Health.Value.SupplyIn(Hand.Right) == Supply.Tourniquet, 2));
                 medic.Move(Wound(), 1f);
                 Assert.True(Pump(() => log.ToString().Contains("[AlsaTo] TOURNIQUET Player1: "), 6), log.ToString());

@@ -383,7 +383,7 @@ namespace AlsaTo.Net
                 if (closing && held == Supply.None)
                 {
                     AnatomyConfig a = m_Cfg.anatomy;
-                    float reach = a.supplyReach + 0.1f;
+                    float reach = a.supplyReach;
                     if (Vector3.Distance(at, ServerCombat.PouchPosition(in m_Display, a.bandagePouch)) <= reach)
                     {
                         TakeSupplyRpc(hand, Supply.Bandage);
