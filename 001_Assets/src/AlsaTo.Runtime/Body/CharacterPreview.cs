@@ -40,7 +40,7 @@ namespace AlsaTo.Body
                 m_Bones[i].SetParent(m_Pivot, false);
                 m_Bones[i].gameObject.layer = gameObject.layer;
             }
-            if (!m_Has) Show(BodyType.Male);
+            Show(m_Has ? m_Shown : BodyType.Male);
         }
 
         public void Show(BodyType t)
