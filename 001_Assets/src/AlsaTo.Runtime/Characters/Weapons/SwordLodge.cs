@@ -770,6 +770,8 @@ namespace AlsaTo.Weapons
             m_MaxDepth = sh.biteDepth + (m_Channel == Channel.Thrust ? 0.012f : 0f);
             m_LodgedAt = Time.time;
             m_Yank = m_Strain = 0f;
+            m_InBone = false;
+            m_Loosen = 0f;
             m_HasPrevAnchor = false;
 
             shield.SetCollisionWith(sword, false); // plus de collision entre la lame et ce bouclier
