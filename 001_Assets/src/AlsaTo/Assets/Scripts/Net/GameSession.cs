@@ -143,7 +143,14 @@ namespace AlsaTo.Net
             Debug.Log($"[AlsaTo] Spawned {(account != null ? account.displayName + " (" + account.accountId + ")" : "guest")} for client {clientId} in slot {slot}: {primary} + {secondary}");
         }
 
-        static string Truncate(string s, int n) => string.IsNullOrEmpty(s) ? "" : s.Length > n ? s.Substring(0, n) : s;
+        static string Truncate(string s, int n)
+        {
+            if (string.IsNullOrEmpty(s)) return "";
+            int len = Mathf.Min(s.Length, n);
+            while (len > 0 && (char.IsHighSurrogate(s[len - 1])
+                   || System.Text.Encoding.UTF8.GetByteCount(s.Substring(0, len)) > n)) len--;
+            return s.Substring(0, len);
+        }
 
         NetworkPlayer CreatePlayer(Vector3 pos, float yaw, int slot, bool bot)
         {
