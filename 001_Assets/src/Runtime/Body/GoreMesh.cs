@@ -169,7 +169,7 @@ namespace AlsaTo.Body {
                     if (r != segments) for (int c = 0; c < cols - 1; c++) {
                         int a = side * each + r * cols + c;
                         int bb = a + 1, dd = a + cols, ee = dd + 1;
-                        if (side == 0) {
+                        if (side != 0) {
                             tris.Add(a); tris.Add(dd); tris.Add(bb);
                             tris.Add(bb); tris.Add(dd); tris.Add(ee);
                         } else {
