@@ -62,7 +62,7 @@ namespace AlsaTo.Core
             head.tag = "MainCamera";
             head.transform.SetParent(offset, false);
             head.transform.localPosition = new Vector3(0f, 1.7f, 0f);
-            var camera = head.GetComponent<Camera>() ?? head.AddComponent<Camera>();
+            var camera = head.TryGetComponent(out Camera found) ? found : head.AddComponent<Camera>();
             camera.nearClipPlane = 0.02f;
             head.AddComponent<UniversalAdditionalCameraData>();
             head.AddComponent<AudioListener>();
