@@ -118,7 +118,7 @@ namespace AlsaTo.Net
             int[] prefer = { OutRate, 24000, 16000, 12000, 8000 };
             if (min == 0 && max == 0) return OutRate;
             foreach (var r in prefer) if (r >= min && r <= max) return r;
-            return Mathf.Clamp(OutRate, min, max);
+            return OutRate;
         }
 
         void Update()
