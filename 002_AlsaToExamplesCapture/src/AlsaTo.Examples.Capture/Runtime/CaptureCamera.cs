@@ -150,7 +150,7 @@ namespace AlsaTo.Capture
 
         private static void ArmQuitGuard()
         {
-            if (s_QuitGuard)
+            if (s_QuitGuard || Application.isEditor)
             {
                 return;
             }
