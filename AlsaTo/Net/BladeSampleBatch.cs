@@ -124,10 +124,10 @@ namespace AlsaTo.Net
         public byte guts;
         public Supply SupplyIn(Hand h) => h == Hand.Left ? (Supply)supplyLeft : (Supply)supplyRight;
 
-        public float Impairment(int limb) => (limb == 0 ? armLeft
-            : limb == 1 ? armRight
-            : limb == 2 ? legLeft
-            : limb == 3 ? legRight : 0) / 255f;
+        public float Impairment(int limb) => (limb == Limbs.ArmL ? armLeft
+            : limb == Limbs.ArmR ? armRight
+            : limb == Limbs.LegL ? legLeft
+            : limb == Limbs.LegR ? legRight : 0) / 255f;
         public float BreathLoss => breath / 255f;
 
         public float GutsOut => guts / 255f;

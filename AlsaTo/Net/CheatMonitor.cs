@@ -42,7 +42,7 @@ namespace AlsaTo.Net
             m_Weight[(int) CheatKind.Flood] = 0.2f;
             m_Weight[(int) CheatKind.Malformed] = 1.5f;
             m_Weight[(int) CheatKind.Timestamp] = 2f;
-            m_Weight[Kinds - 1] = 2f;
+            m_Weight[(int) CheatKind.Throw] = 2f;
         }
 
         /// <summary>Which kind a geometry refusal's reason belongs to.</summary>
@@ -104,14 +104,14 @@ namespace AlsaTo.Net
             }
             float score = 0f;
             foreach (float v in m_Ring) score += v;
-            CheatVerdict v2 = new CheatVerdict { kind = kind, score = score, detail = detail };
+            CheatVerdict verdict = new CheatVerdict { kind = kind, score = score, detail = detail };
             if (score >= m_Cfg.cheatKickScore)
             {
-                v2.kick = m_Cfg.cheatKick;
-                v2.flag = !v2.kick && Reflag(now);
+                verdict.kick = m_Cfg.cheatKick;
+                verdict.flag = !verdict.kick && Reflag(now);
             }
-            else if (score >= m_Cfg.cheatFlagScore) v2.flag = Reflag(now);
-            return v2;
+            else if (score >= m_Cfg.cheatFlagScore) verdict.flag = Reflag(now);
+            return verdict;
         }
 
         /// <summary>At most one flag per reflag period, not one per refused packet.</summary>

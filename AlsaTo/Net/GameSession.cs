@@ -130,7 +130,7 @@ namespace AlsaTo.Net
             ServerAccounts.TryGet(clientId, out account);
             np.DisplayName.Value = new FixedString32Bytes(Truncate(
                 account != null ? account.displayName : $"Guest {slot + 1}", 28));
-            np.Body.Value = (byte)(account != null && account.body == "female" ? 1 : 0);
+            np.Body.Value = (byte)(account != null && account.body == "female" ? Body.BodyType.Female : Body.BodyType.Male);
 
             np.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId, true);
 

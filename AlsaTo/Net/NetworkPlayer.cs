@@ -121,7 +121,7 @@ namespace AlsaTo.Net
             {
                 avatar.ownerId = NetworkObjectId;
                 avatar.lifeId = Life.Value.lifeId;
-                avatar.SetBodyType(Body.Value == 1 ? BodyType.Female : BodyType.Male);
+                avatar.SetBodyType(Body.Value == (byte)BodyType.Female ? BodyType.Female : BodyType.Male);
                 avatar.SetOwnerView(IsLocalHuman, IsBot.Value);
             }
             if (healthBar != null) healthBar.gameObject.SetActive(!IsLocalHuman);
@@ -745,7 +745,7 @@ namespace AlsaTo.Net
 
         void OnBodyChanged(byte previous, byte current)
         {
-            if (avatar != null) avatar.SetBodyType(current == 1 ? BodyType.Female : BodyType.Male);
+            if (avatar != null) avatar.SetBodyType(current == (byte)BodyType.Female ? BodyType.Female : BodyType.Male);
         }
 
         NetworkPlayer PlayerById(ulong id)

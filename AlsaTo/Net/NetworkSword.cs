@@ -94,7 +94,7 @@ namespace AlsaTo.Net
             {
                 var local = NetworkPlayer.Local;
                 return IsSpawned && !IsOwner && !Borrowed && Strikes && m_ViewLodged
-                    && m_ViewBone != 255 && local != null
+                    && m_ViewBone != BladeSample.NoBone && local != null
                     && local.IsLocalHuman && !local.IsDead && m_ViewTarget == local.NetworkObjectId;
             }
         }
@@ -476,7 +476,7 @@ namespace AlsaTo.Net
         private void OnCollisionEnter(Collision c)
         {
             // A thrown sword stops counting as thrown once it hits the world.
-            if (IsOwner && m_Thrown && c.gameObject.layer == 0
+            if (IsOwner && m_Thrown && c.gameObject.layer == Layers.Default
                 && Time.time - m_ThrownSince > 0.05f) m_Thrown = false;
         }
 
@@ -752,7 +752,7 @@ namespace AlsaTo.Net
             if (!Player.IsDead && NetClock.Valid && m_HolsterSkip == 0)
             {
                 // A full batch goes out before this sample is added.
-                if (m_Batch.count >= 6) Flush();
+                if (m_Batch.count >= BladeSampleBatch.Capacity) Flush();
                 m_Batch.samples[m_Batch.count++] = s;
             }
 
@@ -776,7 +776,7 @@ namespace AlsaTo.Net
                 bool lodged = lodge.IsLodged && target != null;
                 // A lodged blade is no longer in flight.
                 if (lodged) m_Thrown = false;
-                byte bone = lodge.TargetShield != null ? (byte)255 : lodge.AnchorBone;
+                byte bone = lodge.TargetShield != null ? BladeSample.NoBone : lodge.AnchorBone;
                 ObserveLodge(lodged, lodged ? target.NetworkObjectId : 0, bone, lodge.ConsumeRipped(), lodge.Anchor);
             }
         }
@@ -806,7 +806,7 @@ namespace AlsaTo.Net
 
             // Tell the local player when this blade is lodged in them.
             if (m_ViewLodged && NetworkPlayer.Local != null && s.lodgeTarget == NetworkPlayer.Local.NetworkObjectId
-                && s.lodgeBone != 255)
+                && s.lodgeBone != BladeSample.NoBone)
                 NetworkPlayer.Local.NotifyImpaled();
         }
 
@@ -814,7 +814,7 @@ namespace AlsaTo.Net
         {
             if (NetworkManager == null || NetworkManager.SpawnManager == null) return null;
             if (!NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(target, out var obj) || obj == null) return null;
-            if (bone == 255)
+            if (bone == BladeSample.NoBone)
             {
                 var sword = obj.GetComponent<NetworkSword>();
                 return sword != null ? sword.transform : null;
@@ -846,7 +846,7 @@ namespace AlsaTo.Net
         {
             if (anchor == null || NetworkManager == null || NetworkManager.SpawnManager == null) return;
             if (!NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(target, out var obj)) obj = null;
-            if (bone == 255)
+            if (bone == BladeSample.NoBone)
             {
                 var weapon = obj != null ? obj.GetComponent<NetworkSword>() : null;
                 if (weapon != null) { SetCollisionWith(weapon, false); m_IgnoredShield = weapon; m_RestoreShieldAt = -1f; }
@@ -869,7 +869,7 @@ namespace AlsaTo.Net
         {
             if (m_LodgeDrip != null) Destroy(m_LodgeDrip.gameObject);
             m_LodgeDrip = null;
-            if (m_ViewBone == 255)
+            if (m_ViewBone == BladeSample.NoBone)
             {
                 m_RestoreShieldAt = Time.time + 0.3f;
                 ImpactAudio.Play(ImpactSound.Clash, transform.position, ripped ? 0.9f : 0.5f);
@@ -1000,12 +1000,12 @@ namespace AlsaTo.Net
 
         // ---- Borrow control (server) -----------------------------------------------------------------
 
-        private bool m_ServerDestroyWithOwner;
+        private bool m_SavedDontDestroyWithOwner;
 
         public void ServerBeginBorrow(NetworkPlayer victim)
         {
             if (!IsServer || Borrowed || victim == null) return;
-            m_ServerDestroyWithOwner = NetworkObject.DontDestroyWithOwner;
+            m_SavedDontDestroyWithOwner = NetworkObject.DontDestroyWithOwner;
             NetworkObject.DontDestroyWithOwner = true; // keep it alive during the ownership move
             Borrower.Value = victim.NetworkObjectId;
             BorrowedAt.Value = NetworkManager.ServerTime.Time;
@@ -1016,7 +1016,7 @@ namespace AlsaTo.Net
         {
             if (!IsServer || !Borrowed) return;
             Borrower.Value = 0;
-            NetworkObject.DontDestroyWithOwner = m_ServerDestroyWithOwner;
+            NetworkObject.DontDestroyWithOwner = m_SavedDontDestroyWithOwner;
             if (Player == null || !Player.IsSpawned)
             {
                 // The owner is gone: nothing to give it back to, so despawn.

@@ -29,11 +29,11 @@ namespace AlsaTo.Net
         readonly byte[] m_EncBuf = new byte[400];
         readonly List<byte[]> m_OutFrames = new List<byte[]>(2);
         readonly List<ulong> m_Targets = new List<ulong>(16);
-        readonly short[] m_DecBuf = new short[48000 / 50 * 3];
+        readonly short[] m_DecBuf = new short[OutRate / 50 * 3];
 
         // Playback ring: main-thread writer, audio-thread reader
         readonly object m_Lock = new object();
-        float[] m_Ring = new float[48000];
+        float[] m_Ring = new float[OutRate];
         int m_LastSeq = -1;
 
         public bool Talking => Time.time - m_LastHeard < 0.25f;
@@ -136,11 +136,11 @@ namespace AlsaTo.Net
         {
             int pos = Microphone.GetPosition(m_Device);
             if (pos < 0 || pos == m_MicPos) return;
-            int mClip = m_Mic.samples;
-            int avail = pos > m_MicPos ? pos - m_MicPos : mClip - m_MicPos + pos;
-            if (avail <= 0 || avail > mClip) { m_MicPos = pos; return; }
+            int clipSamples = m_Mic.samples;
+            int avail = pos > m_MicPos ? pos - m_MicPos : clipSamples - m_MicPos + pos;
+            if (avail <= 0 || avail > clipSamples) { m_MicPos = pos; return; }
             if (m_MicBuf.Length < avail) m_MicBuf = new float[avail];
-            int first = Mathf.Min(avail, mClip - m_MicPos);
+            int first = Mathf.Min(avail, clipSamples - m_MicPos);
             // Scratch cache: a fresh array per call becomes per-frame garbage on mobile Mono
             float[] tmp = Scratch(first);
             m_Mic.GetData(tmp, m_MicPos);
@@ -247,7 +247,7 @@ namespace AlsaTo.Net
         {
             if (player == null || player.IsBot.Value) return;
             // Mouth position: on the head bone so the voice comes from where words form.
-            Transform anchor = player.avatar != null ? player.avatar.bones[3] : transform;
+            Transform anchor = player.avatar != null ? player.avatar.bones[(byte)Core.Bone.Head] : transform;
             var go = new GameObject("Voice");
             go.transform.SetParent(anchor, false);
             go.transform.localPosition = new Vector3(0f, -0.04f, 0.08f);

@@ -384,7 +384,7 @@ namespace AlsaTo.Net
                 }
                 else if (st.flightValid && dt > 0.0001f && dt < 0.2f)
                 {
-                    bool contact = UnityEngine.Physics.CheckSphere(com, 0.45f, Layers.Mask(0), QueryTriggerInteraction.Ignore)
+                    bool contact = UnityEngine.Physics.CheckSphere(com, 0.45f, Layers.Mask(Layers.Default), QueryTriggerInteraction.Ignore)
                                    || NearBody(com, 0.5f);
                     if (!Ballistics.FlightPlausible(st.lastCom, st.lastComVel, com, vel, dt, contact, out string why))
                     {
@@ -418,7 +418,7 @@ namespace AlsaTo.Net
         /// </summary>
         private void TrackLodge(SwordState st, in BladeSample s)
         {
-            if (s.Lodged && s.lodgeBone != 255)
+            if (s.Lodged && s.lodgeBone != BladeSample.NoBone)
             {
                 if (st.lodgedIn != s.lodgeTarget)
                 {
@@ -794,7 +794,7 @@ namespace AlsaTo.Net
             projectile.State.Value = new ProjectileState
             {
                 origin = origin, velocity = velocity, launchTime = t,
-                shooterObjectId = launcher.Player.NetworkObjectId, shotId = shotId, phase = 0
+                shooterObjectId = launcher.Player.NetworkObjectId, shotId = shotId, phase = ProjectileState.Flying
             };
             go.GetComponent<NetworkObject>().Spawn(true);
 
@@ -862,7 +862,7 @@ namespace AlsaTo.Net
         /// </summary>
         private static bool TargetGone(in ProjectileState s)
         {
-            if (s.phase != 2 && s.phase != 3) return false;
+            if (s.phase != ProjectileState.InBody && s.phase != ProjectileState.InShield) return false;
             NetworkManager nm = NetworkManager.Singleton;
             return nm == null || nm.SpawnManager == null
                 || !nm.SpawnManager.SpawnedObjects.TryGetValue(s.target, out NetworkObject o) || o == null;
@@ -881,7 +881,7 @@ namespace AlsaTo.Net
             Vector3 vel = Ballistics.Velocity(f.velocity, age);
 
             float worldDist = float.MaxValue;
-            if (UnityEngine.Physics.SphereCast(p0, f.radius, dir, out RaycastHit wh, seg, Layers.Mask(0), QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.SphereCast(p0, f.radius, dir, out RaycastHit wh, seg, Layers.Mask(Layers.Default), QueryTriggerInteraction.Ignore))
                 worldDist = wh.distance;
 
             int shooterId = (f.shooter != null) ? f.shooter.CombatId : -1;
@@ -896,7 +896,7 @@ namespace AlsaTo.Net
             if (worldDist < float.MaxValue)                     // hit the world: embed, deeper when faster
             {
                 ProjectileState s = f.projectile.State.Value;
-                s.phase = 1;
+                s.phase = ProjectileState.InWorld;
                 float bite = Mathf.Min(0.12f, f.length * 0.15f) * Mathf.Clamp01(vel.magnitude / 40f);
                 s.stuckPos = wh.point + dir * bite;
                 s.stuckRot = Quaternion.LookRotation(dir);
@@ -924,11 +924,11 @@ namespace AlsaTo.Net
             if (sword != null && TrySampleItem(sword, pc.contact.time - bodyRewind, out BladeSample iAtHit))
             {
                 Quaternion inv = Quaternion.Inverse(iAtHit.rotation);
-                s.phase = 3; s.target = sword.NetworkObjectId;
+                s.phase = ProjectileState.InShield; s.target = sword.NetworkObjectId;
                 s.stuckPos = inv * (pc.contact.point + dir * 0.03f - iAtHit.position);
                 s.stuckRot = inv * Quaternion.LookRotation(dir);
             }
-            else { s.phase = 1; s.stuckPos = pc.contact.point; s.stuckRot = Quaternion.LookRotation(dir); }
+            else { s.phase = ProjectileState.InWorld; s.stuckPos = pc.contact.point; s.stuckRot = Quaternion.LookRotation(dir); }
             f.projectile.State.Value = s;
             f.stuckAt = Time.time;
             if (sword != null && sword.Player != null && f.shooter != null)
@@ -955,7 +955,7 @@ namespace AlsaTo.Net
 
             // planted in the bone it struck, as deep as it went
             ProjectileState s = f.projectile.State.Value;
-            s.phase = 2; s.target = st.player.NetworkObjectId; s.bone = (byte)pc.contact.bone;
+            s.phase = ProjectileState.InBody; s.target = st.player.NetworkObjectId; s.bone = (byte)pc.contact.bone;
             Quaternion inv = Quaternion.Inverse(pc.contact.boneRotation);
             s.stuckPos = pc.contact.boneLocalPoint + inv * (dir * (h.depthCm * 0.01f));
             s.stuckRot = inv * Quaternion.LookRotation(dir);
@@ -1141,9 +1141,8 @@ namespace AlsaTo.Net
             // and where the victim's body actually was
             PoseSnapshot pose = vs.body.Latest;
             BodySolver.Solve(in pose, m_Cfg.avatar, m_PropSkeleton);
-            Skeleton skel = m_PropSkeleton;
             KnockState victimKnock = victim.Knock.Value;
-            Knockdown.Apply(skel, in victimKnock, pose.time);
+            Knockdown.Apply(m_PropSkeleton, in victimKnock, pose.time);
             AnatomyConfig a = m_Cfg.anatomy;
             int best = -1; float bestD = float.MaxValue;
             for (int v = 0; v < a.volumes.Length; v++)

@@ -130,8 +130,8 @@ namespace AlsaTo.Net
         {
             // Server: exits shortly after every expected client has connected and left.
             var nm = Unity.Netcode.NetworkManager.Singleton;
-            int now = nm != null && nm.IsServer ? nm.ConnectedClientsIds.Count : 0;
-            if (now > 0)
+            int connected = nm != null && nm.IsServer ? nm.ConnectedClientsIds.Count : 0;
+            if (connected > 0)
             {
                 m_SawClients = true;
                 m_EmptySince = -1f;
@@ -281,12 +281,12 @@ namespace AlsaTo.Net
                         if (blackout.FullyBlack && blackout.TextAlpha > 0.95f && m_LastLine != blackout.Line)
                         {
                             m_LastLine = blackout.Line;
-                            if (!blackout.Line.StartsWith("Your dead, killed by "))
+                            if (!blackout.Line.StartsWith(WoundText.DeathPrefix))
                             {
                                 Finish(false, $"death text wrong: \"{blackout.Line}\"");
                                 break;
                             }
-                            if (rig.headCamera.cullingMask != Layers.Mask(13))
+                            if (rig.headCamera.cullingMask != Layers.Mask(Layers.Overlay))
                             {
                                 Finish(false, "fully black but the scene still renders");
                                 break;
@@ -325,7 +325,7 @@ namespace AlsaTo.Net
                             holstered &= it != null && it.follower.CurrentMode == AlsaTo.Weapons.SwordPhysicsFollower.Mode.Holstered;
                         bool restored = hp.health >= hp.maxHealth - 0.01f && hp.bleedRate <= 0f &&
                                         !me.Dismember.Value.Any && !rig.blackout.IsBlack &&
-                                        rig.headCamera.cullingMask != Layers.Mask(13) && rig.ControlsEnabled;
+                                        rig.headCamera.cullingMask != Layers.Mask(Layers.Overlay) && rig.ControlsEnabled;
                         if (!(restored && holstered) || me.Items.Count != 2)
                         {
                             Finish(false, $"respawn did not restore health/limbs/view/controls/loadout (hp {hp.health:F0}, items {me.Items.Count}, black {rig.blackout.IsBlack})");
@@ -608,7 +608,7 @@ namespace AlsaTo.Net
                     var t = m_PropTarget;
                     bool sameLife = t != null && t.IsSpawned && t.Life.Value.lifeId == m_PropLife;
                     bool knocked = sameLife && t.Knock.Value.start > m_PropKnockBefore && t.Knock.Value.lifeId == m_PropLife;
-                    bool killed = sameLife && t.IsDead && t.Life.Value.wound.weapon == 8;
+                    bool killed = sameLife && t.IsDead && t.Life.Value.wound.weapon == (byte)Core.ItemKind.Prop;
                     if (knocked || killed)
                     {
                         var hitLife = t.Life.Value;

@@ -21,8 +21,8 @@ namespace AlsaTo.Net
 
             bool proj = (w.flags & WoundFlags.Projectile) != 0;
             bool thrown = (w.flags & WoundFlags.Thrown) != 0;
-            RegionType? region = w.region == 255 ? (RegionType?)null : (RegionType)w.region;
-            OrganType? organ = w.organ == 255 ? (OrganType?)null : (OrganType)w.organ;
+            RegionType? region = w.region == FatalWound.None ? (RegionType?)null : (RegionType)w.region;
+            OrganType? organ = w.organ == FatalWound.None ? (OrganType?)null : (OrganType)w.organ;
             ImpactType impact = (ImpactType)w.impactType;
 
             if (proj)
@@ -70,7 +70,7 @@ namespace AlsaTo.Net
             }
             if ((w.flags & WoundFlags.Ripped) != 0) return "a blade ripped out of a wound";
 
-            if (w.weapon == 8 /* Bag */)
+            if (w.weapon == (byte)ItemKind.Prop)
                 return thrown ? "something heavy thrown at the " + Part(region)
                     : region == RegionType.Head ? "a blow to the head with whatever came to hand"
                     : "a beating with whatever came to hand";
