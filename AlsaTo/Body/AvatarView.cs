@@ -13,14 +13,14 @@ namespace AlsaTo.Body
 	// between gameplay and those.
 	public sealed class AvatarView : MonoBehaviour
 	{
-		private const int LocalBodyLayer = 10;
-		private const int GroundLayer = 0;
+		private const int LocalBodyLayer = Layers.LocalHidden;
+		private const int GroundLayer = Layers.Default;
 		private const int MaxSites = 48;
-		private const int AspirationMask = 2084; // organ bits whose wounds make the victim cough blood
+		private const int AspirationMask = Organs.AirwayMask; // organ bits whose wounds make the victim cough blood
 
 		private static readonly int s_BaseColor = Shader.PropertyToID("_BaseColor");
 		[Tooltip("Indexed by Bone.")]
-		public Transform[] bones = new Transform[16];
+		public Transform[] bones = new Transform[(int)Bone.Count];
 		[Tooltip("Kinematic capsule (RemoteBody layer) that blocks the local CharacterController on remote avatars.")]
 		public CapsuleCollider bodyBlocker;
 		public Mannequin mannequin;
@@ -241,13 +241,13 @@ namespace AlsaTo.Body
 		// to the range that part allows.
 		private TorsoCut TrunkCut(in FatalWound wound)
 		{
-			Bone chest_bone = wound.bone == (byte)Bone.Chest ? Bone.Chest : Bone.Pelvis;
-			Transform tb = bones[(byte)chest_bone];
+			Bone trunk_bone = wound.bone == (byte)Bone.Chest ? Bone.Chest : Bone.Pelvis;
+			Transform tb = bones[(byte)trunk_bone];
 			float y = tb != null && wound.point.sqrMagnitude > 1e-6f ? tb.InverseTransformPoint(wound.point).y : 0.12f;
 			return new TorsoCut
 			{
-				bone = chest_bone,
-				y = chest_bone == Bone.Pelvis ? Mathf.Clamp(y, 0.07f, 0.20f) : Mathf.Clamp(y, -0.10f, 0.05f),
+				bone = trunk_bone,
+				y = trunk_bone == Bone.Pelvis ? Mathf.Clamp(y, 0.07f, 0.20f) : Mathf.Clamp(y, -0.10f, 0.05f),
 			};
 		}
 
@@ -351,14 +351,14 @@ namespace AlsaTo.Body
 						if (old_limb != null) Destroy(old_limb.gameObject);
 					}
 					Flinch(1f); // losing a limb hurts
-					if ((byte)li == (byte)LimbChain.Neck && mannequin.HasFace)
+					if (li == (byte)LimbChain.Neck && mannequin.HasFace)
 						mannequin.SetFace(Mathf.Max(m_FaceJaw, 0.8f), -1f, 1f, 0f); // and the face never moves itself again
 					GameObject go = mannequin.CreateSeveredPiece(in cut, out Vector3 origin, out Vector3 revealDir);
 					GorePiece.Tag(go, ownerId, lifeId, 0, (byte)li);
 					bool isHead = li == (byte)LimbChain.Neck;
 					// A piece still soft-attached follows and dangles with you.
 					bool rides_along = cut.IsHanging && !isHead;
-					float w = isHead ? gcfg.headMass : (li >= 2 ? gcfg.legMass : gcfg.armMass);
+					float w = isHead ? gcfg.headMass : (li >= (int)LimbChain.LeftLeg ? gcfg.legMass : gcfg.armMass);
 					Vector3 flingV = BoneVelocity(cut.Bone) + fling * 0.25f + Random.insideUnitSphere * 0.3f;
 					if (rides_along)
 					{
@@ -448,7 +448,7 @@ namespace AlsaTo.Body
 			{
 				// A blunt blow: a round bruise.
 				float r = Mathf.Clamp(0.04f + damage * 0.004f, 0.04f, 0.12f);
-				Track(mannequin.AddWound(boneId, point, vdir, r, r, gore, 1f, Vector4.zero, 1.2f), boneId);
+				Track(mannequin.AddWound(boneId, point, vdir, r, r, gore, WoundDecal.Bruise, Vector4.zero, 1.2f), boneId);
 				OrganEffects(point, normal, vdir, boneId, type, depthCm, damage, organMask, Vector3.zero, 0f);
 				if (organMask != 0) AddSite(boneId, bone.InverseTransformPoint(point));
 				// blunt trauma to the head can still hurt the brain however the skin took it
@@ -492,8 +492,7 @@ namespace AlsaTo.Body
 					if (mannequin.OpenSkin(boneId, point, gash, (length + 0.02f) * 0.92f, 2f * gash_w * 1.1f))
 						interior = new Vector4(5f, 0f, 1f, 0f); // the opened skin shows what's beneath
 				}
-				var wd_skin = mannequin.AddWound(boneId, point, gash, length + 0.02f, total, gore, 0f, fill, 0.22f, 0f, interior);
-				Track(wd_skin, boneId);
+				Track(mannequin.AddWound(boneId, point, gash, length + 0.02f, total, gore, WoundDecal.Gash, fill, 0.22f, 0f, interior), boneId);
 				// A bleeding wound runs down the skin.
 				if (bleedRate > gcfg.streakMinBleed)
 				{
@@ -502,10 +501,9 @@ namespace AlsaTo.Body
 					{
 						down.Normalize();
 						float strk = Mathf.Lerp(gcfg.streakLength.x, gcfg.streakLength.y, Mathf.Clamp01(bleedRate / 4f));
-						float dkr = Mathf.Clamp(6f / bleedRate, 1.5f, 10f);
-						var wd_run = mannequin.AddWound(boneId, point + down * (strk * 0.5f), down, strk,
-							0.022f + 0.004f * bleedRate, gore, 2f, Vector4.zero, dkr, 0.3f);
-						Track(wd_run, boneId);
+						float streakOpenTime = Mathf.Clamp(6f / bleedRate, 1.5f, 10f);
+						Track(mannequin.AddWound(boneId, point + down * (strk * 0.5f), down, strk,
+							0.022f + 0.004f * bleedRate, gore, WoundDecal.Streak, Vector4.zero, streakOpenTime, 0.3f), boneId);
 					}
 				}
 				// Blood soaks into the clothing around a cut, running down where gravity pulls it,
@@ -520,10 +518,9 @@ namespace AlsaTo.Body
 						float sbleed = Mathf.Clamp01((bleedRate + (organMask != 0 ? 1.5f : 0f)) / 5f);
 						float srad = Mathf.Lerp(gcfg.soakRadius.x, gcfg.soakRadius.y, Mathf.Max(sbleed, 0.6f * Mathf.Clamp01(depthCm / 12f)));
 						float strk_len = 3.2f * srad;
-						var wd_soak = mannequin.AddWound(boneId, point + soak_down * (0.2f * strk_len), soak_down,
-							strk_len, 2.3f * srad, gore, 4f, Vector4.zero,
-							Mathf.Lerp(gcfg.soakTime.y, gcfg.soakTime.x, sbleed), 0f);
-						Track(wd_soak, boneId);
+						Track(mannequin.AddWound(boneId, point + soak_down * (0.2f * strk_len), soak_down,
+							strk_len, 2.3f * srad, gore, WoundDecal.Soak, Vector4.zero,
+							Mathf.Lerp(gcfg.soakTime.y, gcfg.soakTime.x, sbleed), 0f), boneId);
 					}
 				}
 				OrganEffects(point, normal, vdir, boneId, type, depthCm, damage, organMask, gash, length);
@@ -586,8 +583,8 @@ namespace AlsaTo.Body
 				case Bone.Neck:
 				{
 					// region 4: the throat
-					float org = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.2f, 2.5f, depthCm));
-					return new Vector4(4f, length / 0.012f, org, 0f);
+					float open = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.2f, 2.5f, depthCm));
+					return new Vector4(4f, length / 0.012f, open, 0f);
 				}
 			}
 			return Vector4.zero;
@@ -688,7 +685,7 @@ namespace AlsaTo.Body
 				float r = Random.Range(0.016f, 0.045f) * (0.7f + 0.6f * Mathf.Clamp01(amount)) * Mathf.Lerp(1f, 0.55f, dist / gcfg.spatterReach);
 				Vector3 down = Vector3.ProjectOnPlane(Vector3.down, n_out);
 				if (down.sqrMagnitude < 0.02f) down = -bt.up;
-				Track(mannequin.AddWound(b, at, down.normalized, 2.8f * r, 2f * r, gore, 4f,
+				Track(mannequin.AddWound(b, at, down.normalized, 2.8f * r, 2f * r, gore, WoundDecal.Soak,
 					Vector4.zero, Random.Range(0.2f, 0.5f)), b);
 			}
 		}
@@ -880,7 +877,7 @@ namespace AlsaTo.Body
 				Vector3 at = neck.TransformPoint(new Vector3(Random.value < 0.5f ? -0.018f : 0.018f, -0.052f, 0.088f));
 				Vector3 nrm = -neck.up;
 				Track(mannequin.AddWound(Bone.Neck, at + nrm * 0.03f, nrm, 0.06f, 0.018f, gore,
-					2f, Vector4.zero, 3f), Bone.Head);
+					WoundDecal.Streak, Vector4.zero, 3f), Bone.Head);
 			}
 		}
 
@@ -968,16 +965,16 @@ namespace AlsaTo.Body
 				side = side.sqrMagnitude > 1e-8f ? side.normalized : bone.forward;
 				Vector3 around = Vector3.Cross(bone.up, side);
 				float width = tourniquet ? 0.036f : 0.078f;
-				Track(mannequin.AddWound(boneId, center + side * r, around, r * 3.4f, width, gore, 5f,
+				Track(mannequin.AddWound(boneId, center + side * r, around, r * 3.4f, width, gore, WoundDecal.Bandage,
 					new Vector4(0f, 0f, 0f, tourniquet ? 0f : 0.9f), 12f), boneId);
-				Track(mannequin.AddWound(boneId, center - side * r, -around, r * 3.4f, width, gore, 5f,
+				Track(mannequin.AddWound(boneId, center - side * r, -around, r * 3.4f, width, gore, WoundDecal.Bandage,
 					Vector4.zero, 12f), boneId);
 				return;
 			}
 			// trunk or head: a flat pad over the wound
 			Vector3 out_dir = Vector3.ProjectOnPlane(at - bone.position, bone.up);
 			out_dir = out_dir.sqrMagnitude > 1e-8f ? out_dir.normalized : bone.forward;
-			Track(mannequin.AddWound(boneId, at, Vector3.Cross(bone.up, out_dir), 0.18f, 0.09f, gore, 5f,
+			Track(mannequin.AddWound(boneId, at, Vector3.Cross(bone.up, out_dir), 0.18f, 0.09f, gore, WoundDecal.Bandage,
 				new Vector4(0f, 0f, 0f, 0.9f), 12f), boneId);
 		}
 

@@ -16,7 +16,7 @@ namespace AlsaTo.Body
     /// <summary>Local pose for every game bone (Bone enum order).</summary>
     public sealed class Skeleton
     {
-        public readonly BonePose[] bones = new BonePose[16];
+        public readonly BonePose[] bones = new BonePose[(int)Bone.Count];
 
         public ref BonePose this[Bone b] => ref bones[(int)b];
 

@@ -1,4 +1,5 @@
 using System;
+using AlsaTo.Core;
 using UnityEngine;
 
 namespace AlsaTo.Body
@@ -39,7 +40,7 @@ namespace AlsaTo.Body
         [Tooltip("Colour of skin on gibs and stumps.")]
         public Color skinTone = new Color(0.86f, 0.68f, 0.58f);
 
-        public int GameBoneCount => 16;
+        public int GameBoneCount => (int)Bone.Count;
     }
 
 }

@@ -33,7 +33,7 @@ namespace AlsaTo.Body
 
             m_Pivot = new GameObject("Pivot").transform;
             m_Pivot.SetParent(transform, false);
-            m_Bones = new Transform[16];
+            m_Bones = new Transform[(int)Bone.Count];
             for (int i = 0; i < m_Bones.Length; i++)
             {
                 m_Bones[i] = new GameObject(((Bone)i).ToString()).transform;

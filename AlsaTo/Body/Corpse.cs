@@ -194,7 +194,7 @@ namespace AlsaTo.Body
 
         void AddCollider(GameObject go, Bone bone, float len, AvatarConfig a)
         {
-            go.layer = 12;
+            go.layer = Layers.Gib;
             Collider col;
             switch (bone)
             {
@@ -262,15 +262,15 @@ namespace AlsaTo.Body
             }
             if (wound.impulse.sqrMagnitude < 1e-4f) return;
 
-            Rigidbody pelvis = null;
-            if (wound.bone != 255 && wound.bone < (byte)Bone.Count)
-                pelvis = bones[wound.bone].GetComponent<Rigidbody>();
-            if (pelvis == null) pelvis = bones[(int)Bone.Chest].GetComponent<Rigidbody>();
-            if (pelvis == null) return;
+            Rigidbody struck = null;
+            if (wound.bone != FatalWound.None && wound.bone < (byte)Bone.Count)
+                struck = bones[wound.bone].GetComponent<Rigidbody>();
+            if (struck == null) struck = bones[(int)Bone.Chest].GetComponent<Rigidbody>();
+            if (struck == null) return;
 
-            pelvis.AddForceAtPosition(wound.impulse, wound.point.sqrMagnitude > 1e-6f ? wound.point : pelvis.worldCenterOfMass, ForceMode.Impulse);
+            struck.AddForceAtPosition(wound.impulse, wound.point.sqrMagnitude > 1e-6f ? wound.point : struck.worldCenterOfMass, ForceMode.Impulse);
             var chest = bones[(int)Bone.Chest].GetComponent<Rigidbody>();
-            if (chest != null && chest != pelvis) chest.AddForce(wound.impulse * 0.35f, ForceMode.Impulse);
+            if (chest != null && chest != struck) chest.AddForce(wound.impulse * 0.35f, ForceMode.Impulse);
 
             // the loose half of a bisect goes down with the arc; the standing half is nudged the other way
             if (m_Bisected && chest != null)
@@ -423,7 +423,7 @@ namespace AlsaTo.Body
 
         void OnCollisionEnter(Collision c)
         {
-            if (corpse == null || c.contactCount == 0 || c.collider == null || c.collider.gameObject.layer != 6) return;
+            if (corpse == null || c.contactCount == 0 || c.collider == null || c.collider.gameObject.layer != Layers.Weapon) return;
             GoreConfig g = GoreFX.Config;
             float speed = c.relativeVelocity.magnitude;
             if (g == null || speed < g.corpseHitSpeed || Time.time < m_Next) return;

@@ -164,7 +164,7 @@ namespace AlsaTo.Body {
                             s * (BladeShape.HalfThickness(d, cn, yy) + 0.0006f));
                         norms[vIdx] = new Vector3(0f, 0f, s);
                         uv[vIdx] = new Vector2(along, cn);
-                        colors[vIdx] = new Color32((byte)255, 0, 0, 0);
+                        colors[vIdx] = new Color32(255, 0, 0, 0);
                     }
                     if (r != segments) for (int c = 0; c < cols - 1; c++) {
                         int a = side * each + r * cols + c;

@@ -15,7 +15,7 @@ namespace AlsaTo.Body
     /// </summary>
     public sealed class Mannequin : MonoBehaviour
     {
-        const int CorpseLayer = 12;
+        const int CorpseLayer = Layers.Gib;
         static readonly Vector3 s_HeadCenter = new Vector3(0f, .015f, -.005f);
         static readonly Vector3 s_HeadRadii = new Vector3(.085f, .112f, .1f);
 
@@ -67,7 +67,7 @@ namespace AlsaTo.Body
                 var trunkFit = m_Skinned.MeasureFit();
                 m_Inside = new Anatomy(view.bones, m_Cfg, cfg.anatomy, in trunkFit,
                     "character" + ((byte)bodyType), this.bone, tissue, gutMat, gameObject.layer,
-                    ownHead ? 10 : gameObject.layer,
+                    ownHead ? Layers.LocalHidden : gameObject.layer,
                     m_Skinned.InsideParent);
             }
             m_Inside.Show(true, in m_State);
@@ -518,8 +518,8 @@ namespace AlsaTo.Body
         public GameObject CreateCorpse(out Transform[] corpseBones, List<Mesh> ownedMeshes, TorsoCut? bisect = null)
         {
             var corpse = new GameObject("Corpse") { layer = CorpseLayer };
-            corpseBones = new Transform[16];
-            for (int i = 0; i < 16; i++)
+            corpseBones = new Transform[(int)Bone.Count];
+            for (int i = 0; i < (int)Bone.Count; i++)
             {
                 var live = view.bones[i];
                 var clone = new GameObject(((Bone)i).ToString()) { layer = CorpseLayer }.transform;
@@ -559,7 +559,7 @@ namespace AlsaTo.Body
             }
             m_Wounds.Clear();
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < (int)Bone.Count; i++)
             {
                 var live = view.bones[i];
                 if (live == null) continue;

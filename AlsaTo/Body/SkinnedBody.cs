@@ -138,7 +138,7 @@ namespace AlsaTo.Body
             public float halfWidth;
         }
 
-        private const int BoneCount = 16;
+        private const int BoneCount = (int)Bone.Count;
         private const float UpperTwistShare = 0.4f;
         private const float Wall = 0.011f;
 
@@ -163,7 +163,7 @@ namespace AlsaTo.Body
         private readonly int[] m_SolveTurn = new int[2];
         private static readonly float[] s_FingerRadius = { 0.0095f, 0.008f, 0.0082f, 0.0076f, 0.0068f };
         private static readonly float[] s_FingerRate = { 18f, 24f, 20f, 17f, 14f };
-        private static readonly int s_TouchMask = Layers.Mask(0) | Layers.Mask(12) | Layers.Mask(16);
+        private static readonly int s_TouchMask = Layers.Mask(Layers.Default) | Layers.Mask(Layers.Gib) | Layers.Mask(Layers.Prop);
         private readonly Matrix4x4[] m_Bind;
         private readonly Matrix4x4[] m_BindWorld;
         private readonly Part[] m_Parts;
@@ -719,7 +719,7 @@ namespace AlsaTo.Body
         {
             PlaneOf(in cut, out var point, out var normal,
                 out var axisPoint, out var axisDir);
-            var chain = cut.Bone;
+            var cutBone = cut.Bone;
             int n = posIn.Length;
             var side = new float[n];
             var distal = new bool[n];
@@ -727,11 +727,11 @@ namespace AlsaTo.Body
             {
                 side[i] = Vector3.Dot(normal, posIn[i] - point);
                 int dom = domIn[i];
-                distal[i] = IsDistalBone(dom, chain)
-                    || (dom == (byte)chain && side[i] > 0f);
+                distal[i] = IsDistalBone(dom, cutBone)
+                    || (dom == (byte)cutBone && side[i] > 0f);
             }
             SliceCore(posIn, nrmIn, uvIn, bwIn, domIn, trisIn,
-                side, distal, keepDistal, (byte)chain, b, segments);
+                side, distal, keepDistal, (byte)cutBone, b, segments);
         }
 
         /// <summary>Keeps the triangles of one side. Triangles wholly on one
@@ -1450,7 +1450,7 @@ namespace AlsaTo.Body
             var outside = new List<int>(8);
             var dist = new float[16];
             var center = h.center;
-            var alongWorld = h.along;
+            var along = h.along;
 
             for (int sub = 0; sub < src.tris.Length; sub++)
             {
@@ -1489,7 +1489,7 @@ namespace AlsaTo.Body
                         {
                             Vector3 rel = b.pos[poly[i]] - center;
                             dist[i] = Vector2.Dot(ex[e],
-                                new Vector2(Vector3.Dot(rel, alongWorld), Vector3.Dot(rel, side)))
+                                new Vector2(Vector3.Dot(rel, along), Vector3.Dot(rel, side)))
                                 - off[e];
                             if (dist[i] > 0) above = true; else below = true;
                         }
@@ -1812,7 +1812,7 @@ namespace AlsaTo.Body
             float height = cut.T * m_Cfg.BoneLength(cut.Bone);
             cutPointWorld = boneTransform.TransformPoint(new Vector3(0f, height, 0f));
             cutNormalWorld = boneTransform.TransformDirection(cut.Normal).normalized;
-            var piece = new GameObject("Severed_" + cut.Bone) { layer = 12 };
+            var piece = new GameObject("Severed_" + cut.Bone) { layer = Layers.Gib };
             piece.transform.SetPositionAndRotation(cutPointWorld, boneTransform.rotation);
 
             var skin = new Matrix4x4[m_Bones.Length];
@@ -1854,7 +1854,7 @@ namespace AlsaTo.Body
                 mesh.RecalculateTangents();
                 mesh.RecalculateBounds();
 
-                var go = new GameObject(m_Parts[i].name) { layer = 12 };
+                var go = new GameObject(m_Parts[i].name) { layer = Layers.Gib };
                 go.transform.SetParent(piece.transform, false);
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
                 go.AddComponent<MeshRenderer>().sharedMaterials = WithCapMaterials(m_Parts[i].mats);
@@ -1984,7 +1984,7 @@ namespace AlsaTo.Body
 
         private static bool IsLowerBone(int gameBone)
         {
-            return gameBone == (int)Bone.Pelvis || gameBone >= 10 && gameBone <= 15;
+            return gameBone == (int)Bone.Pelvis || gameBone >= (int)Bone.ThighL && gameBone <= (int)Bone.FootR;
         }
 
         private Build[] StumpBuilds(in DismemberState state)
@@ -1996,10 +1996,9 @@ namespace AlsaTo.Body
 
             foreach (var entry in segmentsPerCut)
             {
-                var intact = builds[0];
                 var loops = Loops(entry.Value);
                 var cut = state.Get((LimbChain)entry.Key);
-                AddCap(intact, loops, in cut, true, m_Parts[0].tris.Length);
+                AddCap(builds[0], loops, in cut, true, m_Parts[0].tris.Length);
             }
 
             for (int i = 0; i < m_Parts.Length; i++)
@@ -2147,7 +2146,7 @@ namespace AlsaTo.Body
                 var parent = f.segment <= 1
                     ? corpseBones[m_FingerHandBone[i]]
                     : bones[standard + i - 1];
-                var o = new GameObject(f.name) { layer = 12 }.transform;
+                var o = new GameObject(f.name) { layer = Layers.Gib }.transform;
                 o.SetParent(parent, false);
                 o.localPosition = m_Fingers[i].localPosition;
                 o.localRotation = m_Fingers[i].localRotation;
@@ -2155,7 +2154,7 @@ namespace AlsaTo.Body
             }
             for (int i = 0; i < m_Twists.Length; i++)
             {
-                var o = new GameObject(m_Twists[i].name) { layer = 12 }.transform;
+                var o = new GameObject(m_Twists[i].name) { layer = Layers.Gib }.transform;
                 o.SetParent(corpseBones[(byte)m_Model.twists[i].bone], false);
                 o.localRotation = m_Twists[i].localRotation;
                 bones[standard + m_Fingers.Length + i] = o;
@@ -2165,7 +2164,7 @@ namespace AlsaTo.Body
                 var faceBones = new Transform[m_Face.Length];
                 for (int i = 0; i < m_Face.Length; i++)
                 {
-                    var o = new GameObject(m_Face[i].name) { layer = 12 }.transform;
+                    var o = new GameObject(m_Face[i].name) { layer = Layers.Gib }.transform;
                     o.SetParent(corpseBones[(byte)Bone.Head], false);
                     o.localPosition = m_Face[i].localPosition;
                     o.localRotation = m_Face[i].localRotation;
@@ -2173,13 +2172,13 @@ namespace AlsaTo.Body
                     bones[standard + m_Fingers.Length + m_Twists.Length + i] = o;
                 }
                 // The last face pose is handed over, not sampled back.
-                var masks = corpseBones[(byte)Bone.Head].gameObject.AddComponent<CorpseFace>();
-                masks.bones = faceBones;
-                masks.defs = m_Model.face;
-                masks.jaw = m_Jaw;
-                masks.lids = m_Lids;
-                masks.brows = m_Brows;
-                masks.mouth = m_Mouth;
+                var corpseFace = corpseBones[(byte)Bone.Head].gameObject.AddComponent<CorpseFace>();
+                corpseFace.bones = faceBones;
+                corpseFace.defs = m_Model.face;
+                corpseFace.jaw = m_Jaw;
+                corpseFace.lids = m_Lids;
+                corpseFace.brows = m_Brows;
+                corpseFace.mouth = m_Mouth;
             }
 
             for (int i = 0; i < m_Parts.Length; i++)
@@ -2201,7 +2200,7 @@ namespace AlsaTo.Body
                     ownedMeshes?.Add(mesh);
                 }
 
-                var corpse = new GameObject(p.name) { layer = 12 };
+                var corpse = new GameObject(p.name) { layer = Layers.Gib };
                 corpse.transform.SetParent(corpseBones[0].parent, false);
                 var smr = corpse.AddComponent<SkinnedMeshRenderer>();
                 smr.sharedMesh = mesh;
