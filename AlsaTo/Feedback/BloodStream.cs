@@ -36,7 +36,7 @@ namespace AlsaTo.Feedback
         float m_Accum;
         float m_Phase;                      // progress through the current heartbeat
         /// <summary>Seconds for the pressure to drain after the heart stops.</summary>
-        const float LastBeats = 3f;
+        const float DrainSeconds = 3f;
         float m_DyingSince = -1f;           // when the heart stopped — from here the pressure drains away
 
         /// <summary>The source's heart stops: drop the source and let the pressure drain away from now on. Repeated calls keep the first stop time.</summary>
@@ -60,7 +60,7 @@ namespace AlsaTo.Feedback
             // stream becomes a slow dribble that fades out.
             if (m_DyingSince >= 0f)
             {
-                bp = Mathf.Clamp01(1f - (UnityEngine.Time.time - m_DyingSince) / LastBeats);
+                bp = Mathf.Clamp01(1f - (UnityEngine.Time.time - m_DyingSince) / DrainSeconds);
                 if (bp <= 0f)
                 {
                     if (pulse || speed > 0.3f)

@@ -88,7 +88,7 @@ namespace AlsaTo.Feedback
         private static Entrails Create(Transform[] bones, AvatarConfig avatar,
             GoreConfig g, Material material)
         {
-            GameObject holder = new GameObject("Entrails") { layer = 12 };
+            GameObject holder = new GameObject("Entrails") { layer = Layers.Gib };
             holder.transform.SetParent(bones[0], false);
             MeshRenderer ra = holder.AddComponent<MeshRenderer>();
             ra.sharedMaterial = material;
@@ -97,7 +97,7 @@ namespace AlsaTo.Feedback
             e.m_Bones = bones;
             e.m_Avatar = avatar;
             e.m_Gore = g;
-            e.m_WorldMask = Layers.Mask(0);
+            e.m_WorldMask = Layers.Mask(Layers.Default);
             e.m_Mesh = new Mesh { name = "Entrails" };
             e.m_Mesh.MarkDynamic();
             holder.AddComponent<MeshFilter>().sharedMesh = e.m_Mesh;

@@ -1,3 +1,4 @@
+using AlsaTo.Core;
 using UnityEngine;
 
 namespace AlsaTo.Feedback
@@ -46,7 +47,7 @@ namespace AlsaTo.Feedback
                 return;
             m_LastImpact = Time.time;
             ContactPoint p = c.GetContact(0);
-            bool world = c.gameObject.layer == 0;
+            bool world = c.gameObject.layer == Layers.Default;
             GoreFX.GibImpact(p.point, p.normal, c.relativeVelocity, speed,
                 world && m_Impacts < 3);
             m_Impacts++;

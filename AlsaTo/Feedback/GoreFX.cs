@@ -152,7 +152,7 @@ namespace AlsaTo.Feedback
             col.enabled = true;
             col.type = ParticleSystemCollisionType.World;
             col.mode = ParticleSystemCollisionMode.Collision3D;
-            col.collidesWith = Layers.Mask(0);
+            col.collidesWith = Layers.Mask(Layers.Default);
             col.dampen = 1f;
             col.bounce = 0f;
             col.lifetimeLoss = 1f;
@@ -260,7 +260,7 @@ namespace AlsaTo.Feedback
             col.enabled = true;
             col.type = ParticleSystemCollisionType.World;
             col.mode = ParticleSystemCollisionMode.Collision3D;
-            col.collidesWith = Layers.Mask(0);
+            col.collidesWith = Layers.Mask(Layers.Default);
             col.dampen = 0.35f;        // they skip along the surface a little before dying on it
             col.bounce = 0.45f;
             col.lifetimeLoss = 0.3f;
@@ -374,7 +374,7 @@ namespace AlsaTo.Feedback
         {
             if (!On) return;
             var gore = Instance;
-            int mask = Layers.Mask(0);
+            int mask = Layers.Mask(Layers.Default);
             if (!Physics.Raycast(from, Vector3.down, out var hit, 2.6f, mask, QueryTriggerInteraction.Ignore)) return;
 
             gore.TrimPools();
@@ -453,7 +453,7 @@ namespace AlsaTo.Feedback
             if (!On || Instance.tissueMaterial == null || count <= 0) return;
             var g = Instance;
             dir = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.up;
-            g.m_TissueMats ??= new[] { (Material)g.tissueMaterial };
+            g.m_TissueMats ??= new[] { g.tissueMaterial };
             for (int i = 0; i < count; i++)
             {
                 var gd = new GibDef { kind = GibKind.Meat, mesh = Tissue.Blob(cell, Random.Range(0, 4)), materials = g.m_TissueMats,
@@ -477,7 +477,7 @@ namespace AlsaTo.Feedback
             m_Gibs.RemoveAll(o => o == null);
             while (m_Gibs.Count >= c.maxGibs) { Destroy(m_Gibs[0]); m_Gibs.RemoveAt(0); }
 
-            var go = new GameObject("Gib_" + d.kind) { layer = 12 };
+            var go = new GameObject("Gib_" + d.kind) { layer = Layers.Gib };
             float s = scale > 0f ? scale : Random.Range(0.8f, 1.2f);                     // caller pins a shared size
             go.transform.SetPositionAndRotation(pos + Random.insideUnitSphere * 0.02f, Random.rotationUniform);
             go.transform.localScale = Vector3.one * s;
@@ -622,7 +622,7 @@ namespace AlsaTo.Feedback
                    BloodShape shape = BloodShape.Pool, Vector3? tangent = null, float stretch = 1f, float growTime = 0f)
         {
             var go = new GameObject("Blood");
-            go.layer = 0;
+            go.layer = Layers.Default;
             go.transform.SetParent(parent, false);
             var up = tangent.HasValue ? Vector3.ProjectOnPlane(tangent.Value, normal) : Vector3.Cross(normal, Random.onUnitSphere);
             if (up.sqrMagnitude < 1e-4f) up = Vector3.Cross(normal, Vector3.right);
@@ -639,11 +639,11 @@ namespace AlsaTo.Feedback
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = false;
 
-            int cells = first + Random.Range(0, count);
+            int cellIndex = first + Random.Range(0, count);
             var q = new Pool
             {
                 t = go.transform, r = mr, born = Time.time, size = s, target = s, stretch = stretch,
-                cell = new Vector4(cells % 4 * 0.25f, (3 - cells / 4) * 0.25f, 0.25f, Random.value),
+                cell = new Vector4(cellIndex % 4 * 0.25f, (3 - cellIndex / 4) * 0.25f, 0.25f, Random.value),
                 life = new Vector4(Time.time, growTime, m_Cfg.bloodDryDelay * Random.Range(0.7f, 1.3f), m_Cfg.bloodDryTime),
                 round = shape == BloodShape.Pool,
             };
@@ -721,7 +721,7 @@ namespace AlsaTo.Feedback
             down.Normalize();
             var c = m_Cfg;
             float len = Random.Range(c.dripLength.x, c.dripLength.y);
-            if (Physics.Raycast(p + normal * 0.03f, down, out var hit, len + 0.03f, Layers.Mask(0), QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(p + normal * 0.03f, down, out var hit, len + 0.03f, Layers.Mask(Layers.Default), QueryTriggerInteraction.Ignore))
                 len = hit.distance - 0.02f;
             if (len < 0.05f) return;
             TrimPools();
@@ -740,7 +740,7 @@ namespace AlsaTo.Feedback
                 if (!o.round) continue;
                 if ((o.t.position - p).sqrMagnitude < o.size * o.size * 0.06f)
                 {
-                    o.target = Mathf.Min(Mathf.Max(o.target, m_Cfg.poolSize.y / s_Shapes[0].Item3),
+                    o.target = Mathf.Min(Mathf.Max(o.target, m_Cfg.poolSize.y / s_Shapes[(int)BloodShape.Pool].Item3),
                                          o.target + 0.012f);
                     o.born = Time.time;
                     return;
@@ -781,7 +781,7 @@ namespace AlsaTo.Feedback
             if (!On || strength <= 0.02f) return;
             var g = Instance;
             g.TrimPools();
-            var q = g.Decal(g.transform, point, normal, 0.105f * s_Shapes[0].Item3, Mathf.Clamp01(strength), BloodShape.Pool, forward, 2.5714288f);
+            var q = g.Decal(g.transform, point, normal, 0.105f * s_Shapes[(int)BloodShape.Pool].Item3, Mathf.Clamp01(strength), BloodShape.Pool, forward, 2.5714288f);
 
             q.round = false;
             q.print = new Vector4(1, left ? -1 : 1, Mathf.Clamp01(strength), Random.value);
@@ -795,7 +795,7 @@ namespace AlsaTo.Feedback
         {
             if (!On) return;                                  // headless servers: no particles, pools or decals
             var g = Instance;
-            if (!Physics.Raycast(above + Vector3.up * 0.1f, Vector3.down, out var hit, 0.7f, Layers.Mask(0), QueryTriggerInteraction.Ignore)) return;
+            if (!Physics.Raycast(above + Vector3.up * 0.1f, Vector3.down, out var hit, 0.7f, Layers.Mask(Layers.Default), QueryTriggerInteraction.Ignore)) return;
             g.TrimPools();
             var q = g.Decal(g.transform, hit.point, hit.normal, width * Random.Range(0.8f, 1.15f) * 0.5f, 0.9f,
                             BloodShape.Streak, dir, 1.7f);
@@ -819,7 +819,7 @@ namespace AlsaTo.Feedback
         {
             if (!On) return;
             var g = Instance;
-            if (!Physics.Raycast(pelvis + Vector3.up * 0.1f, Vector3.down, out var hit, 3f, Layers.Mask(0), QueryTriggerInteraction.Ignore)) return;
+            if (!Physics.Raycast(pelvis + Vector3.up * 0.1f, Vector3.down, out var hit, 3f, Layers.Mask(Layers.Default), QueryTriggerInteraction.Ignore)) return;
             g.TrimPools();
 
             float size = g.m_Cfg.deathPoolSize * Mathf.Clamp01(scale);
@@ -865,10 +865,10 @@ namespace AlsaTo.Feedback
             var c = gore.m_Cfg;
 
             // Union bounds of the piece's meshes, in the piece's own space.
-            var filters = piece.GetComponentsInChildren<MeshRenderer>();
+            var renderers = piece.GetComponentsInChildren<MeshRenderer>();
             var b = new Bounds(Vector3.zero, Vector3.zero);
             bool any = false;
-            foreach (var mr in filters)
+            foreach (var mr in renderers)
             {
                 // Wound decals are left out of the bounds.
                 if (mr.GetComponent<WoundDecal>() != null) continue;

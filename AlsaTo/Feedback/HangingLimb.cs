@@ -28,7 +28,7 @@ namespace AlsaTo.Feedback
 
             Release(owner, chain, Vector3.zero);
 
-            var go = new GameObject("HangingLimb_" + chain) { layer = 12 };
+            var go = new GameObject("HangingLimb_" + chain) { layer = Layers.Gib };
             go.transform.SetPositionAndRotation(hinge, bone.rotation);
             var hang = go.AddComponent<HangingLimb>();
             hang.m_Owner = owner;
@@ -180,11 +180,11 @@ namespace AlsaTo.Feedback
             if (m_Flap == null || m_Bone == null || m_Piece == null) return;
             Vector3 a = m_Bone.TransformPoint(m_Local);
             Vector3 b = m_Piece.transform.TransformPoint(m_PieceLocal);
-            Vector3 amp = m_Bone.up;
-            m_Flap.SetPosition(0, a - amp * 0.02f);
+            Vector3 boneUp = m_Bone.up;
+            m_Flap.SetPosition(0, a - boneUp * 0.02f);
             m_Flap.SetPosition(1, (a + b) * 0.5f);
             m_Flap.SetPosition(2, b + m_Piece.transform.TransformDirection(
-                m_Bone.InverseTransformDirection(amp)) * 0.02f);
+                m_Bone.InverseTransformDirection(boneUp)) * 0.02f);
         }
 
         void OnJointBreak(float force)

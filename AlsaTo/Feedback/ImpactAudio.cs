@@ -102,12 +102,12 @@ namespace AlsaTo.Feedback
             // past the first kinds, one without a take of its own borrows a related kind's or stays silent
             int k = (int)kind;
             var snd = k < m_Recorded.Length ? m_Recorded[k] : null;
-            if ((int)kind >= Voices)
+            if (k >= (int)ImpactSound.Stab)
             {
                 if (snd == null || snd.Length == 0)
                 {
-                    if (kind == ImpactSound.Stab) k = 1;
-                    else if (kind == ImpactSound.Guts || kind == ImpactSound.Gush) k = 7;
+                    if (kind == ImpactSound.Stab) k = (int)ImpactSound.Flesh;
+                    else if (kind == ImpactSound.Guts || kind == ImpactSound.Gush) k = (int)ImpactSound.Squelch;
                     else return;
                     snd = m_Recorded[k];
                 }

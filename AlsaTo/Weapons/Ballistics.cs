@@ -40,11 +40,11 @@ namespace AlsaTo.Weapons
             // How far the hand is off the bow axis, sideways.
             lateral = Vector3.Distance(hand, nock - axis * s);
             draw = Mathf.Clamp(s, 0f, d.maxDraw);
-            var loaded = DrawnNock(d, bow, draw);
+            var drawnNock = DrawnNock(d, bow, draw);
 
-            var aim = rest - loaded;
+            var aim = rest - drawnNock;
             aim = aim.sqrMagnitude > 1e-6f ? aim.normalized : axis;
-            origin = loaded + aim * d.projectileLength;
+            origin = drawnNock + aim * d.projectileLength;
             velocity = aim * d.LaunchSpeed(draw);
             return draw >= d.minDraw && velocity.sqrMagnitude > 1f;
         }
@@ -89,9 +89,9 @@ namespace AlsaTo.Weapons
             {
                 return true;
             }
-            float mgh0 = -Gravity.y;
-            float e0 = 0.5f * v0.sqrMagnitude + mgh0 * p0.y;
-            float e1 = 0.5f * v1.sqrMagnitude + mgh0 * p1.y;
+            float g = -Gravity.y;
+            float e0 = 0.5f * v0.sqrMagnitude + g * p0.y;
+            float e1 = 0.5f * v1.sqrMagnitude + g * p1.y;
             // A fixed margin plus a share of the launch kinetic energy.
             float allowance = 2.5f + 0.15f * v0.sqrMagnitude * 0.5f;
             if (e1 > e0 + allowance)

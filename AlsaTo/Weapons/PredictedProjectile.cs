@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using AlsaTo.Core;
 using AlsaTo.Net;
 using UnityEngine;
 
@@ -76,7 +77,7 @@ namespace AlsaTo.Weapons
             var p1 = Ballistics.Position(m_Origin, m_Velocity, t);
             var step = p1 - p0;
             if (step.sqrMagnitude > 1e-8f && Physics.Raycast(p0, step.normalized, out var hit,
-                    step.magnitude, 1,
+                    step.magnitude, Layers.Mask(Layers.Default),
                     QueryTriggerInteraction.Ignore))
             {
                 transform.position = hit.point;

@@ -81,15 +81,15 @@ namespace AlsaTo.Weapons
         void OwnerUpdate()
         {
             var p = item.Player;
-            Hand free = item.OwnerHeldHand;
+            Hand holding = item.OwnerHeldHand;
 
-            if (free == Hand.None || p.IsDead || p.Source == null)
+            if (holding == Hand.None || p.IsDead || p.Source == null)
             {
                 if (IsBow && m_State != 0) { SetState(0, 0f); return; }     // dropped while drawn/nocked
                 if (!IsBow && m_State == 1) SetState(2, 0f);                // loading → fall back to cocked
                 return;
             }
-            Hand drawing = free == Hand.Left ? Hand.Right : Hand.Left;
+            Hand drawing = holding == Hand.Left ? Hand.Right : Hand.Left;
 
             // busy drawing hand = holding a blade, or that hand dismembered
             bool freeBusy = false;
@@ -98,7 +98,7 @@ namespace AlsaTo.Weapons
             if (!p.Dismember.Value.HandUsable(drawing)) freeBusy = true;
 
             p.Source.GetFingerInput(drawing, out var gFree, out _);
-            p.Source.GetFingerInput(free, out _, out var tHeld);
+            p.Source.GetFingerInput(holding, out _, out var tHeld);
 
             bool gripWasDown = m_FreeGrip;
             m_FreeGrip = gFree >= GripOn || (m_FreeGrip && gFree > GripOff);
@@ -111,7 +111,7 @@ namespace AlsaTo.Weapons
             Pose w = WeaponPose;
 
             if (IsBow) BowStep(p, drawing, freeBusy, gripDown, gripUp, hand, w);
-            else CrossbowStep(p, drawing, freeBusy, gripDown, gripUp, triggerDown, hand, w, free);
+            else CrossbowStep(p, drawing, freeBusy, gripDown, gripUp, triggerDown, hand, w, holding);
         }
 
         bool InQuiver(NetworkPlayer p, Vector3 hand)
@@ -165,7 +165,7 @@ namespace AlsaTo.Weapons
                     if (gripUp)
                     {
                         // loose only on a valid shot once the cooldown has mostly passed
-                        if (Ballistics.BowShot(d, w, hand, out var muzzle, out var vel, out _, out var off2)
+                        if (Ballistics.BowShot(d, w, hand, out var muzzle, out var vel, out _, out _)
                             && Time.time - m_LastFire >= d.fireCooldown * 0.8f)
                         {
                             ++m_ShotId;
@@ -278,15 +278,15 @@ namespace AlsaTo.Weapons
             var p = item.Player;
             var holding = item.ViewHeldHand;
             var free = holding == Hand.Left ? Hand.Right : Hand.Left;
-            bool freeDrawing = holding != Hand.None && v.state == 1;
-            bool handAmmo = IsBow && holding != Hand.None && v.state == 2;
+            bool carrying = holding != Hand.None && v.state == 1;
+            bool nocked = IsBow && holding != Hand.None && v.state == 2;
             bool seatAmmo = !IsBow && v.state == 3;
 
             float stretch = v.draw / 255f * d.maxDraw;
             Vector3 nock;
             if (IsBow)
             {
-                nock = Ballistics.DrawnNock(d, w, handAmmo ? stretch : 0f);
+                nock = Ballistics.DrawnNock(d, w, nocked ? stretch : 0f);
             }
             else
             {
@@ -304,12 +304,12 @@ namespace AlsaTo.Weapons
                 Stretch(stringB, limbBottom.position, nock);
             }
 
-            EnsureAmmo(ref m_HandAmmo, freeDrawing || handAmmo);
+            EnsureAmmo(ref m_HandAmmo, carrying || nocked);
             EnsureAmmo(ref m_SeatAmmo, seatAmmo);
 
             if (m_HandAmmo != null && m_HandAmmo.activeSelf)
             {
-                if (handAmmo)
+                if (nocked)
                 {
                     // nocked: lies on the string, pointing at the rest
                     var restL = w.position + w.rotation * d.restLocal;

@@ -48,14 +48,14 @@ namespace AlsaTo.Weapons
             var cur = Blade(body.position, body.rotation, def);
             bool guard = handling.sweptBladeGuard && m_HasPrev && !teleported && !body.isKinematic;
             // the lodge's target shield is not guarded against
-            NetworkSword pullShield = sword.lodge != null ? sword.lodge.TargetShield : null;
+            NetworkSword lodgedShield = sword.lodge != null ? sword.lodge.TargetShield : null;
             foreach (var other in NetworkSword.All)
             {
                 if (other == sword || other.body == null || other.IsRanged) continue; // ranged geometry is inert
                 var ob = other.body;
-                var cur2 = new Pose(ob.position, ob.rotation);
+                var otherPose = new Pose(ob.position, ob.rotation);
                 bool otherAlive = other.Player == null || !other.Player.IsDead;
-                if (guard && otherAlive && other != pullShield
+                if (guard && otherAlive && other != lodgedShield
                     && other.Player != sword.Player // a player's own weapons never guard against each other
                     && m_OtherPrev.TryGetValue(other, out var op))
                 {
@@ -64,8 +64,8 @@ namespace AlsaTo.Weapons
                         // my blade's swept path against the plate's previous and current pose
                         if (shield != null && ShieldModel.SegmentCrossed(m_MyPrev.basePt, m_MyPrev.tip,
                             cur.basePt, cur.tip, ShieldModel.Center(op.position, op.rotation, shield),
-                            ShieldModel.Normal(op.rotation), ShieldModel.Center(cur2.position, cur2.rotation, shield),
-                            ShieldModel.Normal(cur2.rotation), shield.radius + handling.bladeCollisionRadius,
+                            ShieldModel.Normal(op.rotation), ShieldModel.Center(otherPose.position, otherPose.rotation, shield),
+                            ShieldModel.Normal(otherPose.rotation), shield.radius + handling.bladeCollisionRadius,
                             12, out float tc, out Vector3 pt, out Vector3 nAB))
                         {
                             Correct(body, tc, pt, -nAB, shield.HalfThickness + handling.bladeCollisionRadius, other, handling, shield: true);
@@ -75,7 +75,7 @@ namespace AlsaTo.Weapons
                     else
                     {
                         var od = other.Def;
-                        var oc = Blade(cur2.position, cur2.rotation, od);
+                        var oc = Blade(otherPose.position, otherPose.rotation, od);
                         var op2 = Blade(op.position, op.rotation, od);
                         // my swept blade path against their swept blade path
                         float radius = 2f * handling.bladeCollisionRadius;
@@ -88,7 +88,7 @@ namespace AlsaTo.Weapons
                         }
                     }
                 }
-                m_OtherPrev[other] = cur2;
+                m_OtherPrev[other] = otherPose;
             }
             m_MyPrev = cur;
             m_MyPrevPose = new Pose(body.position, body.rotation);

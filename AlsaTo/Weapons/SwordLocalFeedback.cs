@@ -47,7 +47,7 @@ namespace AlsaTo.Weapons
             m_ColliderCooldown[key] = Time.time + 0.08f;
 
             float t = Mathf.Clamp01(i / Mathf.Max(0.01f, h.clashFullImpulse));
-            bool weaponLayer = c.collider.gameObject.layer == 6;
+            bool weaponLayer = c.collider.gameObject.layer == Layers.Weapon;
             bool shield = sword.IsShield || (other != null && other.IsShield);
             ImpactAudio.Play(shield ? ImpactSound.Wood : weaponLayer ? ImpactSound.Clash : ImpactSound.Environment, point, t);
             if (!shield)

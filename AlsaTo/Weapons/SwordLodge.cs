@@ -241,7 +241,7 @@ namespace AlsaTo.Weapons
             Vector3 bladeBase = rb.position;
             Quaternion bladeRot = rb.rotation;
             float radius = def.ContactRadius(cfg.combat.edgeRadius);
-            Vector3 com = BladeModel.PointAt(bladeBase, bladeRot, def, 0.5f);
+            Vector3 bladeMid = BladeModel.PointAt(bladeBase, bladeRot, def, 0.5f);
 
             foreach (NetworkPlayer np in NetworkPlayer.All)
             {
@@ -250,16 +250,16 @@ namespace AlsaTo.Weapons
                 if (np == m_IgnoreBody && Time.time < m_IgnoreUntil) continue;
                 BodyVolumes bv = np.GetDisplayVolumes();
                 if (bv == null) continue;
-                if (Vector3.Distance(com, bv.boundCenter) > bv.boundRadius + def.bladeLength * 0.5f + s.v.magnitude * dt + Beta) continue;
+                if (Vector3.Distance(bladeMid, bv.boundCenter) > bv.boundRadius + def.bladeLength * 0.5f + s.v.magnitude * dt + Beta) continue;
 
                 m_ContactCount = 0;
                 // Seuls les contacts trouves par balayage peuvent ouvrir une coupe : on retient
                 // celui de plus forte pression, le premier en cas d'egalite.
                 int chosen = -1;
                 float bestPressure = 0f;
-                for (int s2 = 0; s2 < Points; s2++)
+                for (int si = 0; si < Points; si++)
                 {
-                    Vector3 bp = BladeModel.PointAt(bladeBase, bladeRot, def, s2 / (float)(Points - 1));
+                    Vector3 bp = BladeModel.PointAt(bladeBase, bladeRot, def, si / (float)(Points - 1));
                     Vector3 pvel = s.PointVel(bp);
                     for (int vi = 0; vi < bv.regions.Length && m_ContactCount < m_Contacts.Length; vi++)
                     {
@@ -274,7 +274,7 @@ namespace AlsaTo.Weapons
                             m_Contacts[m_ContactCount++] = new Contact
                             {
                                 volume = vi, point = bp, normal = bv.regions[vi].Normal(bp),
-                                targetVel = tv, gap = -signedDist, fraction = s2 / (float)(Points - 1)
+                                targetVel = tv, gap = -signedDist, fraction = si / (float)(Points - 1)
                             };
                             continue;
                         }
@@ -289,10 +289,10 @@ namespace AlsaTo.Weapons
                         m_Contacts[m_ContactCount] = new Contact
                         {
                             volume = vi, point = bp, normal = hitNormal,
-                            targetVel = tv, gap = hitDist, fraction = s2 / (float)(Points - 1)
+                            targetVel = tv, gap = hitDist, fraction = si / (float)(Points - 1)
                         };
-                        float sideVel = Mathf.Max(0f, Vector3.Dot((pvel - tv) / Mathf.Max(0.0001f, (pvel - tv).magnitude), -hitNormal));
-                        float pressure = (pvel - tv).sqrMagnitude * sideVel;
+                        float headOn = Mathf.Max(0f, Vector3.Dot((pvel - tv) / Mathf.Max(0.0001f, (pvel - tv).magnitude), -hitNormal));
+                        float pressure = (pvel - tv).sqrMagnitude * headOn;
                         if (chosen < 0 || pressure > bestPressure)
                         {
                             chosen = m_ContactCount;
@@ -329,16 +329,9 @@ namespace AlsaTo.Weapons
             float effMass = BladeModel.EffectiveMass(rb.rotation, s.com, c.point, rel / speed, sword.Def)
                 + (sword.follower.IsHeld ? cfg.combat.heldMassBonus : 0f);
             Vector3 up = rb.rotation * Vector3.up;
-            Vector3 entry = rel;
-            Vector3 planeNormal = c.normal;
-            Vector3 edgeDir = up;
-            Vector3 thrustForward = rb.rotation * Vector3.right;
-            float bladeFraction = c.fraction;
-            float effMassForImpact = effMass;
-            CombatConfig combat = cfg.combat;
             WeaponProfile prof = sword.Def.Profile;
-            BladeImpact impact = FleshModel.Evaluate(entry, planeNormal, edgeDir, thrustForward,
-                bladeFraction, effMassForImpact, in region, combat, in prof);
+            BladeImpact impact = FleshModel.Evaluate(rel, c.normal, up, rb.rotation * Vector3.right,
+                c.fraction, effMass, in region, cfg.combat, in prof);
             if (!impact.cuts) return false;
 
             m_State = State.Cutting;
@@ -350,18 +343,18 @@ namespace AlsaTo.Weapons
             m_Anchor = anchor;
             m_Bone = (byte)vol.bone;
             m_Region = region;
-            Vector3 bladeAxis = m_Channel == Channel.Slash ? rb.rotation * Vector3.forward : up;
+            Vector3 planeNrm = m_Channel == Channel.Slash ? rb.rotation * Vector3.forward : up;
             Vector3 dir = impact.penetrationDir;
             if (m_Channel == Channel.Slash)
             {
-                dir = Vector3.ProjectOnPlane(dir, bladeAxis);
+                dir = Vector3.ProjectOnPlane(dir, planeNrm);
                 if (dir.sqrMagnitude < 1e-6f) dir = -c.normal;
             }
             dir.Normalize();
             Vector3 entryWorld = c.point + rel / speed * Mathf.Max(0f, c.gap);
             m_EntryL = anchor.InverseTransformPoint(entryWorld);
             m_DirL = anchor.InverseTransformDirection(dir);
-            m_PlaneL = anchor.InverseTransformDirection(bladeAxis);
+            m_PlaneL = anchor.InverseTransformDirection(planeNrm);
             m_MaxDepth = Mathf.Max(0.02f, region.maxDepthCm * 0.01f);
 
             Bone b = vol.bone;
@@ -684,8 +677,7 @@ namespace AlsaTo.Weapons
             bool held = sword.follower.IsHeld;
             if (Time.time - m_LodgedAt > (held ? h.lodgeMaxDuration : h.unheldLodgeDuration)) return true;
 
-            float pull = held && sword.follower.Separation > h.lodgeYankDistance * (m_InBone ? Mathf.Lerp(1.4f, 1f, m_Loosen) : 1f) ? m_Yank + dt : 0f;
-            m_Yank = pull;
+            m_Yank = held && sword.follower.Separation > h.lodgeYankDistance * (m_InBone ? Mathf.Lerp(1.4f, 1f, m_Loosen) : 1f) ? m_Yank + dt : 0f;
             if (m_Yank > 0.05f || m_Strain > 0.12f) { ripped = true; return true; }
             return false;
         }
@@ -777,13 +769,13 @@ namespace AlsaTo.Weapons
             shield.SetCollisionWith(sword, false); // plus de collision entre la lame et ce bouclier
 
             // La lame entre d'emblee dans le bouclier et perd l'essentiel de sa vitesse.
-            float recoil = sh.biteDepth * 0.8f;
-            rb.position += dir * recoil;
+            float entryDepth = sh.biteDepth * 0.8f;
+            rb.position += dir * entryDepth;
             Vector3 vel = rb.linearVelocity;
             rb.linearVelocity = vel - dir * Vector3.Dot(vel, dir) * 0.9f;
             rb.angularVelocity *= 0.3f;
 
-            m_Depth = recoil;
+            m_Depth = entryDepth;
             ImpactAudio.Play(ImpactSound.Wood, point, 1f);
             Haptic(1f, 0.12f);
             return true;
@@ -833,7 +825,7 @@ namespace AlsaTo.Weapons
         {
             Rigidbody rb = sword.body;
             SwordDefinition def = sword.Def;
-            Vector3 edge = rb.rotation * Vector3.up;
+            Vector3 bladeAxis = rb.rotation * Vector3.up;
             Vector3 bd = BladeModel.Base(rb.position, rb.rotation, def);
             Vector3 tip = BladeModel.Tip(rb.position, rb.rotation, def);
             float holdForce  = h.planeHoldForce * dt;
@@ -844,11 +836,11 @@ namespace AlsaTo.Weapons
             {
                 // Coupe : deux points de la lame tenus dans le plan de coupe.
                 Vector3 linePoint = Geometry.ClosestPointOnSegment(e, bd, tip);
-                float lodgeLen = Vector3.Distance(bd, tip);
-                float lodgeProg = Vector3.Dot(linePoint - bd, edge);
-                Vector3 farLine = lodgeProg > lodgeLen * 0.5f
-                    ? linePoint - edge * Mathf.Min(0.25f, lodgeProg)
-                    : linePoint + edge * Mathf.Min(0.25f, lodgeLen - lodgeProg);
+                float bladeLen = Vector3.Distance(bd, tip);
+                float alongBlade = Vector3.Dot(linePoint - bd, bladeAxis);
+                Vector3 farLine = alongBlade > bladeLen * 0.5f
+                    ? linePoint - bladeAxis * Mathf.Min(0.25f, alongBlade)
+                    : linePoint + bladeAxis * Mathf.Min(0.25f, bladeLen - alongBlade);
                 Vector3[] contacts = { linePoint, farLine };
                 foreach (Vector3 p in contacts)
                 {
@@ -859,36 +851,36 @@ namespace AlsaTo.Weapons
                 // Rotation autour de l'axe de lame ramenee vers le plan.
                 Vector3 twistRef = rb.rotation * Vector3.forward;
                 if (Vector3.Dot(twistRef, plane) < 0f) twistRef = -twistRef;  // plan defini au signe pres
-                float align = Vector3.Dot(Vector3.Cross(twistRef, plane), edge);
-                bounded |= s.AngEq(edge, Mathf.Clamp(Beta * align / dt, -6f, 6f), holdTorque);
+                float align = Vector3.Dot(Vector3.Cross(twistRef, plane), bladeAxis);
+                bounded |= s.AngEq(bladeAxis, Mathf.Clamp(Beta * align / dt, -6f, 6f), holdTorque);
             }
             else
             {
                 // Estoc : le point de lame le plus proche reste sur l'axe d'entree.
-                Vector3 w = Geometry.ClosestPointOnSegment(e, bd, tip);
-                Vector3 d = Vector3.ProjectOnPlane(w - e, edge);
-                Vector3 p1 = Vector3.Cross(edge, Mathf.Abs(edge.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
-                Vector3 p2 = Vector3.Cross(edge, p1);
+                Vector3 linePoint = Geometry.ClosestPointOnSegment(e, bd, tip);
+                Vector3 d = Vector3.ProjectOnPlane(linePoint - e, bladeAxis);
+                Vector3 p1 = Vector3.Cross(bladeAxis, Mathf.Abs(bladeAxis.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
+                Vector3 p2 = Vector3.Cross(bladeAxis, p1);
                 foreach (Vector3 plane2 in new[] { p1, p2 })
                 {
                     float target = Vector3.Dot(tv, plane2) - Mathf.Clamp(Beta * Vector3.Dot(d, plane2) / dt, -MaxCorrection, MaxCorrection);
-                    bounded |= s.Eq(w, plane2, target, holdForce);
+                    bounded |= s.Eq(linePoint, plane2, target, holdForce);
                 }
                 // Rotation transverse amortie.
-                Vector3 wAngle = Vector3.ProjectOnPlane(s.w, edge);
+                Vector3 wAngle = Vector3.ProjectOnPlane(s.w, bladeAxis);
                 float magnitude = wAngle.magnitude;
                 if (magnitude > 1e-4f) s.AngEq(wAngle / magnitude, magnitude * (lodged ? 0.15f : 0.5f), holdTorque);
 
                 // Cone d'angle maximal : rappel proportionnel au depassement, borne en couple.
-                float tilt = Vector3.Angle(edge, plane);
+                float tilt = Vector3.Angle(bladeAxis, plane);
                 if (tilt > h.lodgeMaxAngle)
                 {
-                    Vector3 axis = Vector3.Cross(edge, plane).normalized;
+                    Vector3 axis = Vector3.Cross(bladeAxis, plane).normalized;
                     float corr = Mathf.Clamp(Beta * (tilt - h.lodgeMaxAngle) * Mathf.Deg2Rad / dt, 0f, 6f);
                     s.AngEq(axis, corr, holdTorque);
                 }
                 // Verrou en rotation propre sur l'axe de lame.
-                s.AngEq(edge, Vector3.Dot(s.w, edge) * Beta, holdTorque);
+                s.AngEq(bladeAxis, Vector3.Dot(s.w, bladeAxis) * Beta, holdTorque);
             }
 
             m_Strain = bounded ? m_Strain + dt : Mathf.Max(0f, m_Strain - dt);
