@@ -194,7 +194,7 @@ namespace AlsaTo.Capture
             {
                 if (!collider.isTrigger)
                 {
-                    collider.gameObject.layer = 14;
+                    collider.gameObject.layer = Layers.Tablet;
                 }
             }
             // Lets the rig's hands reach the tablet's colliders.
@@ -202,7 +202,7 @@ namespace AlsaTo.Capture
             {
                 if (hand != null)
                 {
-                    hand.physicsLayerMask |= Layers.Mask(14);
+                    hand.physicsLayerMask |= Layers.Mask(Layers.Tablet);
                 }
             }
 
@@ -217,7 +217,7 @@ namespace AlsaTo.Capture
                 m_Grab.snapToColliderVolume = false;
                 m_Grab.throwOnDetach = false;
             }
-            int hideMask = Layers.Mask(13) | Layers.Mask(11);
+            int hideMask = Layers.Mask(Layers.Overlay) | Layers.Mask(Layers.DebugViz);
             foreach (LckCamera lens in m_Tablet.GetComponentsInChildren<LckCamera>(true))
             {
                 Camera camera = lens.GetCameraComponent();

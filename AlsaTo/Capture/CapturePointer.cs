@@ -82,7 +82,7 @@ namespace AlsaTo.Capture
         {
             var b = new Beam { hand = hand };
 
-            GameObject touch = new GameObject("Fingertip " + hand) { layer = 15 };
+            GameObject touch = new GameObject("Fingertip " + hand) { layer = Layers.Fingertip };
             touch.transform.SetParent(transform, false);
             touch.transform.position = s_Parked;
             SetTag(touch, tag);
@@ -95,7 +95,7 @@ namespace AlsaTo.Capture
             b.touch = touch.transform;
 
             GameObject press = new GameObject("Fingertip, pointing " + hand)
-            { layer = 7 };
+            { layer = Layers.Interactor };
             press.transform.SetParent(transform, false);
             press.transform.position = s_Parked;
             SetTag(press, tag);
@@ -114,7 +114,7 @@ namespace AlsaTo.Capture
             dot.name = "Dot " + hand;
             Collider coll = dot.GetComponent<Collider>();
             if (coll != null) Destroy(coll);
-            dot.layer = 13;
+            dot.layer = Layers.Overlay;
             dot.transform.SetParent(transform, false);
             b.dotRenderer = dot.GetComponent<Renderer>();
             b.dotRenderer.sharedMaterial = m_Mat;
@@ -134,7 +134,7 @@ namespace AlsaTo.Capture
 
         private LineRenderer MakeLine(string name, bool loop, float w0, float w1)
         {
-            var go = new GameObject(name) { layer = 13 };
+            var go = new GameObject(name) { layer = Layers.Overlay };
             go.transform.SetParent(transform, false);
             var lr = go.AddComponent<LineRenderer>();
             lr.useWorldSpace = true;
@@ -347,7 +347,7 @@ namespace AlsaTo.Capture
                 {
                     if (!Usable(m_Buttons[i])) continue;
                     Vector3 c = m_Buttons[i].ClosestPoint(p);
-                    if ((c - p).sqrMagnitude < 0.011f * 0.011f) return true;
+                    if ((c - p).sqrMagnitude < TouchRadius * TouchRadius) return true;
                 }
             }
             return false;
@@ -372,7 +372,7 @@ namespace AlsaTo.Capture
             Liv.Lck.Tablet.LCKCameraController.ColliderButtonsInUse = false;
         }
 
-        private void Draw(Beam b, bool free, Vector3 tip, Collider over, Vector3 at, bool glance)
+        private void Draw(Beam b, bool free, Vector3 finger, Collider over, Vector3 at, bool glance)
         {
             Collider target = b.pressed != null ? b.pressed : over;
             if (b.pressed != null && over != b.pressed)
@@ -388,7 +388,7 @@ namespace AlsaTo.Capture
             Color c = pressed ? new Color(1f, 0.72f, 0.30f, 1f)
                 : target != null ? new Color(1f, 1f, 1f, 0.95f)
                 : new Color(1f, 1f, 1f, 0.40f);
-            b.line.SetPosition(0, tip);
+            b.line.SetPosition(0, finger);
             b.line.SetPosition(1, at);
             b.line.startColor = new Color(c.r, c.g, c.b, c.a * Glance);
             b.line.endColor = new Color(c.r, c.g, c.b, c.a * 0.7f);
@@ -414,7 +414,7 @@ namespace AlsaTo.Capture
         }
 
         // Appends whether the first toggle under t is on.
-        private static void Toggle(Transform t, System.Text.StringBuilder sb)
+        private static void AppendToggleState(Transform t, System.Text.StringBuilder sb)
         {
             foreach (Component c in t.GetComponentsInChildren<Component>(true))
             {
@@ -461,7 +461,7 @@ namespace AlsaTo.Capture
                               $"size {m_DebugTarget.bounds.size:F3}, its +Z {t.forward:F2}, down {m_DebugDown}");
                     foreach (MonoBehaviour mb in t.GetComponents<MonoBehaviour>())
                         sb.Append(mb != null ? $" [{mb.GetType().Name}{(mb.enabled ? "" : " off")}]" : " [missing]");
-                    Toggle(t, sb);
+                    AppendToggleState(t, sb);
                 }
                 return sb.ToString();
             }

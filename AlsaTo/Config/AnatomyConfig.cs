@@ -353,12 +353,12 @@ namespace AlsaTo.Config
                 }
             };
 
-            float armLen = a.upperArmLength;
+            float upperArmLen = a.upperArmLength;
             float foreLen = a.forearmLength;
-            float legLen = a.thighLength;
+            float thighLen = a.thighLength;
             float shinLen = a.shinLength;
-            Vector3 wA = new Vector3(0.010f, 0.007f, 0f) - a.wristOffset;
-            Vector3 wB = new Vector3(-wA.x, wA.y, wA.z);
+            Vector3 handCenterR = new Vector3(0.010f, 0.007f, 0f) - a.wristOffset;
+            Vector3 handCenterL = new Vector3(-handCenterR.x, handCenterR.y, handCenterR.z);
             Vector3 handBox = new Vector3(0.07f, 0.105f, 0.095f);
 
             // Hit map in bone-local space.
@@ -373,25 +373,25 @@ namespace AlsaTo.Config
                 Vol("Abdomen", Bone.Pelvis, RegionType.Torso, 1f,
                     ShapeDef.Box(new Vector3(0f, 0.075f, 0f), new Vector3(0.31f, 0.275f, 0.21f), default)),
                 Vol("UpperArmL", Bone.UpperArmL, RegionType.Arm, 1f,
-                    ShapeDef.Capsule(new Vector3(0f, armLen * 0.5f, 0f), 0.048f, armLen + 0.02f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, upperArmLen * 0.5f, 0f), 0.048f, upperArmLen + 0.02f, default)),
                 Vol("ForearmL", Bone.ForearmL, RegionType.Arm, 0.9f,
                     ShapeDef.Capsule(new Vector3(0f, foreLen * 0.5f, 0f), 0.040f, foreLen + 0.02f, default)),
                 Vol("HandL", Bone.HandL, RegionType.Arm, 0.7f,
-                    ShapeDef.Box(wB, handBox, default)),
+                    ShapeDef.Box(handCenterL, handBox, default)),
                 Vol("UpperArmR", Bone.UpperArmR, RegionType.Arm, 1f,
-                    ShapeDef.Capsule(new Vector3(0f, armLen * 0.5f, 0f), 0.048f, armLen + 0.02f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, upperArmLen * 0.5f, 0f), 0.048f, upperArmLen + 0.02f, default)),
                 Vol("ForearmR", Bone.ForearmR, RegionType.Arm, 0.9f,
                     ShapeDef.Capsule(new Vector3(0f, foreLen * 0.5f, 0f), 0.040f, foreLen + 0.02f, default)),
                 Vol("HandR", Bone.HandR, RegionType.Arm, 0.7f,
-                    ShapeDef.Box(wA, handBox, default)),
+                    ShapeDef.Box(handCenterR, handBox, default)),
                 Vol("ThighL", Bone.ThighL, RegionType.Leg, 1f,
-                    ShapeDef.Capsule(new Vector3(0f, legLen * 0.5f, 0f), 0.075f, legLen + 0.04f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, thighLen * 0.5f, 0f), 0.075f, thighLen + 0.04f, default)),
                 Vol("ShinL", Bone.ShinL, RegionType.Leg, 0.9f,
                     ShapeDef.Capsule(new Vector3(0f, shinLen * 0.5f, 0f), 0.055f, shinLen + 0.02f, default)),
                 Vol("FootL", Bone.FootL, RegionType.Leg, 0.6f,
                     ShapeDef.Box(new Vector3(0f, -0.035f, 0.060f), new Vector3(0.10f, 0.07f, 0.25f), default)),
                 Vol("ThighR", Bone.ThighR, RegionType.Leg, 1f,
-                    ShapeDef.Capsule(new Vector3(0f, legLen * 0.5f, 0f), 0.075f, legLen + 0.04f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, thighLen * 0.5f, 0f), 0.075f, thighLen + 0.04f, default)),
                 Vol("ShinR", Bone.ShinR, RegionType.Leg, 0.9f,
                     ShapeDef.Capsule(new Vector3(0f, shinLen * 0.5f, 0f), 0.055f, shinLen + 0.02f, default)),
                 Vol("FootR", Bone.FootR, RegionType.Leg, 0.6f,
@@ -441,13 +441,13 @@ namespace AlsaTo.Config
                     ShapeDef.Capsule(new Vector3(0f, 0.080f, -0.085f), 0.024f, 0.26f, default)),
 
                 Org("BrachialL", Bone.UpperArmL, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(-0.028f, armLen * 0.5f, 0.012f), 0.009f, armLen * 0.75f, default)),
+                    ShapeDef.Capsule(new Vector3(-0.028f, upperArmLen * 0.5f, 0.012f), 0.009f, upperArmLen * 0.75f, default)),
                 Org("BrachialR", Bone.UpperArmR, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(0.028f, armLen * 0.5f, 0.012f), 0.009f, armLen * 0.75f, default)),
+                    ShapeDef.Capsule(new Vector3(0.028f, upperArmLen * 0.5f, 0.012f), 0.009f, upperArmLen * 0.75f, default)),
                 Org("FemoralL", Bone.ThighL, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(-0.030f, legLen * 0.35f, 0.030f), 0.011f, legLen * 0.6f, default)),
+                    ShapeDef.Capsule(new Vector3(-0.030f, thighLen * 0.35f, 0.030f), 0.011f, thighLen * 0.6f, default)),
                 Org("FemoralR", Bone.ThighR, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(0.030f, legLen * 0.35f, 0.030f), 0.011f, legLen * 0.6f, default)),
+                    ShapeDef.Capsule(new Vector3(0.030f, thighLen * 0.35f, 0.030f), 0.011f, thighLen * 0.6f, default)),
 
                 Org("JugularL", Bone.Neck, OrganType.Vein,
                     ShapeDef.Capsule(new Vector3(-0.036f, ny * 0.5f, 0.004f), 0.011f, ny, default)),
@@ -470,21 +470,21 @@ namespace AlsaTo.Config
                     ShapeDef.Capsule(new Vector3(0.050f, -0.025f, -0.010f), 0.009f, 0.12f,
                         new Vector3(0f, 0f, 32f))),
                 Org("FemoralVeinL", Bone.ThighL, OrganType.Vein,
-                    ShapeDef.Capsule(new Vector3(-0.043f, legLen * 0.35f, 0.017f), 0.011f, legLen * 0.6f, default)),
+                    ShapeDef.Capsule(new Vector3(-0.043f, thighLen * 0.35f, 0.017f), 0.011f, thighLen * 0.6f, default)),
                 Org("FemoralVeinR", Bone.ThighR, OrganType.Vein,
-                    ShapeDef.Capsule(new Vector3(0.043f, legLen * 0.35f, 0.017f), 0.011f, legLen * 0.6f, default)),
+                    ShapeDef.Capsule(new Vector3(0.043f, thighLen * 0.35f, 0.017f), 0.011f, thighLen * 0.6f, default)),
                 Org("PoplitealL", Bone.ThighL, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(0f, legLen * 0.9f, -0.030f), 0.009f, legLen * 0.18f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, thighLen * 0.9f, -0.030f), 0.009f, thighLen * 0.18f, default)),
                 Org("PoplitealR", Bone.ThighR, OrganType.Artery,
-                    ShapeDef.Capsule(new Vector3(0f, legLen * 0.9f, -0.030f), 0.009f, legLen * 0.18f, default)),
+                    ShapeDef.Capsule(new Vector3(0f, thighLen * 0.9f, -0.030f), 0.009f, thighLen * 0.18f, default)),
                 Org("TibialL", Bone.ShinL, OrganType.SmallArtery,
                     ShapeDef.Capsule(new Vector3(-0.012f, shinLen * 0.5f, -0.020f), 0.007f, shinLen * 0.7f, default)),
                 Org("TibialR", Bone.ShinR, OrganType.SmallArtery,
                     ShapeDef.Capsule(new Vector3(0.012f, shinLen * 0.5f, -0.020f), 0.007f, shinLen * 0.7f, default)),
                 Org("BasilicL", Bone.UpperArmL, OrganType.Vein,
-                    ShapeDef.Capsule(new Vector3(-0.030f, armLen * 0.5f, -0.008f), 0.008f, armLen * 0.7f, default)),
+                    ShapeDef.Capsule(new Vector3(-0.030f, upperArmLen * 0.5f, -0.008f), 0.008f, upperArmLen * 0.7f, default)),
                 Org("BasilicR", Bone.UpperArmR, OrganType.Vein,
-                    ShapeDef.Capsule(new Vector3(0.030f, armLen * 0.5f, -0.008f), 0.008f, armLen * 0.7f, default)),
+                    ShapeDef.Capsule(new Vector3(0.030f, upperArmLen * 0.5f, -0.008f), 0.008f, upperArmLen * 0.7f, default)),
                 Org("RadialL", Bone.ForearmL, OrganType.SmallArtery,
                     ShapeDef.Capsule(new Vector3(-0.014f, foreLen * 0.6f, 0.012f), 0.006f, foreLen * 0.6f, default)),
                 Org("RadialR", Bone.ForearmR, OrganType.SmallArtery,

@@ -121,14 +121,14 @@ namespace AlsaTo.Core
             tCross = 0f;
             point = Vector3.zero;
             normalAtoB = Vector3.up;
-            SegmentSegment(a0, a1, b0, b1, out var a0b0, out var a0b1, out var sAlphaAtStart, out var tBetaAtStart);
-            SegmentSegment(c0, c1, d0, d1, out var a1b0, out var a1b1, out var sAlphaAtEnd, out var tBetaAtEnd);
-            Vector3 startDir = a0b0 - a0b1;
-            Vector3 dirDelta = a1b0 - a1b1;
-            float closingDistance = startDir.magnitude;
+            SegmentSegment(a0, a1, b0, b1, out var startOnA, out var startOnB, out var sAlphaAtStart, out var tBetaAtStart);
+            SegmentSegment(c0, c1, d0, d1, out var endOnA, out var endOnB, out var sAlphaAtEnd, out var tBetaAtEnd);
+            Vector3 startGap = startOnA - startOnB;
+            Vector3 endGap = endOnA - endOnB;
+            float closingDistance = startGap.magnitude;
 
             // The gap direction must flip between start and end.
-            if (closingDistance < 1e-6f || Vector3.Dot(startDir, dirDelta) >= 0f) return false;
+            if (closingDistance < 1e-6f || Vector3.Dot(startGap, endGap) >= 0f) return false;
 
             // Closest points at a segment end mean contact at a tip, not a crossing.
             if (sAlphaAtStart <= 0.002f || sAlphaAtStart >= 0.998f
@@ -137,18 +137,18 @@ namespace AlsaTo.Core
              || tBetaAtEnd    <= 0.002f || tBetaAtEnd    >= 0.998f)
                 return false;
 
-            float tangency = closingDistance / (closingDistance + Mathf.Max(1e-6f, -Vector3.Dot(dirDelta, (a0b0 - a0b1).normalized)));
+            float tangency = closingDistance / (closingDistance + Mathf.Max(1e-6f, -Vector3.Dot(endGap, (startOnA - startOnB).normalized)));
             tCross = Mathf.Clamp01(tangency);
 
             // Check the gap between the interpolated segments at the crossing time.
             point = Vector3.Lerp(a0, c0, tCross);
-            var B = Vector3.Lerp(a1, c1, tCross);
+            var aSeg1 = Vector3.Lerp(a1, c1, tCross);
             var bSeg0 = Vector3.Lerp(b0, d0, tCross);
             var bSeg1 = Vector3.Lerp(b1, d1, tCross);
-            float positionResidual = SegmentSegment(point, B, bSeg0, bSeg1, out var witnessA, out var witnessB);
+            float positionResidual = SegmentSegment(point, aSeg1, bSeg0, bSeg1, out var witnessA, out var witnessB);
             if (positionResidual > tolerance) return false;
             point = (witnessA + witnessB) * 0.5f;
-            normalAtoB = -(a0b0 - a0b1).normalized;
+            normalAtoB = -(startOnA - startOnB).normalized;
             return true;
         }
 

@@ -98,7 +98,7 @@ namespace AlsaTo.Player
             m_SavedMask = m_Camera.cullingMask;
             m_SavedClear = m_Camera.clearFlags;
             m_SavedColor = m_Camera.backgroundColor;
-            m_Camera.cullingMask = Core.Layers.Mask(13);
+            m_Camera.cullingMask = Core.Layers.Mask(Core.Layers.Overlay);
             m_Camera.clearFlags = CameraClearFlags.SolidColor;
             m_Camera.backgroundColor = Color.black;
             if (m_Urp != null) { m_SavedPost = m_Urp.renderPostProcessing; m_Urp.renderPostProcessing = false; }
@@ -158,10 +158,10 @@ namespace AlsaTo.Player
                     SecondsLeft = m_RespawnAt >= 0 ? Mathf.CeilToInt((float)(m_RespawnAt - now)) : 0;
                     SetText((t - textDelay) / Mathf.Max(0.01f, textFadeTime));
                     // Keep the camera black and solid if anything else changed it while dead.
-                    if (m_Camera.cullingMask != Core.Layers.Mask(13)
+                    if (m_Camera.cullingMask != Core.Layers.Mask(Core.Layers.Overlay)
                         || m_Camera.clearFlags != CameraClearFlags.SolidColor || m_Camera.backgroundColor != Color.black)
                     {
-                        m_Camera.cullingMask = Core.Layers.Mask(13);
+                        m_Camera.cullingMask = Core.Layers.Mask(Core.Layers.Overlay);
                         m_Camera.clearFlags = CameraClearFlags.SolidColor;
                         m_Camera.backgroundColor = Color.black;
                     }

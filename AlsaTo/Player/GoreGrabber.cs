@@ -35,7 +35,7 @@ namespace AlsaTo.Player
             {
                 var host = new GameObject(i == 0 ? "LeftGoreAnchor" : "RightGoreAnchor")
                 {
-                    layer = 7
+                    layer = Layers.Interactor
                 };
                 host.transform.SetParent(transform, false);
                 var rb = host.AddComponent<Rigidbody>();
@@ -76,10 +76,10 @@ namespace AlsaTo.Player
             {
                 Hand hand = i == 0 ? Hand.Left : Hand.Right;
                 Grip g = m_Grips[i];
-                rig.GetFingerInput(hand, out float poke, out float _);
+                rig.GetFingerInput(hand, out float grip, out float _);
                 if (g.held == null || g.joint == null) Release(g, false);
 
-                bool down = g.down ? poke > 0.35f : poke > 0.65f;
+                bool down = g.down ? grip > 0.35f : grip > 0.65f;
                 bool pressed = down && !g.down;
                 g.down = down;
 
@@ -99,7 +99,7 @@ namespace AlsaTo.Player
             var controller = hand == Hand.Left ? rig.leftController : rig.rightController;
             if (controller == null) return;
             Vector3 p = controller.position;
-            int count = Physics.OverlapSphereNonAlloc(p, h.grabRadius, s_Hits, Layers.Mask(12),
+            int count = Physics.OverlapSphereNonAlloc(p, h.grabRadius, s_Hits, Layers.Mask(Layers.Gib),
                 QueryTriggerInteraction.Ignore);
 
             Collider best = null;

@@ -73,10 +73,10 @@ namespace AlsaTo.Player
             m_Estimator.WriteTo(ref snap);
             BodySolver.Solve(in snap, GameConfig.Instance.avatar, m_Skeleton);
             avatar.Apply(m_Skeleton);
-            rig.GetFingerInput(Hand.Left, out float lpoke, out float lpinch);
-            rig.GetFingerInput(Hand.Right, out float rpoke, out float rpinch);
-            avatar.SetHandPose(Hand.Left, lpoke, lpinch, holdingL, heldL);
-            avatar.SetHandPose(Hand.Right, rpoke, rpinch, holdingR, heldR);
+            rig.GetFingerInput(Hand.Left, out float leftGrip, out float leftTrigger);
+            rig.GetFingerInput(Hand.Right, out float rightGrip, out float rightTrigger);
+            avatar.SetHandPose(Hand.Left, leftGrip, leftTrigger, holdingL, heldL);
+            avatar.SetHandPose(Hand.Right, rightGrip, rightTrigger, holdingR, heldR);
         }
 
         /// <summary>The hand's pose and whether it holds something: a held prop,

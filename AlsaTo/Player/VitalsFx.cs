@@ -4,8 +4,8 @@ using UnityEngine;
 namespace AlsaTo.Player
 {
     /// <summary>
-    /// The owner's own body, as they feel it (docs/04-art-direction-feel.md,
-    /// 'Vitality'): vision closing in, colour draining, hearing muffled,
+    /// The owner's own body, as they feel it:
+    /// vision closing in, colour draining, hearing muffled,
     /// heartbeat rising, breathing laboured. No numbers, no stat screen - and the
     /// effects are an in-eyes overlay and this-head-only sound, so spectators see
     /// nothing of it.
@@ -77,11 +77,11 @@ namespace AlsaTo.Player
             {
                 float t = i / (float)RATE;
                 float lub = Mathf.Exp(-t * 26f) * Mathf.Sin(2f * Mathf.PI * (58f - 40f * t) * t);
-                float dub = t - 0.29f;
-                float da = dub > 0f
-                    ? 0.75f * Mathf.Exp(-dub * 34f) * Mathf.Sin(2f * Mathf.PI * (72f - 50f * dub) * dub)
+                float dubT = t - 0.29f;
+                float dub = dubT > 0f
+                    ? 0.75f * Mathf.Exp(-dubT * 34f) * Mathf.Sin(2f * Mathf.PI * (72f - 50f * dubT) * dubT)
                     : 0f;
-                data[i] = Mathf.Clamp(lub + da, -1f, 1f) * 0.95f;
+                data[i] = Mathf.Clamp(lub + dub, -1f, 1f) * 0.95f;
             }
             var clip = AudioClip.Create("Heartbeat", COUNT, 1, RATE, false);
             clip.SetData(data, 0);
