@@ -68,8 +68,7 @@ namespace AlsaTo.Tests
                 double t = i * Tick;
                 v.time = t; m_Sim.PushPose(Victim, v);
                 a.time = t;
-                PoseSnapshot s = attacker != null ? attacker(t, a) : a;
-                m_Sim.PushPose(Attacker, s);
+                m_Sim.PushPose(Attacker, attacker != null ? attacker(t, a) : a);
             }
         }
 

@@ -19,8 +19,7 @@ namespace UnityEngine
         {
             this.name = name;
             EngineLoop.Register(this);
-            var t = new Transform();
-            Attach(t);
+            Attach(new Transform());
             foreach (Type c in components)
                 AddComponent(c);
         }

@@ -81,7 +81,7 @@ namespace UnityEngine
                 throw new ArgumentException("The Object you want to instantiate is null.");
             if (original is ScriptableObject so)
                 return Cloner.CloneAsset(so);
-            if (original is Object && !(original is GameObject) && !(original is Component))
+            if (!(original is GameObject) && !(original is Component))
                 return Cloner.CloneAsset(original);
             GameObject srcGo = original is Component c ? c.gameObject : (GameObject)original;
             GameObject go = Cloner.CloneHierarchy(srcGo, parent, worldPositionStays, position, rotation);

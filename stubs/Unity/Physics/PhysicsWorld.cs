@@ -176,7 +176,7 @@ namespace UnityEngine
             Vector3 pos = t.position;
             Quaternion rot = t.rotation;
             b.m_StartRotation = rot;
-            b.m_PV = b.m_PW = Vector3.zero;
+            b.m_PushVelocity = b.m_PushAngularVelocity = Vector3.zero;
             b.m_Depth = 0;
             for (Transform p = t.parent; p != null; p = p.parent)
                 b.m_Depth++;
@@ -207,8 +207,8 @@ namespace UnityEngine
                     v = (pos - b.m_PrevPosition) / dt;
                     w = AngularVelocity(b.m_PrevRotation, rot, dt);
                 }
-                b.m_SV = v;
-                b.m_SW = w;
+                b.m_StepVelocity = v;
+                b.m_StepAngularVelocity = w;
                 ClearForces(b);
                 return;
             }
@@ -224,12 +224,12 @@ namespace UnityEngine
                 w *= Mathf.Max(0f, 1f - b.angularDamping * dt);
                 if (w.magnitude > b.maxAngularVelocity)
                     w = w.normalized * b.maxAngularVelocity;
-                b.m_SV = v;
-                b.m_SW = w;
+                b.m_StepVelocity = v;
+                b.m_StepAngularVelocity = w;
             }
             else
             {
-                b.m_SV = b.m_SW = Vector3.zero;
+                b.m_StepVelocity = b.m_StepAngularVelocity = Vector3.zero;
             }
             ClearForces(b);
         }
@@ -267,7 +267,7 @@ namespace UnityEngine
                 Vector3 e = c.m_Shape.Extents;
                 float m = k_ContactOffset;
                 if (c.m_Body != null)
-                    m += (c.m_Body.m_SV.magnitude + c.m_Body.m_SW.magnitude * e.magnitude) * dt;
+                    m += (c.m_Body.m_StepVelocity.magnitude + c.m_Body.m_StepAngularVelocity.magnitude * e.magnitude) * dt;
                 c.m_Min = c.m_Shape.c - e - Vector3.one * m;
                 c.m_Max = c.m_Shape.c + e + Vector3.one * m;
             }
@@ -320,16 +320,16 @@ namespace UnityEngine
         }
 
         /// <summary>A kinematic body moving: it wakes what it touches.</summary>
-        static bool Mover(Rigidbody b) => b != null && b.isKinematic && (b.m_SV != Vector3.zero || b.m_SW != Vector3.zero);
+        static bool Mover(Rigidbody b) => b != null && b.isKinematic && (b.m_StepVelocity != Vector3.zero || b.m_StepAngularVelocity != Vector3.zero);
 
-        static float Reach(Rigidbody b, Collider c) => b == null ? 0f : b.m_SV.magnitude + b.m_SW.magnitude * c.m_Shape.Extents.magnitude;
+        static float Reach(Rigidbody b, Collider c) => b == null ? 0f : b.m_StepVelocity.magnitude + b.m_StepAngularVelocity.magnitude * c.m_Shape.Extents.magnitude;
 
         static void Wake(Rigidbody b, float dt)
         {
             b.WakeUp();
             b.m_Solve = true;
-            b.m_SV = b.useGravity ? Physics.gravity * dt : Vector3.zero;
-            b.m_SW = Vector3.zero;
+            b.m_StepVelocity = b.useGravity ? Physics.gravity * dt : Vector3.zero;
+            b.m_StepAngularVelocity = Vector3.zero;
         }
 
         // ---------------------------------------------------------------- islands
@@ -531,9 +531,9 @@ namespace UnityEngine
             points.Add(p);
         }
 
-        static Vector3 Vel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_SV + Vector3.Cross(b.m_SW, r);
+        static Vector3 Vel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_StepVelocity + Vector3.Cross(b.m_StepAngularVelocity, r);
 
-        static Vector3 PushVel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_PV + Vector3.Cross(b.m_PW, r);
+        static Vector3 PushVel(Rigidbody b, Vector3 r) => b == null ? Vector3.zero : b.m_PushVelocity + Vector3.Cross(b.m_PushAngularVelocity, r);
 
         static float K(Rigidbody b, Vector3 r, Vector3 n) =>
             b == null || !b.m_Solve ? 0f : b.m_InvMass + Vector3.Dot(Vector3.Cross(b.InvI(Vector3.Cross(r, n)), r), n);
@@ -544,14 +544,14 @@ namespace UnityEngine
         {
             if (b == null || !b.m_Solve)
                 return;
-            b.m_SV += impulse * b.m_InvMass;
-            b.m_SW += b.InvI(Vector3.Cross(r, impulse));
+            b.m_StepVelocity += impulse * b.m_InvMass;
+            b.m_StepAngularVelocity += b.InvI(Vector3.Cross(r, impulse));
         }
 
         static void ApplyAngular(Rigidbody b, Vector3 impulse)
         {
             if (b != null && b.m_Solve)
-                b.m_SW += b.InvI(impulse);
+                b.m_StepAngularVelocity += b.InvI(impulse);
         }
 
         static void ApplyPush(Rigidbody b, Vector3 impulse, Vector3 r, bool angular)
@@ -559,8 +559,8 @@ namespace UnityEngine
             if (b == null || !b.m_Solve)
                 return;
             if (!angular)
-                b.m_PV += impulse * b.m_InvMass;
-            b.m_PW += b.InvI(angular ? impulse : Vector3.Cross(r, impulse));
+                b.m_PushVelocity += impulse * b.m_InvMass;
+            b.m_PushAngularVelocity += b.InvI(angular ? impulse : Vector3.Cross(r, impulse));
         }
 
         static void PrepareContacts(Pair p, float dt)
@@ -804,7 +804,7 @@ namespace UnityEngine
             foreach (Row r in jr.rows)
             {
                 float jv = r.angular
-                    ? Vector3.Dot(r.axis, (jr.a.m_SW) - (jr.b != null ? jr.b.m_SW : Vector3.zero))
+                    ? Vector3.Dot(r.axis, (jr.a.m_StepAngularVelocity) - (jr.b != null ? jr.b.m_StepAngularVelocity : Vector3.zero))
                     : Vector3.Dot(r.axis, Vel(jr.a, jr.rA) - Vel(jr.b, jr.rB));
                 float lambda = Mathf.Clamp(r.lambda - (jv + r.bias + r.gamma * r.lambda) / (r.k + r.gamma), r.lo, r.hi);
                 Vector3 impulse = r.axis * (lambda - r.lambda);
@@ -832,7 +832,7 @@ namespace UnityEngine
                 if (!r.push.HasValue)
                     continue;
                 float jv = r.angular
-                    ? Vector3.Dot(r.axis, jr.a.m_PW - (jr.b != null ? jr.b.m_PW : Vector3.zero))
+                    ? Vector3.Dot(r.axis, jr.a.m_PushAngularVelocity - (jr.b != null ? jr.b.m_PushAngularVelocity : Vector3.zero))
                     : Vector3.Dot(r.axis, PushVel(jr.a, jr.rA) - PushVel(jr.b, jr.rB));
                 float lambda = Mathf.Clamp(r.lambdaPush - (jv + r.push.Value) / r.k, r.lo, r.hi);
                 Vector3 impulse = r.axis * (lambda - r.lambdaPush);
@@ -886,15 +886,15 @@ namespace UnityEngine
                 }
                 if (!b.m_Solve)
                     continue;
-                Vector3 v = b.m_SV, w = b.m_SW;
+                Vector3 v = b.m_StepVelocity, w = b.m_StepAngularVelocity;
                 b.m_Velocity = v;
                 b.m_AngularVelocity = w;
                 Quaternion rot = b.m_StartRotation;
-                Vector3 turn = w + b.m_PW;
+                Vector3 turn = w + b.m_PushAngularVelocity;
                 float wm = turn.magnitude;
                 if (wm > 1e-9f)
                     rot = Quaternion.AngleAxis(wm * dt * Mathf.Rad2Deg, turn / wm) * rot;
-                t.SetPositionAndRotation(b.m_Com + (v + b.m_PV) * dt - rot * b.m_LocalCom, rot);
+                t.SetPositionAndRotation(b.m_Com + (v + b.m_PushVelocity) * dt - rot * b.m_LocalCom, rot);
 
                 // How long the mass-normalised kinetic energy has stayed low (its island sleeps on it).
                 Vector3 wl = b.m_FrameInv * w, iv = b.m_InvInertia;

@@ -30,7 +30,7 @@ namespace UnityEngine
         // Per-step solver state (PhysicsWorld).
         [NonSerialized] internal bool m_Solve;
         [NonSerialized] internal float m_InvMass;
-        [NonSerialized] internal Vector3 m_InvInertia, m_Com, m_LocalCom, m_SV, m_SW, m_PV, m_PW;
+        [NonSerialized] internal Vector3 m_InvInertia, m_Com, m_LocalCom, m_StepVelocity, m_StepAngularVelocity, m_PushVelocity, m_PushAngularVelocity;
         [NonSerialized] internal Quaternion m_Frame, m_FrameInv, m_StartRotation;
         [NonSerialized] internal List<Collider> m_StepColliders;
         [NonSerialized] internal int m_Depth, m_Island;
@@ -217,7 +217,7 @@ namespace UnityEngine
         /// <summary>Velocity of the body at a world point (for kinematic bodies, their motion over the last step).</summary>
         public Vector3 GetPointVelocity(Vector3 worldPoint)
         {
-            Vector3 v = m_IsKinematic ? m_SV : m_Velocity, w = m_IsKinematic ? m_SW : m_AngularVelocity;
+            Vector3 v = m_IsKinematic ? m_StepVelocity : m_Velocity, w = m_IsKinematic ? m_StepAngularVelocity : m_AngularVelocity;
             return v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
         }
 
