@@ -40,8 +40,8 @@ namespace AlsaTo.Combat
             public float viewRewind;
 
             internal readonly Skeleton skeleton = new Skeleton();
-            internal readonly BodyVolumes[] volCache = new BodyVolumes[3];
-            internal readonly double[] volTimes = new double[3];
+            internal readonly BodyVolumes[] volCache = new BodyVolumes[k_VolumeSlots];
+            internal readonly double[] volTimes = new double[k_VolumeSlots];
             internal int volNext;
 
             /// <summary>
@@ -859,7 +859,7 @@ namespace AlsaTo.Combat
                 {
                     var limb = ps.limbs[i];
                     if (!limb.has || i == ps.primary.volumeIndex || victim.dismember.IsBoneRemoved(limb.contact.bone)) continue;
-                    var limbHit = DamageModel.Evaluate(limb.contact, limb.depth, (WorldShape[])null, ps.held, m_Anatomy, m_Combat, profile);
+                    var limbHit = DamageModel.Evaluate(limb.contact, limb.depth, null, ps.held, m_Anatomy, m_Combat, profile);
                     if (!limbHit.severed) continue;
                     hit.severed = true;
                     hit.hanging = limbHit.hanging;

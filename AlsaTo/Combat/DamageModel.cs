@@ -86,9 +86,8 @@ namespace AlsaTo.Combat
             r.pommel = c.bladeFraction < -0.5f;
 
             // held weapons shove harder than a thrown one — the hilt's mass joins in
-            float heldScale = weapon.HeldMassScale;
             r.effectiveMass = Mathf.Min(cfg.maxEffectiveMass,
-                c.effectiveMass + (held ? cfg.heldMassBonus * heldScale : 0f));
+                c.effectiveMass + (held ? cfg.heldMassBonus * weapon.HeldMassScale : 0f));
             r.energy = 0.5f * r.effectiveMass * speed * speed;
             float effectiveEnergyMax = r.energy * alignment * incidenceF * r.speedFactor;
             r.effectiveEnergy = effectiveEnergyMax * weapon.EnergyScale;

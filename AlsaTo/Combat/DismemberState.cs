@@ -93,7 +93,7 @@ namespace AlsaTo.Combat
         {
             LimbCut cut = Get(c);
             if (!cut.IsHanging) return false;
-            cut.flags = (byte)(cut.flags & ~1);
+            cut.flags = (byte)(cut.flags & ~LimbCut.HangingFlag);
             Set(c, cut);
             return true;
         }

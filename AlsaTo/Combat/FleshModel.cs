@@ -59,9 +59,9 @@ namespace AlsaTo.Combat
             float scale, float stiffening)
         {
             float perCm = type == ImpactType.Thrust ? region.thrustResistanceJPerCm : region.slashResistanceJPerCm;
-            float depthA = Mathf.Max(0.01f, region.maxDepthCm * 0.01f);
+            float maxDepthM = Mathf.Max(0.01f, region.maxDepthCm * 0.01f);
             // Resistance rises linearly with depth from 1× to the stiffening factor at maxDepth.
-            return Mathf.Max(1f, perCm) * 100f * scale * Mathf.Lerp(1f, Mathf.Max(1f, stiffening), Mathf.Clamp01(depthM / depthA));
+            return Mathf.Max(1f, perCm) * 100f * scale * Mathf.Lerp(1f, Mathf.Max(1f, stiffening), Mathf.Clamp01(depthM / maxDepthM));
         }
 
         /// <summary>
@@ -75,11 +75,11 @@ namespace AlsaTo.Combat
             float e = Mathf.Max(0f, energy - above);
             float depth = 0f;
             float maxDepthM = region.maxDepthCm * 0.01f;
-            const float dD1 = 0.001f;
+            const float stepM = 0.001f;
             while (e > 0f && depth < maxDepthM)
             {
-                e -= ResistanceN(region, type, depth, scale, stiffening) * dD1;
-                depth += dD1;
+                e -= ResistanceN(region, type, depth, scale, stiffening) * stepM;
+                depth += stepM;
             }
             return Mathf.Min(depth, maxDepthM);
         }

@@ -43,7 +43,7 @@ namespace AlsaTo.Combat
         readonly float         m_Max;
         readonly List<BleedSource> m_Bleeds = new List<BleedSource>();
         readonly List<Injury>      m_Injuries = new List<Injury>();
-        readonly float[]       m_Impair = new float[4];
+        readonly float[]       m_Impair = new float[Limbs.Count];
 
         bool  m_BellyOpen, m_BellyDressed;
         Vector3 m_BellyLocal;
@@ -270,7 +270,7 @@ namespace AlsaTo.Combat
             int limb = Limbs.Of(bone);
             if (limb >= 0)
             {
-                float perCm = limb <= 1 ? m_Cfg.armImpairPerCm : m_Cfg.legImpairPerCm;
+                float perCm = limb <= Limbs.ArmR ? m_Cfg.armImpairPerCm : m_Cfg.legImpairPerCm;
                 float add = blunt ? hit.damage * m_Cfg.bluntImpairPerDamage : hit.depthCm * perCm;
                 if ((organMask & 0x3400) != 0)
                     add += m_Cfg.vesselImpairment;
@@ -302,7 +302,7 @@ namespace AlsaTo.Combat
                 });
 
             // The wound sits at the cut point of a severed bone, else at the contact point.
-            Bone maskBone = hit.severed ? hit.severBone : hit.contact.bone;
+            Bone woundBone = hit.severed ? hit.severBone : hit.contact.bone;
             Vector3 woundLocal = hit.severed
                 ? new Vector3(0f, hit.severT * (hit.severBone == hit.contact.bone ? hit.contact.boneLength : 0.30f), 0f)
                 : hit.contact.boneLocalPoint;
@@ -317,13 +317,13 @@ namespace AlsaTo.Combat
             }
 
             if (hit.woundBleedRate > 0f)
-                m_Bleeds.Add(new BleedSource { rate = hit.woundBleedRate, halfLife = hit.woundClotHalfLife, region = hit.contact.region, bone = maskBone, local = woundLocal, stump = hit.severed });
+                m_Bleeds.Add(new BleedSource { rate = hit.woundBleedRate, halfLife = hit.woundClotHalfLife, region = hit.contact.region, bone = woundBone, local = woundLocal, stump = hit.severed });
 
             for (int i = 0; i < hit.OrganCount; i++)
             {
                 var org = hit.organs[i];
                 if (org.bleedRate > 0f)
-                    m_Bleeds.Add(new BleedSource { rate = org.bleedRate, halfLife = org.clotHalfLife, region = hit.contact.region, organ = true, organType = org.organ, bone = maskBone, local = woundLocal });
+                    m_Bleeds.Add(new BleedSource { rate = org.bleedRate, halfLife = org.clotHalfLife, region = hit.contact.region, organ = true, organType = org.organ, bone = woundBone, local = woundLocal });
             }
 
             Health = Mathf.Max(0f, Health - hit.damage);

@@ -60,16 +60,16 @@ namespace AlsaTo.Combat
                             Vector3[] insidePoints, RegionType[] insideRegions, int[] insideVolumes, int insideCount,
                             double lastClash)
         {
-            bool at = false;
-            if (entries != null && entries.Count > 0) at = true;
-            if (contact || at) LastContactTime = t;
+            bool hasEntries = false;
+            if (entries != null && entries.Count > 0) hasEntries = true;
+            if (contact || hasEntries) LastContactTime = t;
 
             int best = -1;
-            if (at) for (int i = 0; i < entries.Count; i++) if (best < 0 || entries[i].score > entries[best].score) best = i;
+            if (hasEntries) for (int i = 0; i < entries.Count; i++) if (best < 0 || entries[i].score > entries[best].score) best = i;
 
             if (State == Phase.Idle)
             {
-                if (!at || !canStrike) return;
+                if (!hasEntries || !canStrike) return;
                 State = Phase.Active; m_Start = t; m_Held = held;
                 for (int i = 0; i < m_Limbs.Length; i++) m_Limbs[i] = default;
                 var e = entries[best];
@@ -77,7 +77,7 @@ namespace AlsaTo.Combat
             }
             else if (State == Phase.Active)
             {
-                if (at && t - m_Start <= m_Cfg.primarySelectWindow && entries[best].score > m_PrimaryScore)
+                if (hasEntries && t - m_Start <= m_Cfg.primarySelectWindow && entries[best].score > m_PrimaryScore)
                 {
                     var e = entries[best];
                     SetPrimary(in e.contact, entries[best].score, volumes, lastClash);
@@ -85,7 +85,7 @@ namespace AlsaTo.Combat
             }
             else return;
 
-            if (at)
+            if (hasEntries)
             {
                 for (int i = 0; i < entries.Count; i++)
                 {

@@ -250,7 +250,7 @@ namespace AlsaTo.Debugging
                 return null;
             }
             WorldText n = Instantiate(labelPrefab, transform);
-            n.gameObject.layer = 11;
+            n.gameObject.layer = Layers.DebugViz;
             return n;
         }
 

@@ -159,7 +159,7 @@ namespace AlsaTo.Debugging
                 m_Mesh.SetIndices(m_Idx, MeshTopology.Lines, 0, true);
                 var rp = new RenderParams(material)
                 {
-                    layer = 11,
+                    layer = Layers.DebugViz,
                     worldBounds = new Bounds(Vector3.zero, Vector3.one * 1000f),
                     shadowCastingMode = ShadowCastingMode.Off,
                     receiveShadows = false

@@ -71,7 +71,7 @@ namespace AlsaTo.Debugging
                 cam.fieldOfView = 60f;
                 cam.nearClipPlane = 0.05f;
                 cam.farClipPlane = 200f;
-                cam.cullingMask = ~(Layers.Mask(13) | Layers.Mask(11));
+                cam.cullingMask = ~(Layers.Mask(Layers.Overlay) | Layers.Mask(Layers.DebugViz));
                 camGo.transform.SetPositionAndRotation(from,
                     Quaternion.LookRotation(look - from, Vector3.up));
                 var cameraData = camGo.AddComponent<UniversalAdditionalCameraData>();
@@ -103,7 +103,7 @@ namespace AlsaTo.Debugging
                 int camNext = 0;
                 if (camCommands.Count > 0)
                 {
-                    cam.cullingMask |= Layers.Mask(13);
+                    cam.cullingMask |= Layers.Mask(Layers.Overlay);
                 }
 
                 for (int i = 0; i < times.Count; i++)
@@ -154,11 +154,11 @@ namespace AlsaTo.Debugging
                         if (r != null && r.headCamera != null)
                         {
                             Transform head = r.headCamera.transform;
-                            Vector3 beside = Vector3.ProjectOnPlane(head.forward, Vector3.up).normalized;
-                            Vector3 right = Vector3.Cross(Vector3.up, beside);
-                            Vector3 pos = head.position - beside * 0.12f + right * 0.22f + Vector3.up * 0.05f;
+                            Vector3 flatForward = Vector3.ProjectOnPlane(head.forward, Vector3.up).normalized;
+                            Vector3 right = Vector3.Cross(Vector3.up, flatForward);
+                            Vector3 pos = head.position - flatForward * 0.12f + right * 0.22f + Vector3.up * 0.05f;
                             camGo.transform.SetPositionAndRotation(pos,
-                                Quaternion.LookRotation(head.position + beside * 0.45f + Vector3.down * 0.2f - pos, Vector3.up));
+                                Quaternion.LookRotation(head.position + flatForward * 0.45f + Vector3.down * 0.2f - pos, Vector3.up));
                         }
                     }
                     cam.targetTexture = rt;

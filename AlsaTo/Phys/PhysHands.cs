@@ -8,7 +8,7 @@ using UnityEngine;
 namespace AlsaTo.Phys
 {
     /// <summary>
-    /// Physical empty hands (docs/29-physics-motion.md): each hand has a rigidbody
+    /// Physical empty hands: each hand has a rigidbody
     /// driven toward its controller. While the hand is empty and usable the body
     /// collides, pushes objects and can be held back by them; otherwise it simply
     /// follows the controller.
@@ -83,7 +83,7 @@ namespace AlsaTo.Phys
         private Body Make(Hand hand, Transform target)
         {
             if (target == null) return null;
-            var go = new GameObject("PhysHand " + hand) { layer = 17 };
+            var go = new GameObject("PhysHand " + hand) { layer = Layers.Hand };
             go.transform.SetPositionAndRotation(target.position, target.rotation);
             var box = go.AddComponent<BoxCollider>();
             box.center = new Vector3(0f, -0.012f, 0.035f);
@@ -132,7 +132,7 @@ namespace AlsaTo.Phys
             bool live = rig != null && rig.IsValid && local != null &&
                         local.IsLocalHuman && !local.IsDead && !local.Knocked;
             bool physical = puppet || live;
-            float neglect = GameConfig.Instance.handling.ghostShowDistance;
+            float ghostDistance = GameConfig.Instance.handling.ghostShowDistance;
             foreach (Body b in m_Hands)
             {
                 if (b == null) continue;
@@ -165,7 +165,7 @@ namespace AlsaTo.Phys
                     b.body.position = b.target.position;
                     b.body.rotation = b.target.rotation;
                 }
-                if (puppet) rig.SetGhost(b.hand, b.physical && Separation(b.hand) > neglect);
+                if (puppet) rig.SetGhost(b.hand, b.physical && Separation(b.hand) > ghostDistance);
             }
         }
 
@@ -208,8 +208,8 @@ namespace AlsaTo.Phys
             if (rb == null || hit.moveDirection.y < -0.3f) return;
             Vector3 walk = new Vector3(hit.moveDirection.x, 0f, hit.moveDirection.z);
             if (walk.sqrMagnitude < 0.0001f) return;
-            float shade = Mathf.Clamp01(18f / Mathf.Max(1f, rb.mass));
-            Vector3 want = walk.normalized * (1.4f * shade);
+            float lightness = Mathf.Clamp01(18f / Mathf.Max(1f, rb.mass));
+            Vector3 want = walk.normalized * (1.4f * lightness);
             Vector3 v = rb.linearVelocity;
             Vector3 vH = new Vector3(v.x, 0f, v.z);
             if (Vector3.Dot(vH, walk.normalized) < want.magnitude)

@@ -1,5 +1,6 @@
 using UnityEngine;
 using AlsaTo.Feedback;
+using AlsaTo.Core;
 
 namespace AlsaTo.Phys
 {
@@ -46,8 +47,8 @@ namespace AlsaTo.Phys
             PhysProp prop = c.GetComponentInParent<PhysProp>();
             if (prop != null) return prop.material;
             int layer = c.gameObject.layer;
-            if (layer == 6) return PhysMat.Steel;
-            if (layer == 12 || layer == 9 || layer == 17) return PhysMat.Flesh;
+            if (layer == Layers.Weapon) return PhysMat.Steel;
+            if (layer == Layers.Gib || layer == Layers.RemoteBody || layer == Layers.Hand) return PhysMat.Flesh;
             PhysicsMaterial mat = c.sharedMaterial;
             if (mat != null && mat.name.IndexOf("wood", System.StringComparison.OrdinalIgnoreCase) >= 0) return PhysMat.Wood;
             return PhysMat.Stone;
@@ -66,16 +67,16 @@ namespace AlsaTo.Phys
         public static ImpactSound Sound(PhysMat a, PhysMat b, float speed, out float gain)
         {
             gain = 1f;
-            bool soft = Soft(a), other = Soft(b);
-            if (soft || other)
+            bool softA = Soft(a), softB = Soft(b);
+            if (softA || softB)
             {
-                PhysMat own = soft ? b : a; // the thing that struck it
+                PhysMat own = softA ? b : a; // the thing that struck it
                 if (speed >= BlowSpeed)
                 {
-                    if (!soft || !other) if (own == PhysMat.Wood) { gain = 0.8f; return ImpactSound.Thud; }
-                    gain = soft && other ? 0.85f : 0.7f; return ImpactSound.Blunt;
+                    if (!softA || !softB) if (own == PhysMat.Wood) { gain = 0.8f; return ImpactSound.Thud; }
+                    gain = softA && softB ? 0.85f : 0.7f; return ImpactSound.Blunt;
                 }
-                if (!soft || !other) if (own == PhysMat.Wood) { gain = 0.45f; return ImpactSound.Thud; }
+                if (!softA || !softB) if (own == PhysMat.Wood) { gain = 0.45f; return ImpactSound.Thud; }
                 gain = 0.4f; return ImpactSound.Grab;
             }
             if (a == PhysMat.Wood || b == PhysMat.Wood) return ImpactSound.Thud;

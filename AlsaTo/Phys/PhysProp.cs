@@ -327,7 +327,7 @@ namespace AlsaTo.Phys
                     slat[axis] = 0.022f; // the board thickness
                     var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
                     go.name = name + "_Board";
-                    go.layer = 16; // debris
+                    go.layer = Layers.Prop; // debris
 
                     go.transform.SetPositionAndRotation(center + from.rotation * (dir * (size[axis] * 0.5f - 0.011f)), from.rotation);
                     go.transform.localScale = slat * 0.96f;

@@ -41,8 +41,8 @@ namespace AlsaTo.Phys
             Bone.ThighL, Bone.ShinL, Bone.FootL,
             Bone.ThighR, Bone.ShinR, Bone.FootR,
         };
-        readonly Rigidbody[] m_Rbs = new Rigidbody[16];
-        readonly Pose[] m_Stand = new Pose[16];
+        readonly Rigidbody[] m_Rbs = new Rigidbody[(int) Bone.Count];
+        readonly Pose[] m_Stand = new Pose[(int) Bone.Count];
         Corpse m_Body;
         float m_Strength = 1f;
         float m_DownUntil = -1f;
@@ -186,10 +186,10 @@ namespace AlsaTo.Phys
         {
             if (dummy == null || c.contactCount == 0) return;
             int layer = c.collider.gameObject.layer;
-            if (layer == 0 || layer == 12) return; // the ground it stands on
-            float mass = c.impulse.magnitude;
-            if (layer == 17) mass *= 4f;
-            dummy.Impact(transform, mass);
+            if (layer == Layers.Default || layer == Layers.Gib) return; // the ground it stands on
+            float impulse = c.impulse.magnitude;
+            if (layer == Layers.Hand) impulse *= 4f;
+            dummy.Impact(transform, impulse);
         }
     }
 }

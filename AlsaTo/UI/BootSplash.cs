@@ -407,7 +407,7 @@ namespace AlsaTo.UI
             savedMask = headCamera.cullingMask;
             savedClear = headCamera.clearFlags;
             savedColor = headCamera.backgroundColor;
-            headCamera.cullingMask = Layers.Mask(13);
+            headCamera.cullingMask = Layers.Mask(Layers.Overlay);
             headCamera.clearFlags = CameraClearFlags.SolidColor;
             headCamera.backgroundColor = Color.black;
             var data = headCamera.GetComponent<UniversalAdditionalCameraData>();

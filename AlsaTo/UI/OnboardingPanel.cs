@@ -86,10 +86,10 @@ namespace AlsaTo.UI
         {
             var accounts = AccountService.Instance;
             AccountService.State state = accounts != null ? accounts.Current : AccountService.State.Offline;
-            bool typing = m_OnSetup && state == AccountService.State.NeedsOnboarding;
+            bool settingUp = m_OnSetup && state == AccountService.State.NeedsOnboarding;
             if (welcomePage) welcomePage.SetActive(!m_OnSetup || state == AccountService.State.Offline || state == AccountService.State.SigningIn);
-            if (setupPage) setupPage.SetActive(typing && !m_Typing);
-            if (keyboard && keyboard.gameObject.activeSelf != (typing && m_Typing)) keyboard.gameObject.SetActive(typing && m_Typing);
+            if (setupPage) setupPage.SetActive(settingUp && !m_Typing);
+            if (keyboard && keyboard.gameObject.activeSelf != (settingUp && m_Typing)) keyboard.gameObject.SetActive(settingUp && m_Typing);
         }
 
         public string BodyChoice => m_Body == 1 ? "female" : "male";

@@ -88,9 +88,9 @@ namespace AlsaTo.UI
 
                 PlayerVoice voice = p.GetComponent<PlayerVoice>();
                 bool talking = voice != null && voice.Talking;
-                Color empty0 = new(UiColors.Good.r, UiColors.Good.g, UiColors.Good.b, 0f);
+                Color silentColor = new(UiColors.Good.r, UiColors.Good.g, UiColors.Good.b, 0f);
                 if (rows[i].talking != null)
-                    rows[i].talking.SetColors(talking ? UiColors.Good : empty0, talking ? UiColors.Good : empty0, talking ? UiColors.Good : UiColors.InkFaint);
+                    rows[i].talking.SetColors(talking ? UiColors.Good : silentColor, talking ? UiColors.Good : silentColor, talking ? UiColors.Good : UiColors.InkFaint);
 
                 if (rows[i].mute != null)
                 {
