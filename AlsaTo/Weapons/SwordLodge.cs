@@ -751,7 +751,7 @@ namespace AlsaTo.Weapons
             m_Body = null;
             m_Shield = shield;
             m_Anchor = tr;
-            m_Bone = 0xff;
+            m_Bone = BladeSample.NoBone;
 
             Vector3 dir = -nrm;
             Vector3 planeNrm = m_Channel == Channel.Slash ? rb.rotation * Vector3.forward : axis;
@@ -901,7 +901,7 @@ namespace AlsaTo.Weapons
             if (target == null) return;
             s.flags |= BladeFlags.Lodged;
             s.lodgeTarget = target.NetworkObjectId;
-            s.lodgeBone = m_Body != null ? m_Bone : (byte)0xff;
+            s.lodgeBone = m_Body != null ? m_Bone : BladeSample.NoBone;
             s.lodgePos = m_Anchor.InverseTransformPoint(s.position);
             s.lodgeRot = Quaternion.Inverse(m_Anchor.rotation) * s.rotation;
         }
