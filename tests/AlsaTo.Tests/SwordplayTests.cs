@@ -169,6 +169,97 @@ namespace AlsaTo.Tests
             }
         }
 
+        // A host's fighter thrusts its sword into the training dummy's head: the blade lodges in the skull, in bone; pulled
+        // hard away it comes free, and the same blade then bites into the dummy's shield, where it holds as in a shield,
+        // not as in bone.
+        [Fact]
+        public void ABladeFreedFromTheSkullBitesAShieldAsAShield()
+        {
+            FieldInfo args = typeof(CommandLine).GetField("s_Args", BindingFlags.NonPublic | BindingFlags.Static);
+            object saved = args.GetValue(null);
+            args.SetValue(null, new[] { "game", "-port", GameProcess.FreePort().ToString() });
+            try
+            {
+                EngineLoop.Boot(GameScene.Build);
+                Assert.True(GameNetwork.Instance.StartHost());
+                NetworkPlayer me = null, dummy = null;
+                Assert.True(Pump(() => (me = NetworkPlayer.Local) != null && me.HasDisplayPose
+                    && (dummy = NetworkPlayer.All.FirstOrDefault(p => p.IsBot.Value)) != null && dummy.HasDisplayPose, 10));
+                Vector3 head = dummy.DisplayPose.headPos;
+                var thruster = new Thruster(me, head);
+                typeof(NetworkPlayer).GetProperty(nameof(NetworkPlayer.Source)).SetValue(me, thruster);
+                NetworkSword sword = me.Primary;
+                sword.OwnerGrab(thruster.GetHandAttach(Hand.Right), Hand.Right);
+                Vector3 Tip() => sword.body.position + sword.body.rotation * Vector3.up * sword.Def.TipY;
+
+                thruster.Aim(sword, head);
+                Vector3 from = thruster.RightHand, to = from + (head - from).normalized * ((head - Tip()).magnitude + 0.08f);
+                var clock = Stopwatch.StartNew();
+                Assert.True(Pump(() =>
+                {
+                    thruster.RightHand = Vector3.Lerp(from, to, (float)clock.Elapsed.TotalSeconds / 0.12f);
+                    return sword.lodge.IsLodged;
+                }, 3));
+                Assert.Equal((byte)Bone.Head, sword.lodge.AnchorBone);
+                Assert.True(sword.lodge.InBone);
+                thruster.RightHand = to - (head - from).normalized * 0.8f;
+                Assert.True(Pump(() => sword.lodge.Current == Weapons.SwordLodge.State.Free, 4));
+
+                NetworkSword shield = dummy.Secondary;
+                Vector3 center = ShieldModel.Center(shield.transform.position, shield.transform.rotation, GameConfig.Instance.shield);
+                thruster.Aim(sword, center);
+                Assert.True(sword.lodge.TryBite(shield, center, (center - Tip()).normalized * 8f));
+                Assert.Equal(shield, sword.lodge.TargetShield);
+                Assert.False(sword.lodge.InBone);
+            }
+            finally
+            {
+                GameNetwork.Instance?.Leave();
+                EngineLoop.Reset();
+                args.SetValue(null, saved);
+            }
+        }
+
+        /// <summary>A fighter 1.3 m from the dummy, its sword in its closed right hand, which the test moves and turns.</summary>
+        sealed class Thruster : PlacedPose
+        {
+            readonly Transform m_Left = new GameObject("Left Hand").transform, m_Right = new GameObject("Right Hand").transform;
+            readonly Vector3 m_Head;
+            readonly Quaternion m_Facing;
+            Quaternion m_Turn;
+            public Vector3 RightHand;
+
+            public Thruster(NetworkPlayer me, Vector3 dummyHead)
+            {
+                Vector3 away = me.DisplayPose.headPos - dummyHead;
+                away.y = 0f;
+                m_Facing = m_Turn = Quaternion.LookRotation(-away);
+                m_Head = new Vector3(dummyHead.x, 1.7f, dummyHead.z) + away.normalized * 1.3f;
+                RightHand = m_Head + m_Facing * new Vector3(0.25f, -0.5f, 0.2f);
+            }
+
+            /// <summary>Turns the hand till the held blade points at the target.</summary>
+            public void Aim(NetworkSword sword, Vector3 target)
+            {
+                Pump(() => false, 1);
+                m_Turn = Quaternion.FromToRotation(sword.body.rotation * Vector3.up, (target - RightHand).normalized) * m_Turn;
+                Pump(() => false, 1);
+            }
+
+            public override void GetHead(out Vector3 pos, out Quaternion rot, out bool tracked) { pos = m_Head; rot = m_Facing; tracked = true; }
+            public override Transform GetHandAttach(Hand hand)
+            {
+                m_Left.SetPositionAndRotation(m_Head + m_Facing * new Vector3(-0.2f, -0.6f, 0.1f), m_Facing);
+                m_Right.SetPositionAndRotation(RightHand, m_Turn);
+                return hand == Hand.Left ? m_Left : m_Right;
+            }
+            public override void GetFingerInput(Hand hand, out float grip, out float trigger)
+            {
+                grip = hand == Hand.Right ? 1f : 0f;
+                trigger = 0f;
+            }
+        }
+
         /// <summary>A fighter at arm's length from the dummy, its left arm held out to it; the test steps it back and
         /// moves its right hand and grip.</summary>
         sealed class Medic : PlacedPose
