@@ -11,8 +11,7 @@ namespace AlsaTo.Player
     /// smoke test. It shares all of the owning rig's input, casting and networking
     /// code; only where the input comes from differs.
     ///
-    /// The targeting bot: with a
-    /// target it turns its yaw toward it; when <see cref="approachTarget"/> is set it
+    /// The targeting bot: with a target it turns its yaw toward it; when <see cref="approachTarget"/> is set it
     /// walks until the target is <see cref="approachDistance"/> away, and in Attack mode
     /// it swings the sword through a full attack arc when the target is in reach.
     /// </summary>

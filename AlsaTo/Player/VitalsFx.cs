@@ -4,8 +4,7 @@ using UnityEngine;
 namespace AlsaTo.Player
 {
     /// <summary>
-    /// The owner's own body, as they feel it:
-    /// vision closing in, colour draining, hearing muffled,
+    /// The owner's own body, as they feel it: vision closing in, colour draining, hearing muffled,
     /// heartbeat rising, breathing laboured. No numbers, no stat screen - and the
     /// effects are an in-eyes overlay and this-head-only sound, so spectators see
     /// nothing of it.
