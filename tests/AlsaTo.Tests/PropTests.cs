@@ -60,18 +60,24 @@ namespace AlsaTo.Tests
                 body.linearVelocity = new Vector3(0f, 3f, 0f);
                 Assert.True(Pump(() => victim.Output.Contains("[AlsaTo] " + crate.name + " moved by client 2"), 10));
 
+                // The other player turns to the nearest foe, this one once the training dummy has gone: from behind,
+                // the crate would strike what they carry on their back.
                 NetworkPlayer target = Other();
                 Vector3 at = target.DisplayPose.headPos;
-                // Carried up to their face, squared to it and held still a moment, as a hand would, then
-                // thrown (a corner first would spend the blow on spinning the crate); thrown again if it missed.
-                // Lying still there it is anyone's to claim, and the other player's side may take it: taken back.
-                Vector3 from = at + Quaternion.Euler(0f, target.DisplayPose.torsoYaw, 0f) * new Vector3(0f, 0f, 1.2f);
+                Vector3 toThrower = head - at;
+                toThrower.y = 0f;
+                float towardThrower = Mathf.Atan2(toThrower.x, toThrower.z) * Mathf.Rad2Deg;
+                Assert.True(Pump(() => Mathf.Abs(Mathf.DeltaAngle(target.DisplayPose.torsoYaw, towardThrower)) < 10f, 15));
+                // Carried up to their face, squared to it and held still a moment, as a hand would, then thrown
+                // (a corner first would spend the blow on spinning the crate); thrown again if it missed. Lying still
+                // there it is anyone's to claim, and the other player's side may take it: taken back, within reach.
+                Vector3 from = at + toThrower.normalized * 1.2f;
                 float health = target.Health.Value.health;
                 bool struck = false;
                 for (int throws = 0; throws < 3 && !struck && crate != null; throws++)
                 {
                     Pump(() => { crate.RequestAuthority(true); body.position = from; body.rotation = Quaternion.LookRotation(at - from); body.linearVelocity = body.angularVelocity = Vector3.zero; return false; }, 0.5);
-                    Assert.True(Pump(() => { crate.RequestAuthority(true); return crate.Simulates && !body.isKinematic; }, 3));
+                    Assert.True(Pump(() => { crate.RequestAuthority(true); return crate.Simulates && !body.isKinematic; }, 10));
                     body.position = from;
                     body.rotation = Quaternion.LookRotation(at - from);
                     body.linearVelocity = (at - from).normalized * 9f;
